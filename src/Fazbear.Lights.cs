@@ -3,61 +3,6 @@ using UnityEngine.Rendering.HighDefinition;
 
 namespace LethalFazbear
 {
-    /// Small factory for HDRP lights parented under a transform.
-    internal static class LightKit
-    {
-        /// <summary>
-        /// Names the object "Light". Jumpscare cleanup finds the light it adds under the camera by
-        /// this exact name, so renaming it would leave that light behind.
-        /// </summary>
-        public static Light Point(Transform parent, Vector3 localPos, Color color, float candela, float range, bool shadows = false)
-        {
-            var go = new GameObject("Light");
-            go.transform.SetParent(parent, false);
-            go.transform.localPosition = localPos;
-            HDAdditionalLightData hd = go.AddHDLight(HDLightTypeAndShape.Point);
-            hd.SetColor(color, -1f);
-            hd.SetIntensity(candela, LightUnit.Candela);
-            hd.SetRange(range);
-            hd.EnableShadows(shadows);
-            // Only point lights are set to affect volumetrics here. Spot and directional lights
-            // keep their default.
-            hd.affectsVolumetric = true;
-            return go.GetComponent<Light>();
-        }
-
-        public static Light Spot(Transform parent, Vector3 localPos, Vector3 localEuler, Color color, float candela, float range, float angle, bool shadows = false)
-        {
-            var go = new GameObject("Spot");
-            go.transform.SetParent(parent, false);
-            go.transform.localPosition = localPos;
-            go.transform.localEulerAngles = localEuler;
-            HDAdditionalLightData hd = go.AddHDLight(HDLightTypeAndShape.ConeSpot);
-            hd.SetColor(color, -1f);
-            hd.SetIntensity(candela, LightUnit.Candela);
-            hd.SetRange(range);
-            // The second argument is the inner cone as a percentage of the outer angle. An angle
-            // of 60 gives a fully bright core of about 24 degrees.
-            hd.SetSpotAngle(angle, 40f);
-            hd.EnableShadows(shadows);
-            return go.GetComponent<Light>();
-        }
-
-        public static Light Directional(Transform parent, Vector3 euler, Color color, float lux)
-        {
-            var go = new GameObject("Moonlight");
-            go.transform.SetParent(parent, false);
-            // Uses world rotation rather than local rotation, so the light's direction does not
-            // depend on how the parent is turned.
-            go.transform.eulerAngles = euler;
-            HDAdditionalLightData hd = go.AddHDLight(HDLightTypeAndShape.Directional);
-            hd.SetColor(color, -1f);
-            hd.SetIntensity(lux, LightUnit.Lux);
-            hd.EnableShadows(true);
-            return go.GetComponent<Light>();
-        }
-    }
-
     /// Random dips and dead moments on a light, swapping the bulb material along.
     internal class Flicker : MonoBehaviour
     {

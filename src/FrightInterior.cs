@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using HarmonyLib;
-using LethalFazbear.Source.Parse;
+using UnityEngine.Rendering.HighDefinition;
 using UnityEngine;
 using UnityEngine.AI;
 using Unity.AI.Navigation;

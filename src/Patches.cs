@@ -18,10 +18,13 @@ namespace LethalFazbear
     [HarmonyPatch]
     internal static class Patches
     {
+        // Network prefabs must be registered before the network manager finishes starting,
+        // which is why this hooks GameNetworkManager rather than a later point.
         [HarmonyPatch(typeof(GameNetworkManager), "Start")]
         [HarmonyPostfix]
         private static void GameNetworkManagerStart()
         {
+            // Content is registered before network prefabs, which registration relies on.
             Registry.Init();
             // An audio failure is logged and does not stop prefab registration below.
             try { FnafAudio.StartLoading(); }
