@@ -121,6 +121,15 @@ namespace LethalFazbear
             return null;
         }
 
+        /// <summary>Where Read would take a file from ("dir:" root, "bundle", "pak" or "pack:" file), or null.</summary>
+        public static string Origin(string rel)
+        {
+            rel = Norm(rel);
+            foreach (var d in dirs) if (d.Has(rel)) return d is DirSource ds ? "dir:" + ds.Root : "bundle";
+            if (pak.ContainsKey(rel)) return "pak";
+            return packed.TryGetValue(rel, out var e) ? "pack:" + e.file : null;
+        }
+
         /// <summary>Always null: loose files in folder sources are served as bytes through Read.</summary>
         public static string RealPath(string rel)
         {

@@ -31,7 +31,7 @@ namespace LethalFazbear
         private HashSet<string> trains;
         public Material NodrawFloorMaterial;
 
-        private class Batch
+        internal class Batch
         {
             public readonly List<Vector3> v = new List<Vector3>();
             public readonly List<Vector3> n = new List<Vector3>();
@@ -262,7 +262,7 @@ namespace LethalFazbear
             return res;
         }
 
-        private static Mesh MakeMesh(Batch bt, string name)
+        internal static Mesh MakeMesh(Batch bt, string name)
         {
             // Normals come from the face planes, so just upload them.
             var m = new Mesh { name = name, indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };

@@ -22,6 +22,7 @@ namespace LethalFazbear
         Hollow = 1,
         Glow = 2,
         Off = 3,
+        Bloody = 4,
     }
 
     internal struct NetEvent
@@ -56,5 +57,7 @@ namespace LethalFazbear
         Crouch = 4,
         Lunge = 5,
         Offline = 6,
+        Hide = 7,
+        LeanCorner = 8,
     }
 }
