@@ -1,0 +1,110 @@
+// The example host: the game can't run here, so this program does the mod loader's and the game's part on
+// the stand-ins in stubs/. It lays out a BepInEx folder, loads the plug-in through the BepInEx stand-in (which
+// runs Plugin.Awake), boots the game stand-in, carries out the steps given on the command line and prints what
+// the plug-in did: its log lines and a short summary of the state.
+//
+//   dotnet run --project example -- [--root DIR] [--set Section.Key=Value]... [--dev] STEP...
+//   steps: terminal "TEXT" | land | run SECONDS | key KEY | ctrl KEY | leave | day-end | state
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using LethalFazbear;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+static class Program
+{
+    static int Main(string[] args)
+    {
+        string root = Path.GetFullPath("host-run/BepInEx");
+        var settings = new List<string>();
+        bool dev = false;
+        int i = 0;
+        for (; i < args.Length && args[i].StartsWith("--"); i++)
+        {
+            if (args[i] == "--root") root = Path.GetFullPath(args[++i]);
+            else if (args[i] == "--set") settings.Add(args[++i]);
+            else if (args[i] == "--dev") dev = true;
+            else { Console.Error.WriteLine("unknown option " + args[i]); return 2; }
+        }
+
+        // The loader's part: the BepInEx folders, the user's settings in the plug-in's .cfg, then the plug-in.
+        Paths.StubSetRoot(root);
+        Directory.CreateDirectory(Paths.ConfigPath);
+        Directory.CreateDirectory(Paths.PluginPath);
+        Directory.CreateDirectory(Paths.CachePath);
+        Application.persistentDataPath = Path.Combine(root, "..", "save");
+        WriteSettings(Path.Combine(Paths.ConfigPath, LethalFazbear.Plugin.Guid + ".cfg"), settings);
+        string devFile = Path.Combine(Paths.ConfigPath, "lethalfazbear.dev");
+        if (dev) File.WriteAllText(devFile, "");
+        Chainloader.StubLoad(typeof(LethalFazbear.Plugin).Assembly);
+
+        // The game's part.
+        GameBoot.Boot();
+
+        for (; i < args.Length; i++)
+        {
+            string step = args[i];
+            Console.WriteLine("> " + step + (NeedsArg(step) && i + 1 < args.Length ? " " + args[i + 1] : ""));
+            switch (step)
+            {
+                case "terminal": Console.WriteLine(GameBoot.TerminalInput(args[++i]).Trim()); break;
+                case "land": Console.WriteLine(GameBoot.Land() ? "landed" : "did not land"); break;
+                case "run": StubEngine.Run(float.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture)); break;
+                case "key": Keyboard.current.StubTap(ParseKey(args[++i])); StubEngine.Step(); break;
+                case "ctrl": Keyboard.current.StubTap(Key.LeftCtrl, ParseKey(args[++i])); StubEngine.Step(); break;
+                case "leave": GameBoot.Leave(); break;
+                case "day-end": GameBoot.EndDay(); break;
+                case "state": Summary(); break;
+                default: Console.Error.WriteLine("unknown step " + step); return 2;
+            }
+        }
+        Summary();
+        foreach (var e in StubEngine.LoggedExceptions) Console.WriteLine("exception: " + e.GetType().Name + ": " + e.Message);
+        return 0;
+    }
+
+    static bool NeedsArg(string step) => step == "terminal" || step == "run" || step == "key" || step == "ctrl";
+
+    static Key ParseKey(string name) => (Key)Enum.Parse(typeof(Key), name, true);
+
+    // Section.Key=Value lines go into the plug-in's .cfg as the user would write them.
+    static void WriteSettings(string cfg, List<string> settings)
+    {
+        if (settings.Count == 0) return;
+        var lines = File.Exists(cfg) ? File.ReadAllLines(cfg).ToList() : new List<string>();
+        foreach (string s in settings)
+        {
+            int dot = s.IndexOf('.'), eq = s.IndexOf('=');
+            string section = s.Substring(0, dot), key = s.Substring(dot + 1, eq - dot - 1).Trim(), value = s.Substring(eq + 1);
+            int at = lines.FindIndex(l => l.Trim() == "[" + section + "]");
+            if (at < 0) { lines.Add(""); lines.Add("[" + section + "]"); at = lines.Count - 1; }
+            int end = lines.FindIndex(at + 1, l => l.TrimStart().StartsWith("["));
+            if (end < 0) end = lines.Count;
+            int old = lines.FindIndex(at + 1, end - at - 1, l => l.Split('=')[0].Trim() == key);
+            if (old >= 0) lines[old] = key + " = " + value; else lines.Insert(end, key + " = " + value);
+        }
+        File.WriteAllLines(cfg, lines);
+    }
+
+    static void Summary()
+    {
+        var sor = StartOfRound.Instance;
+        Console.WriteLine("== state");
+        Console.WriteLine("moon: " + (sor?.currentLevel != null ? sor.currentLevel.PlanetName : "-") + (sor != null && sor.inShipPhase ? " (in orbit)" : " (landed)"));
+        Console.WriteLine("Fazbear registered: " + (FazbearMoon.Level != null ? FazbearMoon.Level.PlanetName + ", route price " + Plugin.MoonPrice.Value : "no"));
+        Console.WriteLine("pizzeria: " + (PizzeriaBuilder.Current != null ? "built" : "not built"));
+        foreach (var ai in UnityEngine.Object.FindObjectsOfType<AnimatronicAI>())
+            Console.WriteLine("enemy: " + ai.character + " state " + ai.currentBehaviourStateIndex
+                + (ai.currentBehaviourState != null ? " (" + ai.currentBehaviourState.name + ")" : "") + " at " + ai.transform.position);
+        foreach (var d in UnityEngine.Object.FindObjectsOfType<OfficeDoor>())
+            Console.WriteLine("door " + d.index + ": " + (d.Closed ? "closed" : "open"));
+        var tod = TimeOfDay.Instance;
+        if (tod != null)
+            Console.WriteLine("clock: " + (HUDManager.Instance?.clockNumber != null ? HUDManager.Instance.clockNumber.text : "-")
+                + ", days until deadline " + tod.daysUntilDeadline + ", night " + FiveNights.Current + " of " + FiveNights.Count);
+    }
+}

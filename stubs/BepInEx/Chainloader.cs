@@ -1,0 +1,33 @@
+// Stand-in for BepInEx's chainloader (BepInEx.Bootstrap): the part that starts a plug-in found in an assembly.
+using System;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+
+namespace BepInEx.Bootstrap
+{
+    public static class Chainloader
+    {
+        // Finds the [BepInPlugin] class in the assembly, puts it on a new GameObject named after the plug-in
+        // (kept across scene loads) and returns the instance; AddComponent runs its Awake.
+        public static BaseUnityPlugin StubLoad(Assembly asm)
+        {
+            Type[] types;
+            try { types = asm.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+            Type type = types.FirstOrDefault(t => !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t)
+                                                  && BepInPlugin.Of(t) != null);
+            if (type == null) throw new InvalidOperationException("No [BepInPlugin] class in " + asm.GetName().Name);
+            return StubLoad(type);
+        }
+
+        public static BaseUnityPlugin StubLoad(Type pluginType)
+        {
+            var meta = BepInPlugin.Of(pluginType)
+                ?? throw new InvalidOperationException(pluginType.FullName + " has no [BepInPlugin] attribute");
+            var go = new GameObject(meta.Name);
+            UnityEngine.Object.DontDestroyOnLoad(go);
+            return (BaseUnityPlugin)go.AddComponent(pluginType);
+        }
+    }
+}

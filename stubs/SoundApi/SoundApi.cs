@@ -1,0 +1,138 @@
+// Stand-in for loaforcsSoundAPI (assembly me.loaforc.soundapi): sound packs whose bool config options switch
+// their game-wide clip replacements on or off; only what SoundPackCompat reaches plus the host's way in.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using loaforcsSoundAPI.SoundPacks.Data;
+using UnityEngine;
+
+namespace loaforcsSoundAPI.SoundPacks.Data
+{
+    // One replacement: a game clip (by name) swapped for the pack's clip while the pack's bool option is on.
+    public class SoundReplacement
+    {
+        public string Match;
+        public AudioClip Clip;
+        public string Condition;
+    }
+
+    // A pack folder: each subfolder is a bool config option (on by default), and each .wav file in it replaces
+    // the game clip of the same name (without extension) while that option is on.
+    public class SoundPack
+    {
+        public string Name { get; private set; }
+        public string PackFolder { get; private set; }
+        public List<SoundReplacement> Replacements { get; } = new List<SoundReplacement>();
+        private readonly Dictionary<string, object> config = new Dictionary<string, object>();
+
+        public SoundPack(string name, string packFolder)
+        {
+            Name = name;
+            PackFolder = packFolder;
+            if (packFolder == null || !Directory.Exists(packFolder)) return;
+            foreach (string dir in Directory.GetDirectories(packFolder))
+            {
+                string option = Path.GetFileName(dir);
+                config[option] = true;
+                foreach (string file in Directory.GetFiles(dir, "*.wav"))
+                {
+                    AudioClip clip = Wav.Load(file);
+                    if (clip != null) Replacements.Add(new SoundReplacement { Match = clip.name, Clip = clip, Condition = option });
+                }
+            }
+        }
+
+        public void SetConfigValue(string id, object value) => config[id] = value;
+
+        // How the pack reads its options (SoundPackCompat postfixes this).
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal bool TryGetConfigValue(string id, out object returnValue) => config.TryGetValue(id, out returnValue);
+
+        internal bool IsActive(SoundReplacement r)
+        {
+            if (string.IsNullOrEmpty(r.Condition)) return true;
+            return TryGetConfigValue(r.Condition, out object v) && v is bool on && on;
+        }
+    }
+}
+
+namespace loaforcsSoundAPI
+{
+    // The mod's running part: on every frame it swaps the clips of all live AudioSources for the active
+    // replacements of the registered packs. The host adds it to a GameObject (or calls ReplaceAll).
+    public class SoundAPI : MonoBehaviour
+    {
+        public static readonly List<SoundPack> SoundPacks = new List<SoundPack>();
+
+        public static void RegisterSoundPack(SoundPack pack)
+        {
+            if (pack != null && !SoundPacks.Contains(pack)) SoundPacks.Add(pack);
+        }
+
+        // One game-wide pass; returns how many sources got a new clip.
+        public static int ReplaceAll()
+        {
+            var active = new Dictionary<string, AudioClip>();
+            foreach (var pack in SoundPacks)
+                foreach (var r in pack.Replacements)
+                    if (r.Clip != null && !active.ContainsKey(r.Match) && pack.IsActive(r)) active[r.Match] = r.Clip;
+            if (active.Count == 0) return 0;
+            int n = 0;
+            foreach (var src in FindObjectsOfType<AudioSource>())
+            {
+                AudioClip c = src.clip;
+                if (c != null && active.TryGetValue(c.name, out AudioClip rep) && c != rep) { src.clip = rep; n++; }
+            }
+            return n;
+        }
+
+        private void Update() => ReplaceAll();
+    }
+
+    // Reads a PCM (8/16/24/32-bit) or 32-bit float WAV file into an AudioClip named after the file.
+    internal static class Wav
+    {
+        internal static AudioClip Load(string path)
+        {
+            try
+            {
+                byte[] b = File.ReadAllBytes(path);
+                if (b.Length < 12 || b[0] != 'R' || b[1] != 'I' || b[2] != 'F' || b[3] != 'F') return null;
+                int fmt = 0, channels = 0, rate = 0, bits = 0, pos = 12;
+                while (pos + 8 <= b.Length)
+                {
+                    string id = System.Text.Encoding.ASCII.GetString(b, pos, 4);
+                    int size = BitConverter.ToInt32(b, pos + 4);
+                    int body = pos + 8;
+                    if (id == "fmt ")
+                    {
+                        fmt = BitConverter.ToInt16(b, body); channels = BitConverter.ToInt16(b, body + 2);
+                        rate = BitConverter.ToInt32(b, body + 4); bits = BitConverter.ToInt16(b, body + 14);
+                        if (fmt == -2 && size >= 26) fmt = BitConverter.ToInt16(b, body + 24); // extensible
+                    }
+                    else if (id == "data" && channels > 0 && bits > 0)
+                    {
+                        int bytes = bits / 8, count = Math.Min(size, b.Length - body) / bytes;
+                        var data = new float[count - count % channels];
+                        for (int i = 0; i < data.Length; i++)
+                        {
+                            int o = body + i * bytes;
+                            data[i] = fmt == 3 && bits == 32 ? BitConverter.ToSingle(b, o)
+                                : bits == 8 ? (b[o] - 128) / 128f
+                                : bits == 16 ? BitConverter.ToInt16(b, o) / 32768f
+                                : bits == 24 ? ((b[o] | b[o + 1] << 8 | (sbyte)b[o + 2] << 16)) / 8388608f
+                                : BitConverter.ToInt32(b, o) / 2147483648f;
+                        }
+                        var clip = AudioClip.Create(Path.GetFileNameWithoutExtension(path), data.Length / channels, channels, rate, false);
+                        clip.SetData(data, 0);
+                        return clip;
+                    }
+                    pos = body + size + (size & 1);
+                }
+            }
+            catch (Exception) { }
+            return null;
+        }
+    }
+}
