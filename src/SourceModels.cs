@@ -62,7 +62,7 @@ namespace LethalFazbear
                 {
                     int r = part.mats[i];
                     int tex = fams > 0 && r >= 0 && r < skins.GetLength(1) ? skins[skin, r] : r;
-                    int key = gold ? ~tex : tex;
+                    int key = gold ? tex + (1 << 24) : tex;
                     if (!mats.TryGetValue(key, out var m))
                     {
                         m = SourceMaterials.ForModel(tex >= 0 && tex < textures.Length ? textures[tex] : "", cds);
@@ -242,12 +242,12 @@ namespace LethalFazbear
                     if (skin == null) { Plugin.Log.LogInfo($"{d.name}: {skinPath} not found, built-in model"); continue; }
                     skinOf[d.id] = skin;
                     if (pill) direct.Add(d.id);
+                    Plugin.Log.LogInfo($"{d.name}: {skin.path}, " + (anim == null ? "rig motion" : $"{anim.clips.Count} clips from {anim.path}" + (pill ? "" : " (retargeted)")));
                     if (anim != null)
                     {
                         animOf[d.id] = anim;
                         JumpscareClips.Add(d.id, anim);
                     }
-                    Plugin.Log.LogInfo($"{d.name}: {skin.path}, " + (anim == null ? "rig motion" : $"{anim.clips.Count} clips from {anim.path}" + (pill ? "" : " (retargeted)")));
                 }
                 catch (Exception e) { Plugin.Log.LogWarning($"{d.name}: model not loaded ({e.Message})"); }
             }
@@ -318,7 +318,6 @@ namespace LethalFazbear
                 r.sharedMesh = p.mesh;
                 r.bones = bones;
                 r.sharedMaterials = m.Materials(p, yb ? Math.Max(0, goldSkin) : 0, yb && goldTint);
-                r.shadowCastingMode = ShadowCastingMode.On;
                 if (p.eyes) { eyes.Add(r); names.Add(p.name); }
             }
             var skin = root.gameObject.AddComponent<SourceSkin>();
@@ -426,15 +425,22 @@ namespace LethalFazbear
                 bind[i] = mt;
             }
             // A missing poseToBone (all zeros) falls back to the inverse of the bind pose.
-            var wp = new Vector3[n]; var wr = new Quaternion[n];
+            World(bones, out var wp, out var wr);
             for (int i = 0; i < n; i++)
+                if (Mathf.Abs(bind[i].determinant) < 1e-4f) bind[i] = Matrix4x4.TRS(wp[i], wr[i], Vector3.one).inverse;
+            return bones;
+        }
+
+        // Model-space bind pose of every bone (parents come first).
+        private static void World(Bone[] bones, out Vector3[] wp, out Quaternion[] wr)
+        {
+            wp = new Vector3[bones.Length]; wr = new Quaternion[bones.Length];
+            for (int i = 0; i < bones.Length; i++)
             {
                 int p = bones[i].parent;
                 wr[i] = p < 0 ? bones[i].rot : wr[p] * bones[i].rot;
                 wp[i] = p < 0 ? bones[i].pos : wp[p] + wr[p] * bones[i].pos;
-                if (Mathf.Abs(bind[i].determinant) < 1e-4f) bind[i] = Matrix4x4.TRS(wp[i], wr[i], Vector3.one).inverse;
             }
-            return bones;
         }
 
         /// <summary>
@@ -462,7 +468,7 @@ namespace LethalFazbear
                     int mo = bo + I(b, bo + 12) + k * 148;
                     string name = CStr(b, mo);
                     int nmesh = I(b, mo + 72), count = I(b, mo + 80), first = I(b, mo + 84) / 48;
-                    var part = new Part { bodypart = bpName, name = (bpName + " " + Path.GetFileNameWithoutExtension(name)).ToLowerInvariant(), mats = new int[Math.Max(0, nmesh)] };
+                    var part = new Part { bodypart = bpName, name = (bpName + " " + name).ToLowerInvariant(), mats = new int[Math.Max(0, nmesh)] };
                     part.eyes = part.name.Contains("glow") || part.name.Contains("black");
                     m.parts.Add(part);
                     if (count <= 0 || nmesh <= 0) continue;
@@ -619,13 +625,10 @@ namespace LethalFazbear
         /// </summary>
         private static float Facing(Bone[] bones)
         {
-            int n = bones.Length, armL = -1, armR = -1, head = -1, eyeL = -1, eyeR = -1;
-            var wp = new Vector3[n]; var wr = new Quaternion[n];
-            for (int i = 0; i < n; i++)
+            int armL = -1, armR = -1, head = -1, eyeL = -1, eyeR = -1;
+            World(bones, out var wp, out _);
+            for (int i = 0; i < bones.Length; i++)
             {
-                int p = bones[i].parent;
-                wr[i] = p < 0 ? bones[i].rot : wr[p] * bones[i].rot;
-                wp[i] = p < 0 ? bones[i].pos : wp[p] + wr[p] * bones[i].pos;
                 string s = bones[i].name.ToLowerInvariant();
                 s = s.Substring(s.LastIndexOf('.') + 1);
                 if (s.EndsWith("upperarm_l") || s.EndsWith("l_upperarm")) armL = i;

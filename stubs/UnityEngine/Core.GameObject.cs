@@ -79,23 +79,35 @@ namespace UnityEngine
             return SceneManager.IsLoadedHandle(m_SceneHandle);
         }
 
-        // Recomputes activeInHierarchy for this object and its children, sending Awake/OnEnable/OnDisable on changes.
+        // Recomputes activeInHierarchy for this object and its children, then sends Awake/OnEnable/OnDisable on the
+        // changes: the whole tree is marked first, so an Awake already sees its newly active siblings, as in a scene.
         internal void RefreshActiveTree()
+        {
+            var changed = new List<GameObject>();
+            MarkActiveTree(changed);
+            foreach (var go in changed)
+            {
+                bool now = go.m_ActiveInHierarchy;
+                foreach (var c in go.m_Components.ToArray())
+                {
+                    if (go.m_Destroyed || c.m_Destroyed || go.m_ActiveInHierarchy != now) continue;
+                    if (!now && c is MonoBehaviour mb) mb.StopAllCoroutines();
+                    c.SyncState();
+                }
+            }
+        }
+
+        void MarkActiveTree(List<GameObject> changed)
         {
             if (m_Destroyed) return;
             bool now = m_ActiveSelf && ParentChainActive();
             if (now == m_ActiveInHierarchy) return;
             m_ActiveInHierarchy = now;
             Object.s_Version++;
-            foreach (var c in m_Components.ToArray())
-            {
-                if (c.m_Destroyed || m_ActiveInHierarchy != now) continue;
-                if (!now && c is MonoBehaviour mb) mb.StopAllCoroutines();
-                c.SyncState();
-            }
-            if (m_ActiveInHierarchy != now || m_Transform == null) return;
+            changed.Add(this);
+            if (m_Transform == null) return;
             foreach (var ch in m_Transform.m_Children.ToArray())
-                if (!ch.m_Destroyed && ch.m_Parent == m_Transform) ch.m_GameObject.RefreshActiveTree();
+                if (!ch.m_Destroyed && ch.m_Parent == m_Transform) ch.m_GameObject.MarkActiveTree(changed);
         }
 
         // ---- components ----
