@@ -124,6 +124,7 @@ namespace LethalFazbear
                         if (File.Exists(Path.Combine(sub, "gameinfo.txt")) || Path.GetFileName(sub).Equals("sourceengine", StringComparison.OrdinalIgnoreCase))
                             try { vpks.AddRange(Directory.GetFiles(sub, "*_dir.vpk")); } catch { }
             }
+            Plugin.Log.LogDebug("Source folders: " + string.Join("; ", folders) + " | addons: " + string.Join("; ", gmas));
             SourceFS.Init(folders, gmas, vpks);
             try
             {
@@ -492,6 +493,7 @@ namespace LethalFazbear
                         int o = vOff + ids[first + i] * 48, nb = vvd[o + 15];
                         pos[i] = Conv(F(vvd, o + 16), F(vvd, o + 20), F(vvd, o + 24)) * INCH;
                         nrm[i] = Conv(F(vvd, o + 28), F(vvd, o + 32), F(vvd, o + 36));
+                        // SourceTextures keeps the rows top first, so v is used as stored.
                         uv[i] = new Vector2(F(vvd, o + 40), F(vvd, o + 44));
                         float w0 = nb > 0 ? F(vvd, o) : 1f, w1 = nb > 1 ? F(vvd, o + 4) : 0f, w2 = nb > 2 ? F(vvd, o + 8) : 0f, s = w0 + w1 + w2;
                         if (s <= 0f) { w0 = 1f; s = 1f; }
@@ -502,7 +504,8 @@ namespace LethalFazbear
                             boneIndex2 = nb > 2 ? Math.Min(vvd[o + 14], maxBone) : 0, weight2 = w2 / s,
                         };
                     }
-                    // The .vtx winding faces out once mirrored by Conv; the authored normals have the final say.
+                    // .vtx triangles are clockwise seen from outside, Unity's front face too; the authored
+                    // normals have the final say should a compiler have written them the other way round.
                     float vote = 0f;
                     foreach (var l in tris)
                         for (int i = 0; i + 2 < l.Count; i += 3)

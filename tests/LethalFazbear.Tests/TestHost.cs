@@ -1,0 +1,63 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using UnityEngine;
+using Xunit;
+
+// The engine stand-in is one world per process, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LethalFazbear.Tests
+{
+    /// <summary>
+    /// Plays the loader's and the game's part as the example host does: the plug-in is loaded once per process
+    /// (its patches can only be applied once), and each test starts a new game world on a fresh engine.
+    /// </summary>
+    internal static class TestHost
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "lethalfazbear-tests-" + Environment.ProcessId, "BepInEx");
+        static BaseUnityPlugin plugin;
+
+        /// <summary>Loads the plug-in on first use, with the given .cfg text (only the first call's text counts).</summary>
+        public static void Load(string cfg = null)
+        {
+            if (plugin != null) return;
+            Paths.StubSetRoot(Root);
+            Directory.CreateDirectory(Paths.ConfigPath);
+            Directory.CreateDirectory(Paths.PluginPath);
+            Directory.CreateDirectory(Paths.CachePath);
+            Application.persistentDataPath = Path.Combine(Root, "..", "save");
+            ES3.SaveFolder = Application.persistentDataPath;
+            if (cfg != null) File.WriteAllText(Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg"), cfg);
+            ManualLogSource.StubEcho = false;
+            plugin = Chainloader.StubLoad(typeof(Plugin).Assembly);
+        }
+
+        /// <summary>A new game: a fresh engine world with the plug-in's runner, then the game booted in orbit.</summary>
+        public static void NewGame()
+        {
+            Load();
+            StubEngine.Reset();
+            ManualLogSource.StubLines.Clear();
+            AudioSource.StubPlayed.Clear();
+            Unity.Netcode.CustomMessagingManager.StubSent.Clear();
+            UnityEngine.InputSystem.Keyboard.current.StubReset();
+            Runner.Create();
+            GameBoot.Boot();
+        }
+
+        /// <summary>Routes to 87-Fazbear from the terminal (with enough credits) and lands there.</summary>
+        public static void LandOnFazbear()
+        {
+            GameBoot.Terminal.groupCredits = 10000;
+            GameBoot.TerminalInput("route fazbear");
+            GameBoot.TerminalInput("confirm");
+            Assert.True(GameBoot.Land(), "the ship did not land");
+        }
+
+        public static bool Logged(string part) => ManualLogSource.StubLines.Any(l => l.Contains(part));
+    }
+}
