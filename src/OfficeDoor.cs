@@ -11,7 +11,7 @@ namespace LethalFazbear
     // ---- OFFICE SIDE ---------------------------------------------------------
     // Generated hall doorways dressed as emergency shutters, with a button
     // panel beside each one.
-    internal class OfficeDoor : MonoBehaviour
+    internal partial class OfficeDoor : MonoBehaviour
     {
         /// <summary>
         /// Every built door registers here, and the list is static, so it outlives a single scene.
@@ -217,20 +217,6 @@ namespace LethalFazbear
             return tr;
         }
 
-        void Press(bool light)
-        {
-            // each button sends the whole wanted state rather than a toggle
-            var close = light ? closed : !closed;
-            var lt = light ? !lightOn : lightOn;
-            // Bit 1 is the door and bit 2 the light. Sending full state means two
-            // near-simultaneous presses settle on one value instead of toggling twice.
-            FazNet.Send(new NetEvent
-            {
-                kind = NetKind.OfficeDoor, player = index,
-                sound = (byte)((close ? 1 : 0) | (lt ? 2 : 0))
-            });
-        }
-
         public bool Closed { get { return closed; } }
 
         public static OfficeDoor ClosedNear(Vector3 pos, float range)
@@ -284,73 +270,5 @@ namespace LethalFazbear
             return best;
         }
 
-        // opens the door, leaving the light as it is
-        public void ForceOpen()
-        {
-            // Keeps bit 2 (light) and clears bit 1, so only the door opens.
-            FazNet.Send(new NetEvent { kind = NetKind.OfficeDoor, player = index,
-                sound = (byte)(lightOn ? 2 : 0) });
-        }
-
-        // authoritative state, shipped by the network event
-        public static void Apply(int index, byte state)
-        {
-            foreach (var d in all)
-                if (d != null && d.index == index) d.Set((state & 1) != 0, (state & 2) != 0);
-        }
-
-        void Set(bool close, bool light)
-        {
-            // Sounds play only on an actual change, so a repeated identical state is silent.
-            if (close != closed)
-                sfx.PlayOneShot(close ? (FnafAudio.Lethal("HangarDoorShut") ?? Sfx.DoorSlam())
-                    : (FnafAudio.Lethal("HangarDoorOpening", "HangarDoorOpen1") ?? Sfx.DoorOpen()),
-                    Plugin.Volume.Value);
-            if (light != lightOn)
-                sfx.PlayOneShot((light ? FnafAudio.Lethal("LightOn") : FnafAudio.Lethal("LightOff"))
-                    ?? Sfx.Click(), Plugin.Volume.Value * 0.8f);
-            if (hum != null)
-            {
-                var c = FnafAudio.Lethal("UVLightHum");      // doubles as the indicator light buzz
-                if (c != null && hum.clip != c) hum.clip = c;   // must not wipe the synth fallback
-                if (light) hum.Play(); else hum.Stop();
-            }
-
-            // Fields are written only after the checks above, which compare against the previous
-            // state.
-            closed = close;
-            lightOn = light;
-            hall.enabled = light;
-            obstacle.enabled = closed;
-            doorButton.hoverTip = closed ? "Open door : [E]" : "Close door : [E]";
-            Glow(doorLamp, closed, new Color(1f, 0.1f, 0.1f));
-            Glow(lightLamp, light, Color.white);
-        }
-
-        static void Glow(Renderer r, bool on, Color c)
-        {
-            // .material makes a per-renderer copy, so one button's glow never spreads to others
-            // sharing the cached material.
-            var m = r.material;
-            m.SetColor("_BaseColor", on ? c : c * 0.4f);
-            // Emission is ×40 when on and ×4 when off, so an unlit button still reads faintly.
-            m.SetColor("_EmissiveColor", on ? c * 40f : c * 4f);
-            m.EnableKeyword("_EMISSIVE_COLOR_MAP");
-        }
-
-        void Update()
-        {
-            var want = closed ? closedPos : openPos;
-            // shuts fast, opens slowly
-            var speed = closed ? 14f : 5f;
-            // Example: with height 2.5 the slab travels 2.6 m, taking about 0.19 s to shut and
-            // 0.52 s to open.
-            slab.position = Vector3.MoveTowards(slab.position, want, speed * Time.deltaTime);
-        }
-
-        /// <summary>
-        /// Clear only catches destroyed entries; this removes each door as it goes.
-        /// </summary>
-        void OnDestroy() { all.Remove(this); }
     }
 }

@@ -16,23 +16,8 @@ namespace LethalFazbear
     // Hooks into the game's startup and round lifecycle.
 
     [HarmonyPatch]
-    internal static class Patches
+    internal static partial class Patches
     {
-        // Network prefabs must be registered before the network manager finishes starting,
-        // which is why this hooks GameNetworkManager rather than a later point.
-        [HarmonyPatch(typeof(GameNetworkManager), "Start")]
-        [HarmonyPostfix]
-        private static void GameNetworkManagerStart()
-        {
-            // Content is registered before network prefabs, which registration relies on.
-            Registry.Init();
-            // An audio failure is logged and does not stop prefab registration below.
-            try { FnafAudio.StartLoading(); }
-            catch (Exception e) { Plugin.Log.LogError("FNAF sound loading failed: " + e); }
-            // Prefabs are registered only when a NetworkManager exists at this point.
-            if (NetworkManager.Singleton != null) Registry.RegisterNetworkPrefabs(NetworkManager.Singleton);
-        }
-
         // registers the moon and the runtime content once the round object exists
         [HarmonyPatch(typeof(StartOfRound), "Awake")]
         [HarmonyPostfix]
@@ -63,20 +48,6 @@ namespace LethalFazbear
         [HarmonyPrefix]
         private static void GenerateNewFloor() { MoonRuntime.OnGenerateNewFloor(); }
 
-        // on this moon, inside hazards are skipped unless VanillaThreats is on;
-        // the animatronics are spawned after the scrap
-        [HarmonyPatch(typeof(RoundManager), "SpawnMapObjects")]
-        [HarmonyPrefix]
-        [HarmonyPriority(Priority.First)]
-        private static bool SpawnMapObjects(RoundManager __instance)
-        {
-            // Returning true lets the game spawn hazards as usual; false skips SpawnMapObjects
-            // entirely. First priority lets this decide before other prefixes.
-            if (FazbearMoon.Level == null || __instance.currentLevel != FazbearMoon.Level
-                || Plugin.VanillaThreats.Value) return true;
-            Plugin.Log.LogInfo("Fazbear: no hazards inside (VanillaThreats is off).");
-            return false;
-        }
         [HarmonyPatch(typeof(RoundManager), "SpawnScrapInLevel")]
         [HarmonyPostfix]
         private static void SpawnScrapInLevel() { MoonRuntime.SpawnAnimatronics(); }
