@@ -24,7 +24,8 @@ namespace LethalFazbear.Tests
         /// <summary>Loads the plug-in on first use, with the given .cfg text (only the first call's text counts).</summary>
         public static void Load(string cfg = null)
         {
-            if (plugin != null) return;
+            // The plug-in object is destroyed with each new world, but its patches stay: it is loaded once.
+            if ((object)plugin != null) return;
             Paths.StubSetRoot(Root);
             Directory.CreateDirectory(Paths.ConfigPath);
             Directory.CreateDirectory(Paths.PluginPath);
