@@ -142,7 +142,7 @@ internal class AnimatronicAI : EnemyAI {
 
     bool ObservedByAnyone(float range = 35f) {
         foreach (var p in Players) {
-            if (!Alive(p) || p.isInsideFactory != isOutside) continue;
+            if (!Alive(p) || p.isInsideFactory == isOutside) continue;
             if (Vector3.Distance(p.transform.position, transform.position) > range) continue;
             if (p.HasLineOfSightToPosition(HeadPos, 50, (int)range)) return true;
             if (p.HasLineOfSightToPosition(transform.position + Vector3.up, 50, (int)range)) return true;

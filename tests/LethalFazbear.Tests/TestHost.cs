@@ -46,6 +46,8 @@ namespace LethalFazbear.Tests
             AudioSource.StubPlayed.Clear();
             Unity.Netcode.CustomMessagingManager.StubSent.Clear();
             UnityEngine.InputSystem.Keyboard.current.StubReset();
+            // The overlay's flash deadline is a time; the fresh world's clock starts again at 0.
+            typeof(ItsMe).GetField("flashUntil", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, 0f);
             Runner.Create();
             GameBoot.Boot();
         }
