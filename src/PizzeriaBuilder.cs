@@ -1309,7 +1309,7 @@ namespace LethalFazbear
                 // "Inside the building" is this fixed rectangle in map x/y units. The kitchen test
                 // is a smaller rectangle within it.
                 bool inBuilt = sp.x > -1520f && sp.x < 700f && sp.y > 0f && sp.y < 2560f;
-                var w = MapW(sp + Vector3.up * 8);
+                var w = MapW(sp + new Vector3(0, 0, 8));
                 if (inBuilt) RoamPoints.Add(w);
                 if (inBuilt && sp.x > -1515 && sp.x < -830 && sp.y > 1175 && sp.y < 1550) KitchenPoints.Add(w);
                 // nn is incremented in this test, so the ninth check further down sees the new

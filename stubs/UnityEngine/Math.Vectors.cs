@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Vector3 : IEquatable<Vector3>
+    public struct Vector3 : IEquatable<Vector3>, IFormattable
     {
         public const float kEpsilon = 1e-5f;
         public const float kEpsilonNormalSqrt = 1e-15f;
@@ -125,6 +125,7 @@ namespace UnityEngine
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
         public override string ToString() => ToString("F2");
         public string ToString(string format) => string.Format(CultureInfo.InvariantCulture, "({0}, {1}, {2})", x.ToString(format, CultureInfo.InvariantCulture), y.ToString(format, CultureInfo.InvariantCulture), z.ToString(format, CultureInfo.InvariantCulture));
+        public string ToString(string format, IFormatProvider formatProvider) => ToString(string.IsNullOrEmpty(format) ? "F2" : format);
     }
 
     public struct Vector2 : IEquatable<Vector2>

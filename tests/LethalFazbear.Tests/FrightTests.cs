@@ -1,0 +1,106 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+using V = UnityEngine.Vector3;
+
+namespace LethalFazbear.Tests
+{
+    // Job 8: the facility replaced by the Fazbear's Fright map (FrightInterior, FrightLift, FrightRuntime,
+    // FrightCrawl, FrightLook through SourceMaterials).
+    public class FrightTests
+    {
+        const string MapPath = "maps/fazbears_fright_v2.bsp";
+
+        // A two-storey stand-in for the Fright map around the places the code measures at fixed map points: the
+        // top floor (z -48) with the front door spot (-204, -224), the basement (z -448), the lift brushes, a
+        // doorway with a door leaf, a low crawl space, lights, a spawn and a node.
+        static SourceFiles.Bsp FrightMap()
+        {
+            var m = new SourceFiles.Bsp("world_mins", "-300 -300 -470", "world_maxs", "300 300 120");
+            m.Face("fright/carpet", new V(-300, -300, -48), new V(300, -300, -48), new V(300, 300, -48), new V(-300, 300, -48));
+            m.Face("concrete/concretefloor001a", new V(-300, -300, -448), new V(300, -300, -448), new V(300, 300, -448), new V(-300, 300, -448));
+            m.Box(new V(-100, 96, -48), new V(-20, 104, 72), "fright/wall");
+            m.Box(new V(20, 96, -48), new V(100, 104, 72), "fright/wall");
+            int leaf = m.Model(new V(0, -2, 0), new V(40, 2, 96));
+            m.Entity("classname", "func_door_rotating", "model", "*" + leaf, "origin", "-20 100 -48");
+            m.Box(new V(100, -200, -12), new V(200, -100, 0), "fright/wall");   // 36 units (1.28 m) over the floor
+            int lift = m.Model(new V(-32, -48, 0), new V(32, 48, 112));
+            m.Entity("classname", "func_brush", "targetname", "elev_brushes", "model", "*" + lift, "origin", "-230 -128 -48");
+            m.Entity("classname", "light", "origin", "0 0 40", "_light", "255 230 200 300");
+            m.Entity("classname", "light_spot", "origin", "0 -150 40", "_light", "255 255 255 400", "_cone", "30", "angles", "90 0 0");
+            m.Entity("classname", "info_player_start", "origin", "0 0 -40");
+            m.Entity("classname", "info_node", "origin", "0 0 -440");
+            return m;
+        }
+
+        [Fact]
+        public void LandingWithTheFrightMapReplacesTheFacilityWithLiftDoorsLightsAndCrawlSpaces()
+        {
+            using var files = new SourceFiles.Content().Put(MapPath, FrightMap().Bytes());
+            TestHost.NewGame();
+            TestHost.LandOnFazbear();
+            var f = FrightInterior.Current;
+            Assert.NotNull(f);
+            Assert.Single(BepInEx.Logging.ManualLogSource.StubLines, l => l.Contains("Fazbear's Fright ready"));   // built once
+            var dungeon = GameBoot.Rounds.dungeonGenerator.Generator.CurrentDungeon;
+            // The facility is retired: its colliders off, its tiles hidden; the map's source point (-181, -190, -48)
+            // lands on the dungeon's origin at scale 1.4.
+            Assert.All(dungeon.GetComponentsInChildren<Collider>(true), c => Assert.False(c.enabled));
+            Assert.All(Enumerable.Range(0, dungeon.transform.childCount), i => Assert.False(dungeon.transform.GetChild(i).gameObject.activeSelf));
+            Assert.True(Vector3.Distance(f.W(new V(-181, -190, -48)), dungeon.transform.position) < 0.001f);
+            Assert.Equal(1.4f, f.MapRoot.localScale.x, 4);
+            Assert.NotNull(f.MapRoot.Find("BSP Collision"));
+
+            // Floor spots on both storeys, reached from the spawn and the node; the front door on the top floor.
+            Assert.NotEmpty(f.Basement);
+            Assert.True(f.Floor.Count > f.Basement.Count);
+            Assert.All(f.Basement, p => Assert.Equal(f.W(new V(0, 0, -448)).y, p.y, 2));
+            Assert.Equal(f.W(new V(0, 0, -48)).y, f.Main.pos.y, 2);
+            // Springtrap waits in the basement, spawned there after the scrap.
+            Assert.Contains(f.SpringtrapSpawn, f.Basement);
+            Assert.True(TestHost.Logged("Fazbear: Springtrap is waiting underground"));
+
+            // Lights: the two map lights first, then fill lights over dark floor.
+            Assert.Equal("Spot", f.Lights[0].name);   // the brighter one
+            Assert.Equal(f.MapRoot.Find("Fright Lights"), f.Lights[1].transform.parent);
+            Assert.True(f.Lights.Count > 2);
+            Assert.True(TestHost.Logged($"Fright: {f.Lights.Count - 2} fill lights"));
+
+            // The lift: placed from the elev_brushes entity, built from the game's mineshaft elevator, with its
+            // gates and call buttons.
+            Assert.True(Vector3.Distance(f.TopArrive, f.W(new V(-230, -128, -44))) < 0.001f);
+            Assert.True(f.CarTop.Contains(f.W(new V(-230, -128, -20))));
+            Assert.NotNull(f.Lift);
+            Assert.Same(f.Lift, FrightLift.Current);
+            Assert.Equal(f.Root, f.Lift.transform.parent);
+            Assert.Equal(4, f.Lift.GetComponentsInChildren<Transform>().Count(t => t.name == "Lift Gate"));
+            var triggers = f.Lift.GetComponentsInChildren<InteractTrigger>().Select(t => t.hoverTip).ToList();
+            Assert.Equal(2, triggers.Count(t => t == "Call elevator : [E]"));
+            Assert.Contains("Go down : [E]", triggers);
+
+            // The door leaf's doorway measured between its jambs (40 units), and a door spawned there.
+            var door = Assert.Single(f.DoorSpots);
+            Assert.True(Vector3.Distance(door.pos, f.W(new V(0, 100, -48))) < 0.05f);
+            Assert.Equal(40 * 0.0254f * 1.4f, door.width, 2);
+            Assert.True(TestHost.Logged("Fright: placed 1 doors."));
+
+            // The main entrance inside the building stands at the front doorway.
+            var inside = Object.FindObjectsOfType<EntranceTeleport>().First(e => !e.isEntranceToBuilding && e.entranceId == 0);
+            Assert.True(Vector3.Distance(new Vector3(inside.transform.position.x, f.Main.pos.y, inside.transform.position.z), f.Main.pos) < 0.01f);
+
+            // Crawling: crouched inside under the low ceiling, the player keeps crouching with the eye lowered.
+            var me = GameBoot.Player;
+            me.isInsideFactory = true;
+            me.Crouch(true);
+            me.transform.position = f.W(new V(150, -150, -48));
+            StubEngine.Step();
+            Assert.Equal(1f, me.thisController.height);
+            Assert.Equal(me.transform.position.y + 0.72f, me.gameplayCamera.transform.position.y, 3);
+            // Out from under it, standing up gives the camera back.
+            me.transform.position = f.W(new V(0, -150, -48));
+            me.Crouch(false);
+            StubEngine.Step();
+            Assert.Equal(me.transform.position.y + 1.6f, me.gameplayCamera.transform.position.y, 3);
+        }
+    }
+}
