@@ -68,49 +68,14 @@ namespace CustomSounds
         }
     }
 
-    // Reads a PCM (8/16/24/32-bit) or 32-bit float WAV file into an AudioClip named after the file.
+    // The engine loads the file (a local URL), as a mod does; the clip is named after the file.
     internal static class Wav
     {
         internal static AudioClip Load(string path)
         {
-            try
-            {
-                byte[] b = File.ReadAllBytes(path);
-                if (b.Length < 12 || b[0] != 'R' || b[1] != 'I' || b[2] != 'F' || b[3] != 'F') return null;
-                int fmt = 0, channels = 0, rate = 0, bits = 0, pos = 12;
-                while (pos + 8 <= b.Length)
-                {
-                    string id = System.Text.Encoding.ASCII.GetString(b, pos, 4);
-                    int size = BitConverter.ToInt32(b, pos + 4);
-                    int body = pos + 8;
-                    if (id == "fmt ")
-                    {
-                        fmt = BitConverter.ToInt16(b, body); channels = BitConverter.ToInt16(b, body + 2);
-                        rate = BitConverter.ToInt32(b, body + 4); bits = BitConverter.ToInt16(b, body + 14);
-                        if (fmt == -2 && size >= 26) fmt = BitConverter.ToInt16(b, body + 24); // extensible
-                    }
-                    else if (id == "data" && channels > 0 && bits > 0)
-                    {
-                        int bytes = bits / 8, count = Math.Min(size, b.Length - body) / bytes;
-                        var data = new float[count - count % channels];
-                        for (int i = 0; i < data.Length; i++)
-                        {
-                            int o = body + i * bytes;
-                            data[i] = fmt == 3 && bits == 32 ? BitConverter.ToSingle(b, o)
-                                : bits == 8 ? (b[o] - 128) / 128f
-                                : bits == 16 ? BitConverter.ToInt16(b, o) / 32768f
-                                : bits == 24 ? ((b[o] | b[o + 1] << 8 | (sbyte)b[o + 2] << 16)) / 8388608f
-                                : BitConverter.ToInt32(b, o) / 2147483648f;
-                        }
-                        var clip = AudioClip.Create(Path.GetFileNameWithoutExtension(path), data.Length / channels, channels, rate, false);
-                        clip.SetData(data, 0);
-                        return clip;
-                    }
-                    pos = body + size + (size & 1);
-                }
-            }
-            catch (Exception) { }
-            return null;
+            var req = UnityEngine.Networking.UnityWebRequestMultimedia.GetAudioClip(new Uri(path).AbsoluteUri, AudioType.WAV);
+            req.SendWebRequest();
+            return req.result == UnityEngine.Networking.UnityWebRequest.Result.Success ? UnityEngine.Networking.DownloadHandlerAudioClip.GetContent(req) : null;
         }
     }
 }
