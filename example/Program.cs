@@ -1,7 +1,7 @@
 // The example host: the game can't run here, so this program does the mod loader's and the game's part on
-// the stand-ins in stubs/. It lays out a BepInEx folder, loads the plug-in through the BepInEx stand-in (which
-// runs Plugin.Awake), boots the game stand-in, carries out the steps given on the command line and prints what
-// the plug-in did: its log lines and a short summary of the state.
+// the stand-ins in stubs/. It lays out a BepInEx folder, loads what is in its plugins folder and then the
+// plug-in through the BepInEx stand-in (which runs Plugin.Awake), boots the game stand-in, carries out the steps
+// given on the command line and prints what the plug-in did: its log lines and a short summary of the state.
 //
 //   dotnet run --project example -- [--root DIR] [--set Section.Key=Value]... [--dev] STEP...
 //   steps: terminal "TEXT" | land | run SECONDS | key KEY | ctrl KEY | leave | day-end | state
@@ -40,6 +40,7 @@ static class Program
         WriteSettings(Path.Combine(Paths.ConfigPath, LethalFazbear.Plugin.Guid + ".cfg"), settings);
         string devFile = Path.Combine(Paths.ConfigPath, "lethalfazbear.dev");
         if (dev) File.WriteAllText(devFile, "");
+        Chainloader.StubLoadFolder(Paths.PluginPath);
         Chainloader.StubLoad(typeof(LethalFazbear.Plugin).Assembly);
 
         // The game's part.
@@ -62,7 +63,7 @@ static class Program
                 default: Console.Error.WriteLine("unknown step " + step); return 2;
             }
         }
-        Summary();
+        if (args.Length == 0 || args[args.Length - 1] != "state") Summary();
         foreach (var e in StubEngine.LoggedExceptions) Console.WriteLine("exception: " + e.GetType().Name + ": " + e.Message);
         return 0;
     }
@@ -102,6 +103,20 @@ static class Program
                 + (ai.currentBehaviourState != null ? " (" + ai.currentBehaviourState.name + ")" : "") + " at " + ai.transform.position);
         foreach (var d in UnityEngine.Object.FindObjectsOfType<OfficeDoor>())
             Console.WriteLine("door " + d.index + ": " + (d.Closed ? "closed" : "open"));
+        if (sor != null)
+            foreach (var level in sor.levels)
+            {
+                var ours = level.Enemies.Where(e => Registry.AllTypes.Contains(e.enemyType)).Select(e => e.enemyType.enemyName + " " + e.rarity).ToList();
+                if (ours.Count > 0) Console.WriteLine(level.PlanetName + " enemies: " + string.Join(", ", ours));
+            }
+        // LethalLevelLoader, when its assembly was in the plugins folder: is the moon in its level list?
+        var lll = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "LethalLevelLoader");
+        var content = lll?.GetType("LethalLevelLoader.PatchedContent");
+        if (content != null)
+        {
+            var dict = (System.Collections.IDictionary)content.GetProperty("ExtendedLevelDictionary").GetValue(null);
+            Console.WriteLine("LethalLevelLoader: " + dict.Count + " levels, 87-Fazbear " + (FazbearMoon.Level != null && dict.Contains(FazbearMoon.Level) ? "listed" : "not listed"));
+        }
         var tod = TimeOfDay.Instance;
         if (tod != null)
             Console.WriteLine("clock: " + (HUDManager.Instance?.clockNumber != null ? HUDManager.Instance.clockNumber.text : "-")

@@ -1,5 +1,6 @@
 // Stand-in for BepInEx's chainloader (BepInEx.Bootstrap): the part that starts a plug-in found in an assembly.
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -19,6 +20,18 @@ namespace BepInEx.Bootstrap
                                                   && BepInPlugin.Of(t) != null);
             if (type == null) throw new InvalidOperationException("No [BepInPlugin] class in " + asm.GetName().Name);
             return StubLoad(type);
+        }
+
+        // Loads every assembly under the plugins folder, as BepInEx does at start, and starts the [BepInPlugin] classes
+        // found in them; other mods' assemblies are then there for the plug-ins that look them up.
+        public static void StubLoadFolder(string folder)
+        {
+            if (!Directory.Exists(folder)) return;
+            foreach (string dll in Directory.GetFiles(folder, "*.dll", SearchOption.AllDirectories))
+            {
+                Assembly asm = Assembly.LoadFrom(dll);
+                if (asm.GetTypes().Any(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && BepInPlugin.Of(t) != null)) StubLoad(asm);
+            }
         }
 
         public static BaseUnityPlugin StubLoad(Type pluginType)
