@@ -928,8 +928,9 @@ internal class AnimatronicAI : EnemyAI {
         // When the bank has no poweroff clip, no sound plays.
         if (c == null) return;
         // Vent clips get their own child sources, one per clip name, so they can overlap the
-        // creature voice instead of sharing it.
-        if (c.name == "VentOpen1" || c.name == "VentCrawl1") {
+        // creature voice instead of sharing it. FnafAudio names a loaded clip after its file with
+        // its source in front ("FNAF pack VentCrawl1"), so the file name is matched at the end.
+        if (c.name.EndsWith("VentOpen1") || c.name.EndsWith("VentCrawl1")) {
             ventVoice(c.name).PlayOneShot(c, Mathf.Clamp01(vol));
             return;
         }

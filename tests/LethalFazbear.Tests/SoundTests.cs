@@ -113,6 +113,24 @@ namespace LethalFazbear.Tests
             finally { Restore(); }
         }
 
+        // A pack's vent clip keeps its own child source on the animatronic (the AI matches the file name at the end of
+        // the clip's name, which FnafAudio prefixes with where it came from).
+        [Fact]
+        public void APacksVentClipPlaysFromTheAnimatronicsVentSource()
+        {
+            try
+            {
+                NewGameWithSounds(() => Wav(Path.Combine(Paths.PluginPath, "Author-FnafSoundsOverhaul", "CustomSounds", "VentCrawl1.wav")));
+                TestHost.LandOnFazbear();
+                var bonnie = Object.FindObjectsOfType<AnimatronicAI>().First(a => a.character == CharacterId.Bonnie);
+                AudioSource.StubPlayed.Clear();
+                FazNet.Send(new NetEvent { kind = NetKind.Sound, enemy = bonnie.NetworkObjectId, sound = 9 });
+                Assert.Contains(AudioSource.StubPlayed, p => p.clip == "FNAF pack VentCrawl1" && p.source == "FNAF pack VentCrawl1");
+                Assert.Contains(bonnie.GetComponentsInChildren<AudioSource>(), s => s.gameObject.name == "FNAF pack VentCrawl1");
+            }
+            finally { Restore(); }
+        }
+
         // ------------------------------------------------------------------ rules
 
         [Fact]
