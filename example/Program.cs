@@ -4,7 +4,7 @@
 // given on the command line and prints what the plug-in did: its log lines and a short summary of the state.
 //
 //   dotnet run --project example -- [--root DIR] [--set Section.Key=Value]... [--dev] STEP...
-//   steps: terminal "TEXT" | land | run SECONDS | key KEY | ctrl KEY | leave | day-end | state
+//   steps: terminal "TEXT" | land | run SECONDS | key KEY | ctrl KEY | move X Y Z | turn YAW | leave | day-end | state
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -49,14 +49,16 @@ static class Program
         for (; i < args.Length; i++)
         {
             string step = args[i];
-            Console.WriteLine("> " + step + (NeedsArg(step) && i + 1 < args.Length ? " " + args[i + 1] : ""));
+            Console.WriteLine("> " + string.Join(" ", args.Skip(i).Take(1 + ArgCount(step))));
             switch (step)
             {
                 case "terminal": Console.WriteLine(GameBoot.TerminalInput(args[++i]).Trim()); break;
                 case "land": Console.WriteLine(GameBoot.Land() ? "landed" : "did not land"); break;
-                case "run": StubEngine.Run(float.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture)); break;
+                case "run": StubEngine.Run(Num(args[++i])); break;
                 case "key": Keyboard.current.StubTap(ParseKey(args[++i])); StubEngine.Step(); break;
                 case "ctrl": Keyboard.current.StubTap(Key.LeftCtrl, ParseKey(args[++i])); StubEngine.Step(); break;
+                case "move": GameBoot.Player.transform.position = new Vector3(Num(args[++i]), Num(args[++i]), Num(args[++i])); StubEngine.Step(); break;
+                case "turn": GameBoot.Player.transform.rotation = Quaternion.Euler(0f, Num(args[++i]), 0f); StubEngine.Step(); break;
                 case "leave": GameBoot.Leave(); break;
                 case "day-end": GameBoot.EndDay(); break;
                 case "state": Summary(); break;
@@ -68,7 +70,9 @@ static class Program
         return 0;
     }
 
-    static bool NeedsArg(string step) => step == "terminal" || step == "run" || step == "key" || step == "ctrl";
+    static int ArgCount(string step) => step == "move" ? 3 : step == "terminal" || step == "run" || step == "key" || step == "ctrl" || step == "turn" ? 1 : 0;
+
+    static float Num(string s) => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
 
     static Key ParseKey(string name) => (Key)Enum.Parse(typeof(Key), name, true);
 
@@ -97,6 +101,8 @@ static class Program
         Console.WriteLine("== state");
         Console.WriteLine("moon: " + (sor?.currentLevel != null ? sor.currentLevel.PlanetName : "-") + (sor != null && sor.inShipPhase ? " (in orbit)" : " (landed)"));
         Console.WriteLine("Fazbear registered: " + (FazbearMoon.Level != null ? FazbearMoon.Level.PlanetName + ", route price " + Plugin.MoonPrice.Value : "no"));
+        if (GameBoot.Player != null)
+            Console.WriteLine("player: " + GameBoot.Player.transform.position + (GameBoot.Player.isPlayerDead ? ", dead" : ", alive"));
         Console.WriteLine("pizzeria: " + (PizzeriaBuilder.Current != null ? "built" : "not built"));
         foreach (var ai in UnityEngine.Object.FindObjectsOfType<AnimatronicAI>())
             Console.WriteLine("enemy: " + ai.character + " state " + ai.currentBehaviourStateIndex
