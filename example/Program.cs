@@ -115,6 +115,8 @@ static class Program
                 var ours = level.Enemies.Where(e => Registry.AllTypes.Contains(e.enemyType)).Select(e => e.enemyType.enemyName + " " + e.rarity).ToList();
                 if (ours.Count > 0) Console.WriteLine(level.PlanetName + " enemies: " + string.Join(", ", ours));
             }
+        var played = AudioSource.StubPlayed.Select(p => p.clip).Distinct().ToList();
+        if (played.Count > 0) Console.WriteLine("sounds played: " + string.Join(", ", played.Take(16)) + (played.Count > 16 ? ", ..." : ""));
         // LethalLevelLoader, when its assembly was in the plugins folder: is the moon in its level list?
         var lll = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "LethalLevelLoader");
         var content = lll?.GetType("LethalLevelLoader.PatchedContent");

@@ -4,20 +4,24 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
+using BepInEx;
 using UnityEngine;
 
 namespace CustomSounds
 {
-    // The mod's plug-in object. The host adds it to a GameObject and sets RootPath (e.g. BepInEx/plugins);
-    // sounds are loaded at Start (after every plug-in's Awake) and the replacement runs on every frame.
-    public class Plugin : MonoBehaviour
+    // The mod's plug-in object, started by BepInEx from the plugins folder; RootPath is BepInEx/plugins (a host may
+    // set another after Awake). Sounds are loaded at Start (after every plug-in's Awake) and the replacement runs on
+    // every frame.
+    [BepInPlugin("CustomSounds", "Custom Sounds", "2.3.2")]
+    public class Plugin : BaseUnityPlugin
     {
         public static Plugin Instance;
         public string RootPath;
         public readonly Dictionary<string, AudioClip> Replacements = new Dictionary<string, AudioClip>(StringComparer.OrdinalIgnoreCase);
         public readonly List<string> LoadedPacks = new List<string>();
+        private readonly HashSet<string> reported = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-        private void Awake() => Instance = this;
+        private void Awake() { Instance = this; RootPath = Paths.PluginPath; }
         private void Start() => Reload();
         private void Update() => ReplaceAll();
 
@@ -51,7 +55,7 @@ namespace CustomSounds
                 Replacements[clip.name] = clip;
                 n++;
             }
-            if (n > 0) LoadedPacks.Add(packName);
+            if (n > 0) { LoadedPacks.Add(packName); Logger.LogInfo($"Loaded {n} sound(s) from {packName}"); }
         }
 
         // One game-wide pass; returns how many sources got a new clip.
@@ -62,7 +66,12 @@ namespace CustomSounds
             foreach (var src in FindObjectsOfType<AudioSource>())
             {
                 AudioClip c = src.clip;
-                if (c != null && Replacements.TryGetValue(c.name, out AudioClip rep) && c != rep) { src.clip = rep; n++; }
+                if (c != null && Replacements.TryGetValue(c.name, out AudioClip rep) && c != rep)
+                {
+                    src.clip = rep;
+                    n++;
+                    if (reported.Add(c.name)) Logger.LogInfo("Replaced " + c.name + " on " + src.name);
+                }
             }
             return n;
         }

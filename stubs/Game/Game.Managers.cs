@@ -1,8 +1,10 @@
 // Stand-in for the game's managers (Assembly-CSharp): TimeOfDay (the day clock and the quota deadline), HUDManager
 // (clock text, tips, screen shake), GameNetworkManager (save file, hosting, saving), MenuManager, PreInitSceneScript.
+using System.Collections;
 using System.Runtime.CompilerServices;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using GameNetcodeStuff;
 using TMPro;
 
@@ -171,7 +173,9 @@ public class GameNetworkManager : MonoBehaviour
     public void StartHost()
     {
         isHostingGame = true;
-        if (NetworkManager.Singleton != null && !NetworkManager.Singleton.IsListening) NetworkManager.Singleton.StartHost();
+        // The host's network starts and it loads the ship scene for everyone (next frame).
+        if (NetworkManager.Singleton != null && !NetworkManager.Singleton.IsListening && NetworkManager.Singleton.StartHost())
+            SceneManager.LoadScene(GameBoot.ShipSceneName);
     }
 
     public void SaveGame()
@@ -207,18 +211,35 @@ public class GameNetworkManager : MonoBehaviour
     }
 }
 
+// The init scene's menu passes on to the main menu; the main menu's waits for the player to host
+// (GameBoot.HostFromMenu: the host button).
 public class MenuManager : MonoBehaviour
 {
     public bool isInitScene;
 
     private void Start()
     {
+        if (isInitScene) SceneManager.LoadScene("MainMenu");
     }
 }
 
+// The launch-mode screen (the game's first scene): the player picks online (InitScene) or LAN (InitSceneLANMode);
+// the stand-in's player picks online on the next frame, unless the game has left this scene by then.
 public class PreInitSceneScript : MonoBehaviour
 {
     private void Start()
     {
+        StartCoroutine(PickOnline());
+    }
+
+    private IEnumerator PickOnline()
+    {
+        yield return null;
+        ChooseLaunchOption(true);
+    }
+
+    public void ChooseLaunchOption(bool online)
+    {
+        SceneManager.LoadScene(online ? "InitScene" : "InitSceneLANMode");
     }
 }

@@ -48,14 +48,18 @@ public static class GameBoot
         ("8 Titan", "Level8Titan", "titan", 700, "S+"),
     };
 
-    // The menu, then the ship: GameNetworkManager.Start (with the network manager there), hosting, and the ship
-    // scene's objects woken in the game's order (StartOfRound, RoundManager, TimeOfDay, HUDManager, Terminal,
-    // player), their Start run on the next frame.
+    // The game's start-up, then the ship: the network objects (GameNetworkManager.Start on the first frame), the
+    // pre-init scene (launch mode), the init scene and the main menu, where the player hosts on the given save once
+    // nothing runs on the menu any more (unless something hosted first); the ship scene then loads with its objects
+    // woken in the game's order (StartOfRound, RoundManager, TimeOfDay, HUDManager, Terminal, player), their Start
+    // run in that frame.
     public static void Boot(string saveFileName = "LCSaveFile1")
     {
         foreach (string t in GameTags) StubEngine.Tags.Add(t);
         SceneManager.sceneLoaded -= BuildLevelScene;
         SceneManager.sceneLoaded += BuildLevelScene;
+        SceneManager.sceneLoaded -= BuildStartScene;
+        SceneManager.sceneLoaded += BuildStartScene;
 
         MakePrefabs();
 
@@ -66,16 +70,39 @@ public static class GameBoot
         foreach (string name in new[] { "FancyDoorMapModel", "SteelDoorMapModel", "Landmine", "BreakerBox", "EntranceTeleportA", "EntranceTeleportB" })
             Network.AddNetworkPrefab(Prefab[name]);
         GameNetwork = netGo.AddComponent<GameNetworkManager>();
-        GameNetwork.currentSaveFileName = saveFileName;
         netGo.SetActive(true);
-        StubEngine.Step();
-        GameNetwork.StartHost();
+        SceneManager.StubLoadScene(PreInitSceneName, LoadSceneMode.Single);
 
-        Scene shipScene = SceneManager.GetSceneByName(ShipSceneName);
-        if (!shipScene.IsValid()) shipScene = SceneManager.CreateScene(ShipSceneName);
-        SceneManager.SetActiveScene(shipScene);
-        BuildShipScene();
-        StubEngine.Step();
+        MenuManager menu = null;
+        StubEngine.RunUntil(() => (menu = MainMenu()) != null || GameNetwork.isHostingGame, 10f);
+        StubEngine.RunUntil(() => GameNetwork.isHostingGame || menu == null || menu.StubCoroutineCount == 0, 10f);
+        if (!GameNetwork.isHostingGame) HostFromMenu(saveFileName);
+        StubEngine.RunUntil(() => Round != null, 1f);
+    }
+
+    public const string PreInitSceneName = "InitSceneLaunchOptions";
+
+    static MenuManager MainMenu()
+    {
+        foreach (MenuManager m in Object.FindObjectsOfType<MenuManager>())
+            if (!m.isInitScene) return m;
+        return null;
+    }
+
+    // The player clicks "host" on the main menu with this save file: the ship scene loads on the next frame.
+    public static void HostFromMenu(string saveFileName = "LCSaveFile1")
+    {
+        GameNetwork.currentSaveFileName = saveFileName;
+        GameNetwork.StartHost();
+    }
+
+    // The start-up scenes' contents: the launch-mode screen, the init scenes' and the main menu's menu, the ship.
+    static void BuildStartScene(Scene scene, LoadSceneMode mode)
+    {
+        if (scene.name == PreInitSceneName) new GameObject("LaunchOptions").AddComponent<PreInitSceneScript>();
+        else if (scene.name == "InitScene" || scene.name == "InitSceneLANMode" || scene.name == "MainMenu")
+            new GameObject("MenuManager").AddComponent<MenuManager>().isInitScene = scene.name != "MainMenu";
+        else if (scene.name == ShipSceneName) BuildShipScene();
     }
 
     // Pulls the lever on the routed moon and runs frames until the ship has landed.

@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using BepInEx;
 using loaforcsSoundAPI.SoundPacks.Data;
 using UnityEngine;
 
@@ -59,9 +61,11 @@ namespace loaforcsSoundAPI.SoundPacks.Data
 
 namespace loaforcsSoundAPI
 {
-    // The mod's running part: on every frame it swaps the clips of all live AudioSources for the active
-    // replacements of the registered packs. The host adds it to a GameObject (or calls ReplaceAll).
-    public class SoundAPI : MonoBehaviour
+    // The mod's running part, started by BepInEx from the plugins folder: at Awake it registers every pack under
+    // BepInEx/plugins (a folder holding a sound_pack.json, named by its "name"), and on every frame it swaps the
+    // clips of all live AudioSources for the active replacements of the registered packs.
+    [BepInPlugin("me.loaforc.soundapi", "loaforcsSoundAPI", "2.0.0")]
+    public class SoundAPI : BaseUnityPlugin
     {
         public static readonly List<SoundPack> SoundPacks = new List<SoundPack>();
 
@@ -82,9 +86,31 @@ namespace loaforcsSoundAPI
             foreach (var src in FindObjectsOfType<AudioSource>())
             {
                 AudioClip c = src.clip;
-                if (c != null && active.TryGetValue(c.name, out AudioClip rep) && c != rep) { src.clip = rep; n++; }
+                if (c != null && active.TryGetValue(c.name, out AudioClip rep) && c != rep)
+                {
+                    src.clip = rep;
+                    n++;
+                    if (reported.Add(c.name)) log?.LogInfo("Replaced " + c.name + " on " + src.name);
+                }
             }
             return n;
+        }
+
+        private static readonly HashSet<string> reported = new HashSet<string>();
+        private static BepInEx.Logging.ManualLogSource log;
+
+        private void Awake()
+        {
+            log = Logger;
+            if (!Directory.Exists(Paths.PluginPath)) return;
+            foreach (string json in Directory.GetFiles(Paths.PluginPath, "sound_pack.json", SearchOption.AllDirectories))
+            {
+                Match m = Regex.Match(File.ReadAllText(json), "\"name\"\\s*:\\s*\"([^\"]*)\"");
+                if (!m.Success) continue;
+                var pack = new SoundPack(m.Groups[1].Value, Path.GetDirectoryName(json));
+                RegisterSoundPack(pack);
+                Logger.LogInfo($"Registered sound pack {pack.Name} ({pack.Replacements.Count} replacement(s))");
+            }
         }
 
         private void Update() => ReplaceAll();

@@ -99,6 +99,8 @@ namespace UnityEngine
     {
         internal List<Coroutine> m_Coroutines;
         public bool useGUILayout { get; set; } = true;
+        // Host-facing: how many coroutines are still running on this behaviour.
+        public int StubCoroutineCount => m_Coroutines?.Count ?? 0;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {

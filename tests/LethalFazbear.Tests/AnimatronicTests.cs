@@ -186,6 +186,30 @@ namespace LethalFazbear.Tests
         }
 
         [Fact]
+        public void ChicaStopsInTheKitchenBangingPotsThenRoamsOn()
+        {
+            OnFazbear(8f, 0f, new[] { CharacterId.Chica }, () =>
+            {
+                UnityEngine.Random.InitState(3);
+                var chica = Ai(CharacterId.Chica);
+                Night();
+                Assert.True(Until(() => chica.currentBehaviourStateIndex == Peek, 120f), "Chica never stopped in the kitchen");
+                var b = PizzeriaBuilder.Current;
+                Assert.Contains(b.KitchenPoints, k => (k - chica.transform.position).magnitude < 1.6f);
+                StubEngine.Step();
+                Assert.Equal("Fazbear pots", chica.loopSource.clip.name);
+                Assert.True(chica.loopSource.isPlaying);
+                var at = chica.transform.position;
+                StubEngine.Run(5f);
+                Assert.Equal(Peek, chica.currentBehaviourStateIndex);
+                Assert.True((chica.transform.position - at).magnitude < 0.05f, "Chica walked on while in the kitchen");
+                Assert.True(Until(() => chica.currentBehaviourStateIndex == Roam, 12f), "Chica stayed in the kitchen");
+                StubEngine.Step();
+                Assert.False(chica.loopSource.isPlaying);
+            });
+        }
+
+        [Fact]
         public void SpringtrapWakesWhenApproachedAndFollowsThePlayerUpstairs()
         {
             OnFazbear(1f, 1f, new[] { CharacterId.Springtrap }, () =>

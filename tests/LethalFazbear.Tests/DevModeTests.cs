@@ -85,9 +85,10 @@ namespace LethalFazbear.Tests
                 float.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture), float.Parse(m.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture));
         }
 
-        // With the dev file the host lands on 87-Fazbear by itself, logs the sounds, dumps the audio clip list, runs
-        // the animation gallery for the characters named in lethalfazbear.anim (shots of each clip), and F5/F6
-        // teleport, F8 toggles invincibility, F11 wakes the animatronics.
+        // With the dev file the game skips to LAN mode and hosts on the dev save from the menu, lands on 87-Fazbear by
+        // itself, logs the sounds, dumps the audio clip list, runs the animation gallery for the characters named in
+        // lethalfazbear.anim (shots of each clip), and F5/F6/F7/F9/F10 teleport, F8 toggles invincibility, F11 wakes
+        // the animatronics; with lethalfazbear.tour instead the screenshot tour runs its shots.
         [Fact]
         public void DevFileLandsRunsTheToursAndTheKeys()
         {
@@ -95,7 +96,10 @@ namespace LethalFazbear.Tests
             var config = ModelFiles.Model("LethalFazbearModels/models/speps/pill/freddy")
                 .Append(("lethalfazbear.dumpaudio", Empty)).Append(("lethalfazbear.anim", Encoding.ASCII.GetBytes("Freddy")))
                 .Append(("LethalFazbearSounds/scream.wav", Wav())).ToArray();
-            string output = Host(root, "--dev run 20 key F6 ctrl F12 key F5 ctrl F12 key F8 key F8 key F11", config);
+            string output = Host(root, "--dev run 20 key F6 ctrl F12 key F5 ctrl F12 key F7 ctrl F12 key F9 ctrl F12 key F10 ctrl F12 key F8 key F8 key F11 state leave", config);
+            Assert.Contains("[dev] hosting LAN game on save LCFazbearDev", output);
+            Assert.True(File.Exists(Path.Combine(root, "..", "save", "LCFazbearDev")));
+            Assert.False(File.Exists(Path.Combine(root, "..", "save", "LCSaveFile1")));
             Assert.Contains("[dev] landing on 87-Fazbear", output);
             Assert.Contains("moon: 87 Fazbear (landed)", output);
             Assert.Matches(@"\[dev\] sound scream: \w", output);
@@ -107,25 +111,39 @@ namespace LethalFazbear.Tests
             Assert.True(File.Exists(Path.Combine(shots, "a_Freddy_idle_15_front.png")));
             Assert.True(File.Exists(Path.Combine(shots, "a_Freddy_idle_55_side.png")));
             var marks = output.Split('\n').Where(l => l.Contains("MARKER: me")).Select(Marker).ToArray();
-            Assert.Equal(2, marks.Length);
-            Assert.Equal(26f, Vector3.Distance(marks[0], marks[1]), 1);
+            // The spots, from F6's: F5 (26, 8), F7 (-5, 8.5), F9 (13, -3.5), F10 (0, -14) against F6 (0, 8).
+            Assert.Equal(5, marks.Length);
+            Assert.Equal(new[] { 26f, 5.02f, 17.36f, 22f }, marks.Skip(1).Select(m => (float)Math.Round(Vector3.Distance(marks[0], m), 2)));
             // The gallery made the player invincible; F8 toggles it off and on.
             Assert.Matches(@"Dev: Invincible: False[\s\S]*Dev: Invincible: True", output);
             Assert.Contains("Dev: Animatronics activated", output);
+
+            root = Root("tour");
+            output = Host(root, "--dev run 20", ("lethalfazbear.tour", Empty));
+            Assert.Contains("[dev] landing on 87-Fazbear", output);
+            foreach (string shot in new[] { "01_lot", "02_ship", "03_dining_stage" })
+            {
+                Assert.Contains("[dev] shot " + shot, output);
+                Assert.True(File.Exists(Path.Combine(root, "fazbear_shots", shot + ".png")), shot);
+            }
         }
 
-        // Without the dev file nothing of that happens; the clean file keeps the player's own sounds out.
+        // Without the dev file nothing of that happens but Ctrl+F12 / Ctrl+F11; the clean file keeps the player's own
+        // sounds and the sound packs out.
         [Fact]
         public void CleanFileWithoutDevFileLoadsNoOwnSoundsAndNoShortcuts()
         {
             string root = Root("clean");
-            string output = Host(root, "run 12 key F8 key F11",
-                ("lethalfazbear.clean", Empty), ("lethalfazbear.dumpaudio", Empty), ("LethalFazbearSounds/scream.wav", Wav()));
+            string output = Host(root, "run 12 key F8 key F11 ctrl F12 ctrl F11",
+                ("lethalfazbear.clean", Empty), ("lethalfazbear.dumpaudio", Empty), ("LethalFazbearSounds/scream.wav", Wav()),
+                ("../plugins/Pack/LethalFazbearSounds/step.wav", Wav()));
             Assert.Contains("FNAF sounds: loaded 0 clips", output);
             Assert.DoesNotContain("[dev]", output);
             Assert.DoesNotContain("Invincible", output);
             Assert.DoesNotContain("Animatronics activated", output);
             Assert.Contains("(in orbit)", output);
+            Assert.Contains("MARKER: me", output);
+            Assert.Contains("No poster in view", output);
             Assert.False(Directory.Exists(Path.Combine(root, "fazbear_shots")));
         }
     }

@@ -133,9 +133,9 @@ namespace LethalFazbear.Tests
             StubEngine.Run(2.5f);
             Assert.True(door.Closed);
             Assert.True((foxy.transform.position - at).magnitude < 0.1f, "Foxy went on through a closed door");
-            Assert.True(AudioSource.StubPlayed.Count(p => p.clip == "Fazbear runbang") >= 3);
-            StubEngine.Run(2f);
-            Assert.False(door.Closed);
+            // The fifth bang forces it.
+            Assert.True(StubEngine.RunUntil(() => !door.Closed, 2f), "Foxy never forced the door");
+            Assert.Equal(5, AudioSource.StubPlayed.Count(p => p.clip == "Fazbear runbang"));
             Assert.Contains(AudioSource.StubPlayed, p => p.clip == "Fazbear dooropen");
         }
 

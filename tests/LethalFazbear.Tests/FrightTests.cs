@@ -1,4 +1,7 @@
+using System;
 using System.Linq;
+using Unity.Netcode;
+using Object = UnityEngine.Object;
 using UnityEngine;
 using Xunit;
 using V = UnityEngine.Vector3;
@@ -14,13 +17,13 @@ namespace LethalFazbear.Tests
         // A two-storey stand-in for the Fright map around the places the code measures at fixed map points: the
         // top floor (z -48) with the front door spot (-204, -224), the basement (z -448), the lift brushes, a
         // doorway with a door leaf, a low crawl space, lights, a spawn and a node.
-        static SourceFiles.Bsp FrightMap()
+        static SourceFiles.Bsp FrightMap(string wall = "fright/wall")
         {
             var m = new SourceFiles.Bsp("world_mins", "-300 -300 -470", "world_maxs", "300 300 120");
             m.Face("fright/carpet", new V(-300, -300, -48), new V(300, -300, -48), new V(300, 300, -48), new V(-300, 300, -48));
             m.Face("concrete/concretefloor001a", new V(-300, -300, -448), new V(300, -300, -448), new V(300, 300, -448), new V(-300, 300, -448));
-            m.Box(new V(-100, 96, -48), new V(-20, 104, 72), "fright/wall");
-            m.Box(new V(20, 96, -48), new V(100, 104, 72), "fright/wall");
+            m.Box(new V(-100, 96, -48), new V(-20, 104, 72), wall);
+            m.Box(new V(20, 96, -48), new V(100, 104, 72), wall);
             int leaf = m.Model(new V(0, -2, 0), new V(40, 2, 96));
             m.Entity("classname", "func_door_rotating", "model", "*" + leaf, "origin", "-20 100 -48");
             m.Box(new V(100, -200, -12), new V(200, -100, 0), "fright/wall");   // 36 units (1.28 m) over the floor
@@ -101,6 +104,126 @@ namespace LethalFazbear.Tests
             me.Crouch(false);
             StubEngine.Step();
             Assert.Equal(me.transform.position.y + 1.6f, me.gameplayCamera.transform.position.y, 3);
+        }
+            // Lands on the moon with this map in the content folder (and the clients given connected first).
+        static FrightInterior Land(byte[] bsp, SourceFiles.Content files, params ulong[] clients)
+        {
+            files.Put(MapPath, bsp);
+            TestHost.NewGame();
+            foreach (var c in clients) GameBoot.Network.StubAddClient(c);
+            TestHost.LandOnFazbear();
+            return FrightInterior.Current;
+        }
+
+        static DunGen.Dungeon Facility => GameBoot.Rounds.dungeonGenerator.Generator.CurrentDungeon;
+
+        [Fact]
+        public void ThePressedLiftButtonGoesToEveryClientAndTheCarCarriesThePlayerDown()
+        {
+            using var files = new SourceFiles.Content();
+            var f = Land(FrightMap().Bytes(), files, 5);
+            var me = GameBoot.Player;
+            me.isInsideFactory = true;
+            me.transform.position = f.Lift.CarCenter;
+            CustomMessagingManager.StubSent.Clear();
+            f.Lift.GetComponentsInChildren<InteractTrigger>().Single(t => t.hoverTip == "Go down : [E]").Interact(me.transform);
+            var sent = Assert.Single(CustomMessagingManager.StubSent);
+            Assert.Equal(("LethalFazbear.Event", 5ul, (byte)NetKind.Lift, (byte)1), (sent.name, sent.target, sent.bytes[1], sent.bytes[^1]));
+            var p0 = me.transform.position; var c0 = f.Lift.CarCenter;
+            StubEngine.Step();
+            var p1 = me.transform.position;
+            StubEngine.Run(10.5f);
+            Assert.True(f.Lift.InCar(me.transform.position), $"{p0} {c0} {p1} {me.transform.position} {f.Lift.CarCenter} ground {me.thisController.isGrounded}");
+            Assert.Equal(f.W(new V(0, 0, -448)).y, me.transform.position.y, 1);
+            Assert.Equal("Go up : [E]", f.Lift.GetComponentsInChildren<InteractTrigger>().Single(t => t.hoverTip.StartsWith("Go")).hoverTip);
+        }
+
+        [Fact]
+        public void AKnownTextureWithoutImageDataIsPaintedWithItsLookAlike()
+        {
+            using var files = new SourceFiles.Content().Put("materials/fright/rustwall.vmt",
+                System.Text.Encoding.ASCII.GetBytes("LightmappedGeneric\n{\n\"$basetexture\" \"metal\\metalwall030a\"\n}\n"));
+            var f = Land(FrightMap("fright/rustwall").Bytes(), files);
+            var look = f.MapRoot.GetComponentsInChildren<MeshRenderer>().Select(r => r.sharedMaterial).First(m => m != null && m.name == "Map Look metalwall030a");
+            var tex = look.GetTexture("_BaseColorMap");
+            Assert.Equal(("FrightLook metalwall030a", 256), (tex.name, tex.width));
+        }
+
+        [Fact]
+        public void TheLightsFollowTheBreakerAndAPlayerOutsideTheMapIsReturnedToTheEntrance()
+        {
+            using var files = new SourceFiles.Content();
+            var f = Land(FrightMap().Bytes(), files);
+            var breaker = Object.FindObjectOfType<BreakerBox>();
+            breaker.SwitchBreaker(false);
+            StubEngine.Run(1.1f);
+            Assert.All(f.Lights, l => Assert.False(l.gameObject.activeSelf));
+            breaker.SwitchBreaker(true);
+            StubEngine.Run(1.1f);
+            Assert.All(f.Lights, l => Assert.True(l.gameObject.activeSelf));
+
+            var me = GameBoot.Player;
+            me.isInsideFactory = true;
+            me.transform.position = f.W(new V(2000, 0, -48));
+            StubEngine.Run(3f);
+            Assert.True(TestHost.Logged("Fright: player was outside the map"));
+            var back = f.Main.pos + f.Main.normal * 1.2f;
+            Assert.True(new Vector2(me.transform.position.x - back.x, me.transform.position.z - back.z).magnitude < 0.01f);
+        }
+
+        [Fact]
+        public void TheFacilitysBreakerApparatusVentsScrapAndHazardsMoveIntoTheMap()
+        {
+            using var files = new SourceFiles.Content();
+            var f = Land(FrightMap().Bytes(), files);
+            Transform Moved<T>(Func<GameObject, bool> of) where T : Component
+            {
+                var t = Object.FindObjectsOfType<T>().Single(c => of(c.gameObject)).transform;
+                Assert.Equal(f.Root, t.parent);
+                return t;
+            }
+            var top = f.W(new V(0, 0, -48)).y;
+            Assert.Equal(top + 1.2f, Moved<SpawnSyncedObject>(g => g.GetComponent<SpawnSyncedObject>().spawnPrefab.GetComponent<BreakerBox>() != null).position.y, 2);
+            var lung = Moved<SpawnSyncedObject>(g => g.GetComponent<SpawnSyncedObject>().spawnPrefab.GetComponent<LungProp>() != null).position;
+            Assert.Equal(f.SpringtrapSpawn.y + 0.4f, lung.y, 2);
+            Assert.Contains(Moved<EnemyVent>(g => true).position, f.Floor);
+            Assert.Contains(Moved<RandomMapObject>(g => true).position, f.Floor);
+            var scrap = Object.FindObjectsOfType<RandomScrapSpawn>();
+            Assert.Equal(4, scrap.Length);
+            Assert.All(scrap, s => Assert.Contains(f.Floor, p => Mathf.Abs(s.transform.position.x - p.x) <= 0.4f && Mathf.Abs(s.transform.position.z - p.z) <= 0.4f && Mathf.Abs(s.transform.position.y - 0.3f - p.y) < 0.01f));
+            Assert.All(scrap, s => Assert.Equal(f.Root, s.transform.parent));
+        }
+
+        [Fact]
+        public void WithoutTheMapTheFacilityStaysAsGenerated()
+        {
+            TestHost.NewGame();
+            TestHost.LandOnFazbear();
+            Assert.Null(FrightInterior.Current);
+            Assert.True(TestHost.Logged(MapPath + " not found: the facility stays a normal interior."));
+            AssertFacilityAsGenerated();
+        }
+
+        [Fact]
+        public void AMapThatFailsPartWayLeavesTheFacilityAsGenerated()
+        {
+            // A face edge points past the edge list: the map loads, then its build throws once the facility is retired.
+            var bsp = FrightMap().Bytes();
+            int surfEdges = BitConverter.ToInt32(bsp, 8 + 13 * 16);
+            BitConverter.GetBytes(60000).CopyTo(bsp, surfEdges);
+            using var files = new SourceFiles.Content();
+            Assert.Null(Land(bsp, files));
+            Assert.True(TestHost.Logged("Building Fazbear's Fright failed, keeping the normal facility"));
+            StubEngine.Step();
+            AssertFacilityAsGenerated();
+        }
+
+        static void AssertFacilityAsGenerated()
+        {
+            Assert.All(Facility.GetComponentsInChildren<Collider>(true), c => Assert.True(c.enabled));
+            Assert.All(Enumerable.Range(0, Facility.transform.childCount), i => Assert.True(Facility.transform.GetChild(i).gameObject.activeSelf));
+            Assert.DoesNotContain(Object.FindObjectsOfType<Transform>(), t => t.name == "Fazbear's Fright" || t.name == "Fright Lift");
+            Assert.Contains(Object.FindObjectsOfType<SpawnSyncedObject>(), s => s.transform.IsChildOf(Facility.transform) && s.spawnPrefab.GetComponent<BreakerBox>() != null);
         }
     }
 }

@@ -31,6 +31,9 @@ namespace LethalFazbear.Tests
             for (int i = 0; i < n; i++) w.Write((short)(amp * 32767 * Math.Sin(2 * Math.PI * 440 * i / rate)));
         }
 
+        // 0.15 s of a 440 Hz tone, 16 kHz mono, as a 16 kbit/s MP3 (lame -m m -b 16 -t).
+        const string Mp3 = "//MoxAAKeALlH0MYAuAXJftsAAD4Pg+D7xBB8HwQBAEKROD4Pn4gDHB/wQg47v5Tz/Kef6Pf0GlKBf/+DQBPX3j9/TCi84Rm//MoxBEQsOqoAZuQAAYZHGKIFFDxxUB8g3hD4QHGLegA6h3MQIc4c4o/5FSKmReL3/oomKQNfiUJA038qdBq///6BylzR95D//MoxAkO0HJIAd4wAQCQDjAdBUMG8BAwbgsTE+NFOEoqQ9gTfDJhKEMZgTsxCh/QCGyYMQDYGARW0taXQCOBav///KMs6SJA//MoxAgNCG5IAOf2gYAQKDjAAhMFkQxMmTPviMMqTsjG2Qn4wGQCBMvDjtvE0FNM3Ag4JWs6sisU1QIQFLdtv/wB+gYEUTeg//MoxA4QQL7SX1MYAoFwB+A3w0PkAJpNNNNN0Tru9dE939xCDT8HDiawQ4kOcEL4kOawQ4kOcEOUOcMco7hjlFup502/8uwi//MoxAgNcLKsAZl4AEwFKv80RDQ/zs/4LYXg/1LEh/9LoxRx66zn/9kZ7xH6/BwHwT/EgXBNv6hcVFlMQU1FMy4xMDBVVVVV//MoxA0AAANIAcAAAFVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVVV";
+
         static object Field(Type t, string name) => t.GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         static void Field(Type t, string name, object v) => t.GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, v);
 
@@ -145,6 +148,7 @@ namespace LethalFazbear.Tests
                 Wav(Path.Combine(plugins, "A-LethalFazbearSounds", "scream_golden.wav"), 0.2f);
                 Wav(Path.Combine(plugins, "Zed", "B-LethalFazbearSounds", "scream_golden.wav"), 0.1f);
                 Wav(Path.Combine(plugins, "Zed", "B-LethalFazbearSounds", "knock.wav"));
+                File.WriteAllBytes(Path.Combine(plugins, "A-LethalFazbearSounds", "vent.mp3"), Convert.FromBase64String(Mp3));
                 foreach (string f in new[] { "Audio_Office03_JumpScare.wav", "Roar.wav", "Laugh1.wav.old" })
                     Wav(Path.Combine(plugins, "Author-FnafSoundsOverhaul", "CustomSounds", f));
                 foreach (string f in new[] { "ffp/xscream.wav", "ffp/xscream2.wav", "cl3nr/fnaf1/laugh1.wav", "legitfreddy/static.wav",
@@ -161,6 +165,9 @@ namespace LethalFazbear.Tests
                 Assert.Equal(new[] { "Pack scream_golden.wav" }, Names("scream_golden"));
                 Assert.Equal(4410, FnafAudio.Get("scream_golden").samples);
                 Assert.Equal(new[] { "Pack knock.wav" }, Names("knock"));
+                // an MP3 is decoded as one (its own rate, not the WAVs' 22050 Hz)
+                Assert.Equal(new[] { "Pack vent.mp3" }, Names("vent"));
+                Assert.Equal(16000, FnafAudio.Get("vent").frequency);
                 Assert.Equal(new[] { "FNAF pack Laugh1" }, Names("laugh"));
                 // Source files: the first one found, except in slots that pick among variants
                 Assert.Equal(new[] { "FNAF static" }, Names("static"));

@@ -108,5 +108,37 @@ namespace LethalFazbear.Tests
             var landing = GameObject.Find("ItemShipLandingPosition").transform;
             Assert.True(Vector3.Distance(landing.position, pz.MapW(new V(-80, -1150, 0))) < 0.01f);
         }
+
+        // A map that throws part-way (its static-prop lump, the last bytes of the file, cut short: the BSP meshes are
+        // built, then reading the props fails) gives the same built-in pizzeria as no map at all, and nothing of the map.
+        [Fact]
+        public void AMapThatThrowsPartWayFallsBackToTheWholeBuiltInPizzeria()
+        {
+            static (Vector3[] roam, Vector3[] kitchen, Vector3[] spawns, string[] meshes, Vector3 ship) Landed()
+            {
+                Random.InitState(7);
+                TestHost.LandOnFazbear();
+                StubEngine.Step();
+                var pz = PizzeriaBuilder.Current;
+                Assert.False(pz.FromMap);
+                Assert.Null(GameObject.Find("GMod Map"));
+                return (pz.RoamPoints.ToArray(), pz.KitchenPoints.ToArray(), pz.Spawns.Select(s => s.pos).ToArray(),
+                    pz.Root.GetComponentsInChildren<MeshFilter>().Select(f => f.name + " " + f.sharedMesh.vertexCount).OrderBy(n => n).ToArray(),
+                    GameObject.Find("ItemShipLandingPosition").transform.position);
+            }
+            TestHost.NewGame();
+            var builtIn = Landed();
+
+            var bytes = PizzeriaMap(0, "broken" + ++maps).Bytes();
+            using var files = new SourceFiles.Content().Put(MapPath, bytes.Take(bytes.Length - 200).ToArray());
+            TestHost.NewGame();
+            var fallback = Landed();
+            Assert.True(TestHost.Logged("GMod map import failed, using the built-in pizzeria"));
+            Assert.Equal(builtIn.roam, fallback.roam);
+            Assert.Equal(builtIn.kitchen, fallback.kitchen);
+            Assert.Equal(builtIn.spawns, fallback.spawns);
+            Assert.Equal(builtIn.meshes, fallback.meshes);
+            Assert.Equal(builtIn.ship, fallback.ship);
+        }
     }
 }
