@@ -103,7 +103,8 @@ static class Program
         Console.WriteLine("Fazbear registered: " + (FazbearMoon.Level != null ? FazbearMoon.Level.PlanetName + ", route price " + Plugin.MoonPrice.Value : "no"));
         if (GameBoot.Player != null)
             Console.WriteLine("player: " + GameBoot.Player.transform.position + (GameBoot.Player.isPlayerDead ? ", dead" : ", alive"));
-        Console.WriteLine("pizzeria: " + (PizzeriaBuilder.Current != null ? "built" : "not built"));
+        Console.WriteLine("pizzeria: " + (PizzeriaBuilder.Current != null ? (PizzeriaBuilder.Current.FromMap ? "built from the map" : "built in") : "not built")
+            + ", map mode " + FazNet.HostMapMode);
         foreach (var ai in UnityEngine.Object.FindObjectsOfType<AnimatronicAI>())
             Console.WriteLine("enemy: " + ai.character + " state " + ai.currentBehaviourStateIndex
                 + (ai.currentBehaviourState != null ? " (" + ai.currentBehaviourState.name + ")" : "") + " at " + ai.transform.position);
