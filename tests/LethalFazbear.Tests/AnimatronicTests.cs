@@ -231,6 +231,28 @@ namespace LethalFazbear.Tests
         }
 
         [Fact]
+        public void SpringtrapSlipsIntoTheVentsWhenUnwatchedBelowAndComesOutElsewhere()
+        {
+            OnFazbear(8f, 0f, new[] { CharacterId.Springtrap }, () =>
+            {
+                var st = Ai(CharacterId.Springtrap);
+                // Below, but far out of his sight and reach.
+                Assert.True(GameBoot.UseEntrance(0, true));
+                Stand(st.transform.position + new Vector3(300f, 0f, 300f), 0f);
+                Assert.True(Until(() => st.currentBehaviourStateIndex == Roam, 10f), "he never woke");
+                float t0 = Time.time;
+                Assert.True(Until(() => st.currentBehaviourStateIndex == Hidden, 40f), "he never went into the vents");
+                Assert.True(Played("Fazbear runbang", t0));
+                StubEngine.Step();
+                Assert.All(st.rig.visuals, r => Assert.False(r.enabled));
+                var at = st.transform.position;
+                Assert.True(Until(() => st.currentBehaviourStateIndex == Roam, 10f), "he stayed in the vents");
+                Assert.True((st.transform.position - at).magnitude > 0.5f, "he came out where he went in");
+                Assert.False(st.isOutside);
+            });
+        }
+
+        [Fact]
         public void BonnieWakesAfterHerNightDelayAndAHitTakesHerOfflineForAWhileButDismissesYellowBear()
         {
             OnFazbear(8f, 1f, new[] { CharacterId.Bonnie, CharacterId.YellowBear }, () =>
