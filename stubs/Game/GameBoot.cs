@@ -232,6 +232,7 @@ public static class GameBoot
         playerGo.AddComponent<NetworkObject>();
         Player = playerGo.AddComponent<PlayerControllerB>();
         Player.thisController = playerGo.AddComponent<CharacterController>();
+        Player.thisController.center = new Vector3(0f, 1f, 0f);   // the game's capsule stands on the player's origin
         var eye = new GameObject("MainCamera");
         eye.transform.SetParent(playerGo.transform, false);
         eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);

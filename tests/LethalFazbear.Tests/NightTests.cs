@@ -15,7 +15,7 @@ namespace LethalFazbear.Tests
             TestHost.Load();
             ES3.DeleteFile(Save);
             foreach (var (key, value) in saved) ES3.Save(key, value, Save);
-            TestHost.NewGame();
+            TestHost.NewGame(keepSave: true);
         }
 
         static TimeOfDay Clock => GameBoot.Clock;

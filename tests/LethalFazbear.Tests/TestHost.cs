@@ -37,10 +37,14 @@ namespace LethalFazbear.Tests
             plugin = Chainloader.StubLoad(typeof(Plugin).Assembly);
         }
 
-        /// <summary>A new game: a fresh engine world with the plug-in's runner, then the game booted in orbit.</summary>
-        public static void NewGame()
+        /// <summary>
+        /// A new game: a fresh engine world with the plug-in's runner, then the game booted in orbit, on an empty save
+        /// unless the test laid one out (keepSave).
+        /// </summary>
+        public static void NewGame(bool keepSave = false)
         {
             Load();
+            if (!keepSave && Directory.Exists(ES3.SaveFolder)) Directory.Delete(ES3.SaveFolder, true);
             StubEngine.Reset();
             ManualLogSource.StubLines.Clear();
             AudioSource.StubPlayed.Clear();
