@@ -27,6 +27,7 @@ namespace LethalFazbear
         public Transform Root;
         public Transform MapRoot;
         private SourceMap map;
+        private readonly List<Collider> retired = new List<Collider>();
         private const int Layer = 8;
 
         // Playable area below the ceilings, one row every 88 units, validated on the navmesh.
@@ -82,14 +83,20 @@ namespace LethalFazbear
             // Current is cleared first, so a level that doesn't use the map, or a build that
             // throws, never leaves the last level's interior in place.
             if (!MoonRuntime.OnFazbear || !Plugin.UseFrightInterior.Value) return;
+            var f = new FrightInterior();
             try
             {
-                var f = new FrightInterior();
                 // Current is set only when Build returns true. A failed build returns early and
                 // leaves the generated facility as it was.
                 if (f.Build(__instance)) Current = f;
             }
-            catch (Exception e) { Plugin.Log.LogError("Building Fazbear's Fright failed, keeping the normal facility: " + e); }
+            catch (Exception e)
+            {
+                Plugin.Log.LogError("Building Fazbear's Fright failed, keeping the normal facility: " + e);
+                // A build that throws part-way gives the facility its colliders back and drops what it made.
+                foreach (var c in f.retired) c.enabled = true;
+                if (f.Root != null) Object.Destroy(f.Root.gameObject);
+            }
         }
 
         // -------------------------------------------------------------- build
@@ -127,7 +134,7 @@ namespace LethalFazbear
 
             // Retire the generated facility first. Its colliders would otherwise sit on top of the
             // imported geometry at the same place.
-            foreach (var c in dungeon.GetComponentsInChildren<Collider>(true)) c.enabled = false;
+            foreach (var c in dungeon.GetComponentsInChildren<Collider>(true)) if (c.enabled) { c.enabled = false; retired.Add(c); }
             // Disabled colliders are only dropped from raycasts and the navmesh bake once
             // transforms are synced, so this must run before any query against the new map.
             Physics.SyncTransforms();

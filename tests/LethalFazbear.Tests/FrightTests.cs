@@ -105,7 +105,8 @@ namespace LethalFazbear.Tests
             StubEngine.Step();
             Assert.Equal(me.transform.position.y + 1.6f, me.gameplayCamera.transform.position.y, 3);
         }
-            // Lands on the moon with this map in the content folder (and the clients given connected first).
+
+        // Lands on the moon with this map in the content folder (and the clients given connected first).
         static FrightInterior Land(byte[] bsp, SourceFiles.Content files, params ulong[] clients)
         {
             files.Put(MapPath, bsp);
@@ -121,7 +122,9 @@ namespace LethalFazbear.Tests
         public void ThePressedLiftButtonGoesToEveryClientAndTheCarCarriesThePlayerDown()
         {
             using var files = new SourceFiles.Content();
-            var f = Land(FrightMap().Bytes(), files, 5);
+            // The car stands back from the shaft's opening, past the map's edge: the shaft's bottom is under it.
+            var map = FrightMap().Face("concrete/concretefloor001a", new V(-400, -300, -448), new V(-300, -300, -448), new V(-300, 300, -448), new V(-400, 300, -448));
+            var f = Land(map.Bytes(), files, 5);
             var me = GameBoot.Player;
             me.isInsideFactory = true;
             me.transform.position = f.Lift.CarCenter;
@@ -129,11 +132,8 @@ namespace LethalFazbear.Tests
             f.Lift.GetComponentsInChildren<InteractTrigger>().Single(t => t.hoverTip == "Go down : [E]").Interact(me.transform);
             var sent = Assert.Single(CustomMessagingManager.StubSent);
             Assert.Equal(("LethalFazbear.Event", 5ul, (byte)NetKind.Lift, (byte)1), (sent.name, sent.target, sent.bytes[1], sent.bytes[^1]));
-            var p0 = me.transform.position; var c0 = f.Lift.CarCenter;
-            StubEngine.Step();
-            var p1 = me.transform.position;
             StubEngine.Run(10.5f);
-            Assert.True(f.Lift.InCar(me.transform.position), $"{p0} {c0} {p1} {me.transform.position} {f.Lift.CarCenter} ground {me.thisController.isGrounded}");
+            Assert.True(f.Lift.InCar(me.transform.position));
             Assert.Equal(f.W(new V(0, 0, -448)).y, me.transform.position.y, 1);
             Assert.Equal("Go up : [E]", f.Lift.GetComponentsInChildren<InteractTrigger>().Single(t => t.hoverTip.StartsWith("Go")).hoverTip);
         }
@@ -150,20 +150,30 @@ namespace LethalFazbear.Tests
         }
 
         [Fact]
-        public void TheLightsFollowTheBreakerAndAPlayerOutsideTheMapIsReturnedToTheEntrance()
+        public void TheLightsAndAlarmFollowTheBreakerAndAPlayerOutsideTheMapIsReturnedToTheEntrance()
         {
-            using var files = new SourceFiles.Content();
-            var f = Land(FrightMap().Bytes(), files);
+            using var files = new SourceFiles.Content().Put(MapPath, FrightMap().Bytes());
+            TestHost.NewGame();
+            // The game's fire alarm is loaded (the clip index, kept across worlds, is made afresh to see it).
+            typeof(FnafAudio).GetField("lcClips", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            AudioClip.Create("FireAlarm", 100, 1, 44100, false);
+            TestHost.LandOnFazbear();
+            var f = FrightInterior.Current;
+            var me = GameBoot.Player;
+            me.isInsideFactory = true;
+            me.transform.position = f.Main.pos + f.Main.normal * 2f;
             var breaker = Object.FindObjectOfType<BreakerBox>();
             breaker.SwitchBreaker(false);
-            StubEngine.Run(1.1f);
+            StubEngine.Run(21f);
             Assert.All(f.Lights, l => Assert.False(l.gameObject.activeSelf));
+            var alarm = f.Root.GetComponentsInChildren<AudioSource>().Single(a => a.clip != null && a.clip == FnafAudio.Get("alarm"));
+            Assert.True(alarm.isPlaying);
+            Assert.Equal(me.transform.position + Vector3.up * 2f, alarm.transform.position);
             breaker.SwitchBreaker(true);
             StubEngine.Run(1.1f);
             Assert.All(f.Lights, l => Assert.True(l.gameObject.activeSelf));
+            Assert.False(alarm.isPlaying);
 
-            var me = GameBoot.Player;
-            me.isInsideFactory = true;
             me.transform.position = f.W(new V(2000, 0, -48));
             StubEngine.Run(3f);
             Assert.True(TestHost.Logged("Fright: player was outside the map"));
@@ -188,10 +198,10 @@ namespace LethalFazbear.Tests
             Assert.Equal(f.SpringtrapSpawn.y + 0.4f, lung.y, 2);
             Assert.Contains(Moved<EnemyVent>(g => true).position, f.Floor);
             Assert.Contains(Moved<RandomMapObject>(g => true).position, f.Floor);
-            var scrap = Object.FindObjectsOfType<RandomScrapSpawn>();
+            Assert.Empty(Facility.GetComponentsInChildren<RandomScrapSpawn>(true));
+            var scrap = f.Root.GetComponentsInChildren<RandomScrapSpawn>();
             Assert.Equal(4, scrap.Length);
             Assert.All(scrap, s => Assert.Contains(f.Floor, p => Mathf.Abs(s.transform.position.x - p.x) <= 0.4f && Mathf.Abs(s.transform.position.z - p.z) <= 0.4f && Mathf.Abs(s.transform.position.y - 0.3f - p.y) < 0.01f));
-            Assert.All(scrap, s => Assert.Equal(f.Root, s.transform.parent));
         }
 
         [Fact]
