@@ -4,7 +4,8 @@
 // given on the command line and prints what the plug-in did: its log lines and a short summary of the state.
 //
 //   dotnet run --project example -- [--root DIR] [--set Section.Key=Value]... [--dev] STEP...
-//   steps: terminal "TEXT" | land | run SECONDS | key KEY | ctrl KEY | move X Y Z | turn YAW | leave | day-end | state
+//   steps: terminal "TEXT" | land | run SECONDS | key KEY | ctrl KEY | move X Y Z | turn YAW | enter ID | exit ID |
+//          use "TEXT" | breaker on|off | leave | day-end | state
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -57,7 +58,11 @@ static class Program
                 case "run": StubEngine.Run(Num(args[++i])); break;
                 case "key": Keyboard.current.StubTap(ParseKey(args[++i])); StubEngine.Step(); break;
                 case "ctrl": Keyboard.current.StubTap(Key.LeftCtrl, ParseKey(args[++i])); StubEngine.Step(); break;
-                case "move": GameBoot.Player.transform.position = new Vector3(Num(args[++i]), Num(args[++i]), Num(args[++i])); StubEngine.Step(); break;
+                case "move": Move(new Vector3(Num(args[++i]), Num(args[++i]), Num(args[++i]))); break;
+                case "enter": Console.WriteLine(GameBoot.UseEntrance(int.Parse(args[++i]), true) ? "inside" : "no such entrance"); StubEngine.Step(); break;
+                case "exit": Console.WriteLine(GameBoot.UseEntrance(int.Parse(args[++i]), false) ? "outside" : "no such entrance"); StubEngine.Step(); break;
+                case "use": Use(args[++i]); break;
+                case "breaker": UnityEngine.Object.FindObjectOfType<BreakerBox>()?.SwitchBreaker(args[++i] == "on"); StubEngine.Step(); break;
                 case "turn": GameBoot.Player.transform.rotation = Quaternion.Euler(0f, Num(args[++i]), 0f); StubEngine.Step(); break;
                 case "leave": GameBoot.Leave(); break;
                 case "day-end": GameBoot.EndDay(); break;
@@ -70,7 +75,28 @@ static class Program
         return 0;
     }
 
-    static int ArgCount(string step) => step == "move" ? 3 : step == "terminal" || step == "run" || step == "key" || step == "ctrl" || step == "turn" ? 1 : 0;
+    static int ArgCount(string step) => step == "move" ? 3 : step == "leave" || step == "day-end" || step == "state" || step == "land" ? 0 : 1;
+
+    // The player walks there: in the ship room only while inside the ship's hull.
+    static void Move(Vector3 to)
+    {
+        GameBoot.Player.transform.position = to;
+        var hull = GameObject.Find("ShipInside")?.GetComponent<Collider>();
+        GameBoot.Player.isInHangarShipRoom = hull != null && hull.bounds.Contains(to);
+        StubEngine.Step();
+    }
+
+    // The player uses the nearest interactable whose prompt contains the text.
+    static void Use(string text)
+    {
+        Vector3 at = GameBoot.Player.transform.position;
+        var trigger = UnityEngine.Object.FindObjectsOfType<InteractTrigger>()
+            .Where(t => t.hoverTip.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
+            .OrderBy(t => Vector3.Distance(t.transform.position, at)).FirstOrDefault();
+        Console.WriteLine(trigger == null ? "nothing to use" : "used \"" + trigger.hoverTip + "\" at " + trigger.transform.position);
+        trigger?.Interact(GameBoot.Player.transform);
+        StubEngine.Step();
+    }
 
     static float Num(string s) => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
 
@@ -102,7 +128,9 @@ static class Program
         Console.WriteLine("moon: " + (sor?.currentLevel != null ? sor.currentLevel.PlanetName : "-") + (sor != null && sor.inShipPhase ? " (in orbit)" : " (landed)"));
         Console.WriteLine("Fazbear registered: " + (FazbearMoon.Level != null ? FazbearMoon.Level.PlanetName + ", route price " + Plugin.MoonPrice.Value : "no"));
         if (GameBoot.Player != null)
-            Console.WriteLine("player: " + GameBoot.Player.transform.position + (GameBoot.Player.isPlayerDead ? ", dead" : ", alive"));
+            Console.WriteLine("player: " + GameBoot.Player.transform.position + (GameBoot.Player.isPlayerDead ? ", dead" : ", alive")
+                + (GameBoot.Player.isInsideFactory ? ", inside" : "") + (Jumpscare.Active ? ", jumpscare" : "")
+                + (GameObject.Find("Fazbear ItsMe")?.activeSelf == true ? ", IT'S ME" : ""));
         Console.WriteLine("pizzeria: " + (PizzeriaBuilder.Current != null ? (PizzeriaBuilder.Current.FromMap ? "built from the map" : "built in") : "not built")
             + ", map mode " + FazNet.HostMapMode);
         foreach (var ai in UnityEngine.Object.FindObjectsOfType<AnimatronicAI>())
