@@ -5,7 +5,7 @@
 //
 //   dotnet run --project example -- [--root DIR] [--set Section.Key=Value]... [--dev] STEP...
 //   steps: terminal "TEXT" | land | run SECONDS | key KEY | ctrl KEY | move X Y Z | turn YAW | enter ID | exit ID |
-//          use "TEXT" | breaker on|off | leave | day-end | state
+//          use "TEXT" | hit | breaker on|off | leave | day-end | state
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -62,6 +62,7 @@ static class Program
                 case "enter": Console.WriteLine(GameBoot.UseEntrance(int.Parse(args[++i]), true) ? "inside" : "no such entrance"); StubEngine.Step(); break;
                 case "exit": Console.WriteLine(GameBoot.UseEntrance(int.Parse(args[++i]), false) ? "outside" : "no such entrance"); StubEngine.Step(); break;
                 case "use": Use(args[++i]); break;
+                case "hit": Hit(); break;
                 case "breaker": UnityEngine.Object.FindObjectOfType<BreakerBox>()?.SwitchBreaker(args[++i] == "on"); StubEngine.Step(); break;
                 case "turn": GameBoot.Player.transform.rotation = Quaternion.Euler(0f, Num(args[++i]), 0f); StubEngine.Step(); break;
                 case "leave": GameBoot.Leave(); break;
@@ -75,7 +76,17 @@ static class Program
         return 0;
     }
 
-    static int ArgCount(string step) => step == "move" ? 3 : step == "leave" || step == "day-end" || step == "state" || step == "land" ? 0 : 1;
+    static int ArgCount(string step) => step == "move" ? 3 : step == "leave" || step == "day-end" || step == "state" || step == "land" || step == "hit" ? 0 : 1;
+
+    // The player hits the nearest animatronic with a shovel.
+    static void Hit()
+    {
+        Vector3 at = GameBoot.Player.transform.position;
+        var ai = UnityEngine.Object.FindObjectsOfType<AnimatronicAI>().OrderBy(a => Vector3.Distance(a.transform.position, at)).FirstOrDefault();
+        Console.WriteLine(ai == null ? "nothing to hit" : "hit " + ai.character);
+        ai?.HitEnemy(1, GameBoot.Player, true);
+        StubEngine.Step();
+    }
 
     // The player walks there: in the ship room only while inside the ship's hull.
     static void Move(Vector3 to)
