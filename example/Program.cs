@@ -155,6 +155,11 @@ static class Program
                 var ours = level.Enemies.Where(e => Registry.AllTypes.Contains(e.enemyType)).Select(e => e.enemyType.enemyName + " " + e.rarity).ToList();
                 if (ours.Count > 0) Console.WriteLine(level.PlanetName + " enemies: " + string.Join(", ", ours));
             }
+        if (FrightInterior.Current?.Root != null)
+        {
+            var lights = FrightInterior.Current.Root.GetComponentsInChildren<Light>(true);
+            Console.WriteLine("fright: " + lights.Count(l => l.isActiveAndEnabled) + " of " + lights.Length + " lights on");
+        }
         var played = AudioSource.StubPlayed.Select(p => p.clip).Distinct().ToList();
         if (played.Count > 0) Console.WriteLine("sounds played: " + string.Join(", ", played.Take(16)) + (played.Count > 16 ? ", ..." : ""));
         // LethalLevelLoader, when its assembly was in the plugins folder: is the moon in its level list?

@@ -442,6 +442,8 @@ public static class GameBoot
 
         GameObject breaker = NetPrefab("BreakerBox");
         breaker.AddComponent<BreakerBox>();
+        // The facility's fire alarm sound, a blank placeholder for the game's clip (mods find it by name).
+        AudioClip.Create("FireAlarm", 44100, 1, 44100, false);
         GameObject apparatus = NetPrefab("LungApparatus");
         apparatus.AddComponent<LungProp>();
         GameObject mainInside = EntrancePrefab("EntranceTeleportA", 0);

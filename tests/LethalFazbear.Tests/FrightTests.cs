@@ -154,9 +154,8 @@ namespace LethalFazbear.Tests
         {
             using var files = new SourceFiles.Content().Put(MapPath, FrightMap().Bytes());
             TestHost.NewGame();
-            // The game's fire alarm is loaded (the clip index, kept across worlds, is made afresh to see it).
+            // The game's fire alarm clip is looked up afresh (the clip index is kept across worlds).
             typeof(FnafAudio).GetField("lcClips", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
-            AudioClip.Create("FireAlarm", 100, 1, 44100, false);
             TestHost.LandOnFazbear();
             var f = FrightInterior.Current;
             var me = GameBoot.Player;
