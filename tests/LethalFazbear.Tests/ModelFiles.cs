@@ -140,10 +140,7 @@ namespace LethalFazbear.Tests
             Set(sm, "loaded", false); Set(sm, "goldSkin", -1); Set(sm, "goldTint", false);
             Clear(sm, "cache"); Clear(sm, "skinOf"); Clear(sm, "animOf");
             ((HashSet<CharacterId>)sm.GetField("direct", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
-            if (!fs) return;
-            Set(sm, "fsReady", false);
-            Set(typeof(SourceFS), "ready", false); Clear(typeof(SourceFS), "packed");
-            ((IList)typeof(SourceFS).GetField("dirs", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+            if (fs) TestHost.ForgetSourceContent();
         }
     }
 }

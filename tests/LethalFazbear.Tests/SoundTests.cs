@@ -53,10 +53,7 @@ namespace LethalFazbear.Tests
                 p.GetType().GetField("searched").SetValue(p, false);
                 p.GetType().GetField("dir").SetValue(p, null);
             }
-            Field(typeof(SourceModels), "fsReady", false);
-            Field(typeof(SourceFS), "ready", false);
-            ((IList)Field(typeof(SourceFS), "dirs")).Clear();
-            ((IDictionary)Field(typeof(SourceFS), "packed")).Clear();
+            TestHost.ForgetSourceContent();
         }
 
         // Lays out the player's folders through `setup`, starts a new game (which loads the sounds at

@@ -65,6 +65,16 @@ namespace LethalFazbear.Tests
             Assert.True(GameBoot.Land(), "the ship did not land");
         }
 
+        /// <summary>Puts the Source file system back to "not mounted", so the next InitFS mounts what is on disk now.</summary>
+        public static void ForgetSourceContent()
+        {
+            const System.Reflection.BindingFlags f = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+            typeof(SourceModels).GetField("fsReady", f).SetValue(null, false);
+            typeof(SourceFS).GetField("ready", f).SetValue(null, false);
+            ((System.Collections.IList)typeof(SourceFS).GetField("dirs", f).GetValue(null)).Clear();
+            ((System.Collections.IDictionary)typeof(SourceFS).GetField("packed", f).GetValue(null)).Clear();
+        }
+
         public static bool Logged(string part) => ManualLogSource.StubLines.Any(l => l.Contains(part));
     }
 }
