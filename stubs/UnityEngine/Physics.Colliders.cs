@@ -46,6 +46,17 @@ namespace UnityEngine
         Matrix4x4 m_CacheMatrix;
         int m_CacheVer = -1;
         internal int m_ShapeVer;
+        internal bool m_Fit;
+
+        // A shape added to an object with a mesh fits itself to that mesh once, as in the engine, unless it was set
+        // first: the mesh to fit to, or null.
+        internal Mesh FitMesh()
+        {
+            if (m_Fit) return null;
+            m_Fit = true; m_ShapeVer++;
+            var mf = m_GameObject.GetComponent<MeshFilter>();
+            return mf != null ? mf.sharedMesh : null;
+        }
         internal void Prepare()
         {
             var m = transform.localToWorldMatrix;
@@ -74,7 +85,6 @@ namespace UnityEngine
     public class BoxCollider : Collider
     {
         Vector3 m_Center, m_Size = Vector3.one;
-        bool m_Fit;
         internal Obb m_Box;
 
         public Vector3 center { get => m_Center; set { m_Center = value; m_Fit = true; m_ShapeVer++; } }
@@ -83,10 +93,8 @@ namespace UnityEngine
         // A box added to an object with a mesh takes the mesh's bounds, as in the engine.
         void Awake()
         {
-            if (m_Fit) return;
-            m_Fit = true; m_ShapeVer++;
-            var mf = m_GameObject.GetComponent<MeshFilter>();
-            if (mf != null && mf.sharedMesh != null) { var b = mf.sharedMesh.bounds; m_Center = b.center; m_Size = b.size; }
+            var mesh = FitMesh();
+            if (mesh != null) { var b = mesh.bounds; m_Center = b.center; m_Size = b.size; }
         }
 
         internal override void Build(Matrix4x4 m) { m_Box = Obb.From(m, m_Center, m_Size); m_World = m_Box.Aabb(); }
@@ -102,7 +110,6 @@ namespace UnityEngine
     public class SphereCollider : Collider
     {
         Vector3 m_Center; float m_Radius = 0.5f;
-        bool m_Fit;
         internal Vector3 m_C; internal float m_R;
 
         public Vector3 center { get => m_Center; set { m_Center = value; m_Fit = true; m_ShapeVer++; } }
@@ -110,10 +117,8 @@ namespace UnityEngine
 
         void Awake()
         {
-            if (m_Fit) return;
-            m_Fit = true; m_ShapeVer++;
-            var mf = m_GameObject.GetComponent<MeshFilter>();
-            if (mf != null && mf.sharedMesh != null) { var b = mf.sharedMesh.bounds; m_Center = b.center; m_Radius = Mathf.Max(b.extents.x, Mathf.Max(b.extents.y, b.extents.z)); }
+            var mesh = FitMesh();
+            if (mesh != null) { var b = mesh.bounds; m_Center = b.center; m_Radius = Mathf.Max(b.extents.x, Mathf.Max(b.extents.y, b.extents.z)); }
         }
 
         internal override void Build(Matrix4x4 m)
@@ -134,7 +139,6 @@ namespace UnityEngine
     public class CapsuleCollider : Collider
     {
         Vector3 m_Center; float m_Radius = 0.5f, m_Height = 2f; int m_Direction = 1;
-        bool m_Fit;
         internal Vector3 m_A, m_B; internal float m_R;
 
         public Vector3 center { get => m_Center; set { m_Center = value; m_Fit = true; m_ShapeVer++; } }
@@ -144,12 +148,10 @@ namespace UnityEngine
 
         void Awake()
         {
-            if (m_Fit) return;
-            m_Fit = true; m_ShapeVer++;
-            var mf = m_GameObject.GetComponent<MeshFilter>();
-            if (mf != null && mf.sharedMesh != null)
+            var mesh = FitMesh();
+            if (mesh != null)
             {
-                var b = mf.sharedMesh.bounds;
+                var b = mesh.bounds;
                 m_Center = b.center; m_Height = b.size.y; m_Radius = Mathf.Max(b.extents.x, b.extents.z);
             }
         }
@@ -185,7 +187,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         Mesh m_Mesh;
-        bool m_Fit;
         TriTree m_Tree;                       // replaced, never changed, when the mesh or pose changes
         Mesh m_TreeMesh; int m_TreeVerts = -1; Matrix4x4 m_TreeMatrix;
 
@@ -195,10 +196,8 @@ namespace UnityEngine
         // A mesh collider added next to a MeshFilter takes its mesh, as in the engine.
         void Awake()
         {
-            if (m_Fit) return;
-            m_Fit = true; m_ShapeVer++;
-            var mf = m_GameObject.GetComponent<MeshFilter>();
-            if (mf != null) m_Mesh = mf.sharedMesh;
+            var mesh = FitMesh();
+            if (mesh != null) m_Mesh = mesh;
         }
 
         internal override void Build(Matrix4x4 m)
