@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using BepInEx;
@@ -472,6 +473,8 @@ namespace LethalFazbear
                     var part = new Part { bodypart = bpName, name = (bpName + " " + name).ToLowerInvariant(), mats = new int[Math.Max(0, nmesh)] };
                     part.eyes = part.name.Contains("glow") || part.name.Contains("black");
                     m.parts.Add(part);
+                    // Of each body part, the first submodel that is not an eye variant is the one shown, blank or not.
+                    if (!part.eyes && !anyShown) anyShown = part.shown = true;
                     if (count <= 0 || nmesh <= 0) continue;
 
                     var off = new int[nmesh]; var nv = new int[nmesh];
@@ -526,8 +529,6 @@ namespace LethalFazbear
                     mesh.RecalculateBounds();
                     mesh.RecalculateTangents();
                     part.mesh = mesh;
-                    // Of each body part, the first submodel that is not an eye variant is the one shown.
-                    if (!part.eyes && !anyShown) anyShown = part.shown = true;
                 }
             }
         }
@@ -535,7 +536,8 @@ namespace LethalFazbear
         /// <summary>
         /// Triangles of one .vtx model at LOD 0, a list per mesh, as model vertex indices. Strip
         /// groups are gs bytes and strips ss bytes (25/27, or 33/35 from compilers that add
-        /// topology fields); a wrong guess shows up as an index out of range and throws.
+        /// topology fields); a wrong guess shows up as strips that don't add up to their group's
+        /// indices, or as an index out of range, and throws.
         /// </summary>
         private static List<int>[] Triangles(byte[] x, int bp, int model, int[] meshOff, int[] meshVerts, int gs, int ss)
         {
@@ -562,6 +564,7 @@ namespace LethalFazbear
                     void Tri(int a, int b, int c) { if (a != b && b != c && a != c) { res[j].Add(a); res[j].Add(b); res[j].Add(c); } }
                     if (ns <= 0)
                         for (int k = 0; k + 2 < ni; k += 3) Tri(V(k), V(k + 1), V(k + 2));
+                    if (ns > 0 && Enumerable.Range(0, ns).Sum(s => I(x, so + s * ss)) != ni) throw new InvalidDataException("strips do not cover their strip group");
                     for (int s = 0; s < ns; s++)
                     {
                         int st = so + s * ss, n = I(x, st), f = I(x, st + 4);

@@ -10,7 +10,9 @@ namespace LethalFazbear.Tests
     // A minimal Source studio model written in code: .mdl (v48), .vvd (v4) and .dx90.vtx (v7). A box (8 corners,
     // 12 triangles) whose lower half is weighted to the first bone and upper half to the last; one texture; one
     // local animation "idle" of 4 frames at 10 fps that turns the last bone about Source z by 0, Turn, 2 Turn, and
-    // holds 2 Turn (3 run-length values stored for 4 frames). Bones have no bind rotation.
+    // holds 2 Turn (3 run-length values stored for 4 frames). Bones have no bind rotation. blankFirst: the body part
+    // holds a blank submodel before the box; twoStrips: the .vtx has the newer layout (33-byte strip group and 35-byte
+    // strip headers) with the box's triangles in two strips.
     internal static class ModelFiles
     {
         public struct Bone { public string name; public int parent; public float x, y, z; }   // position: Source inches, parent-relative
@@ -20,10 +22,10 @@ namespace LethalFazbear.Tests
         const int Sum = 0x7E57;
 
         // The three files of `rel` (a path without extension) as (path, bytes).
-        public static (string path, byte[] data)[] Model(string rel, Bone[] bones = null)
+        public static (string path, byte[] data)[] Model(string rel, Bone[] bones = null, bool blankFirst = false, bool twoStrips = false)
         {
             bones ??= Pill;
-            return new[] { (rel + ".mdl", Mdl(rel + ".mdl", bones)), (rel + ".vvd", Vvd(bones.Length)), (rel + ".dx90.vtx", Vtx()) };
+            return new[] { (rel + ".mdl", Mdl(rel + ".mdl", bones, blankFirst)), (rel + ".vvd", Vvd(bones.Length)), (rel + ".dx90.vtx", Vtx(blankFirst, twoStrips)) };
         }
 
         public static SourceFiles.Content Put(this SourceFiles.Content c, (string path, byte[] data)[] files)
@@ -48,7 +50,7 @@ namespace LethalFazbear.Tests
         static bool Top(int corner) => (corner & 4) != 0;
         static (float x, float y, float z) Corner(int i) => ((i & 1) != 0 ? 10 : -10, (i & 2) != 0 ? 10 : -10, (i & 4) != 0 ? 70 : 0);
 
-        static byte[] Mdl(string name, Bone[] bones)
+        static byte[] Mdl(string name, Bone[] bones, bool blankFirst)
         {
             var m = new Buf().Pad(408);
             var strings = new List<(int field, int rel, string s)>();
@@ -79,10 +81,11 @@ namespace LethalFazbear.Tests
             m.b.Add((byte)(n - 1)); m.b.Add(0x08); m.S(0);
             m.S(0); m.S(0); m.S(6);
             m.b.Add(3); m.b.Add(4); m.S(0); m.S(200); m.S(400);
-            // One body part, one submodel, one mesh of 8 vertices.
+            // One body part, one submodel (after the blank one), one mesh of 8 vertices.
             m.Set(232, 1); m.Set(236, m.Pos);
             int bp = m.Pos; m.Pad(16);
-            strings.Add((bp, bp, "body")); m.Set(bp + 4, 1); m.Set(bp + 8, 1); m.Set(bp + 12, m.Pos - bp);
+            strings.Add((bp, bp, "body")); m.Set(bp + 4, blankFirst ? 2 : 1); m.Set(bp + 8, 1); m.Set(bp + 12, m.Pos - bp);
+            if (blankFirst) m.Pad(148);
             int mo = m.Pos; m.Pad(148);
             for (int i = 0; i < 3; i++) m.b[mo + i] = (byte)"box"[i];
             m.Set(mo + 72, 1); m.Set(mo + 76, m.Pos - mo); m.Set(mo + 80, 8);
@@ -112,17 +115,24 @@ namespace LethalFazbear.Tests
             return v.b.ToArray();
         }
 
-        static byte[] Vtx()
+        static byte[] Vtx(bool blankFirst, bool twoStrips)
         {
             int[] quads = { 0, 2, 6, 4, 1, 5, 7, 3, 0, 4, 5, 1, 2, 3, 7, 6, 0, 1, 3, 2, 4, 6, 7, 5 };
             var x = new Buf();
             x.I(7); x.I(24); x.S(3); x.S(9); x.I(3); x.I(Sum); x.I(1); x.I(0); x.I(1); x.I(36);
-            x.I(1); x.I(8);              // body part: 1 model
+            x.I(blankFirst ? 2 : 1); x.I(8);               // body part: 1 model, after the blank one's
+            if (blankFirst) { x.I(0); x.I(0); }
             x.I(1); x.I(8);              // model: 1 LOD
             x.I(1); x.I(12); x.F(0);     // LOD: 1 mesh
-            x.I(1); x.I(9); x.b.Add(0);  // mesh: 1 strip group, no strips: an indexed triangle list
-            int g = x.Pos; x.Pad(25);
-            x.Set(g, 8); x.Set(g + 4, x.Pos - g);
+            x.I(1); x.I(9); x.b.Add(0);  // mesh: 1 strip group, no strips (an indexed triangle list) or two triangle-list strips
+            int g = x.Pos; x.Pad(twoStrips ? 33 : 25);
+            x.Set(g, 8);
+            if (twoStrips)
+            {
+                x.Set(g + 16, 2); x.Set(g + 20, x.Pos - g);
+                for (int s = 0; s < 2; s++) { int st = x.Pos; x.Pad(35); x.Set(st, 18); x.Set(st + 4, 18 * s); x.b[st + 18] = 1; }
+            }
+            x.Set(g + 4, x.Pos - g);
             for (int i = 0; i < 8; i++) { x.b.Add(0); x.b.Add(1); x.b.Add(2); x.b.Add(1); x.S(i); x.Pad(3); }
             x.Set(g + 8, 36); x.Set(g + 12, x.Pos - g);
             for (int q = 0; q < 24; q += 4) foreach (int k in new[] { 0, 1, 2, 0, 2, 3 }) x.S(quads[q + k]);

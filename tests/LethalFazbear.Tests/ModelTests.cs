@@ -166,6 +166,31 @@ namespace LethalFazbear.Tests
             }
         }
 
+        // Of a body part {blank, box}, the blank first submodel is the one shown and the box stays hidden.
+        [Fact]
+        public void BlankFirstSubmodelIsTheShownOne()
+        {
+            using var files = new SourceFiles.Content().Put(ModelFiles.Model("models/t6/bowtie", blankFirst: true));
+            WithSettings(() =>
+            {
+                ModelFiles.Relaunch(false);
+                var parts = SourceModels.Prop("models/t6/bowtie.mdl").parts;
+                Assert.Equal(new[] { (true, false), (false, true) }, parts.Select(p => (p.shown, p.mesh != null)));
+            });
+        }
+
+        // A .vtx in the newer layout (33/35-byte headers) whose strip group holds two strips: both strips' triangles.
+        [Fact]
+        public void NewerVtxLayoutReadsEveryStrip()
+        {
+            using var files = new SourceFiles.Content().Put(ModelFiles.Model("models/t6/strips", twoStrips: true));
+            WithSettings(() =>
+            {
+                ModelFiles.Relaunch(false);
+                Assert.Equal(36, SourceModels.Prop("models/t6/strips.mdl").parts.Single().mesh.triangles.Length);
+            });
+        }
+
         // The bind pose's front (across the shoulders) is turned onto +Z in quarter turns; no shoulders: no turn.
         [Fact]
         public void FacingFixTurnsTheFrontOntoPlusZ()
