@@ -1276,6 +1276,7 @@ namespace LethalFazbear
                 ?? Door(Root.InverseTransformPoint(MapW(new Vector3(100, 2032, 0))),
                         Root.InverseTransformDirection(MapRoot.TransformDirection(SourceMap.ConvDir(new Vector3(-1, 0, 0)))).normalized,
                         "exit", "EXIT", null, true);
+            ClearDoorway(MainDoor);   // players come out of this door
             // FireDoor takes MainDoor's normal and is placed 80 below it.
             FireDoor = new DoorAnchor { pos = MainDoor.pos + Vector3.down * 80f, normal = MainDoor.normal };
 

@@ -43,9 +43,9 @@ namespace LethalFazbear
             GameObject Box(Vector3 from, Vector3 to, Material mat)
             {
                 GameObject part = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                // Each part's own collider is removed so the only collision is the optional single
-                // box added at the end.
-                Object.Destroy(part.GetComponent<Collider>());
+                // Each part's own collider is removed at once (the doorways are measured in this
+                // frame), so the only collision is the optional single box added at the end.
+                Object.DestroyImmediate(part.GetComponent<Collider>());
                 part.layer = layer;
                 part.transform.SetParent(root, false);
                 // The centre passes through Conv and the size through ConvDir with 0.0254 scaling
@@ -65,7 +65,7 @@ namespace LethalFazbear
             GameObject Can(Vector3 from, Vector3 to, Material mat)
             {
                 GameObject part = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
-                Object.Destroy(part.GetComponent<Collider>());
+                Object.DestroyImmediate(part.GetComponent<Collider>());
                 part.layer = layer;
                 part.transform.SetParent(root, false);
                 part.transform.localPosition = SourceMap.Conv((from + to) * 0.5f);

@@ -109,6 +109,27 @@ namespace LethalFazbear.Tests
             Assert.True(Vector3.Distance(landing.position, pz.MapW(new V(-80, -1150, 0))) < 0.01f);
         }
 
+        // Stand-in props keep no collider of their own while the doorways are measured: a non-solid door leaf in
+        // door06b's opening leaves it a security door. A crate in front of the exit, where players come out, is moved.
+        [Fact]
+        public void PropsLeaveTheDoorwaysMeasurableAndTheExitClear()
+        {
+            string k = "doorways" + ++maps;
+            var m = PizzeriaMap(0, k);
+            m.Box(new V(-644, 1196, 0), new V(-580, 1204, 120), $"test/{k}wall");
+            m.Box(new V(-540, 1196, 0), new V(-476, 1204, 120), $"test/{k}wall");
+            m.Entity("classname", "func_door_rotating", "targetname", "door06b", "model", "*" + m.Model(new V(0, -2, 0), new V(40, 2, 96)), "origin", "-580 1200 0");
+            m.Entity("classname", "prop_dynamic", "model", "models/props_c17/door01_left.mdl", "origin", "-580 1200 54", "solid", "0");
+            m.Prop("models/props_junk/wood_crate001a.mdl", new V(170, 2032, 20));
+            using var files = new SourceFiles.Content().Put(MapPath, m.Bytes());
+            TestHost.NewGame();
+            TestHost.LandOnFazbear();
+            Assert.True(TestHost.Logged("Office security doors: 2"));
+            Assert.True(TestHost.Logged("Map doors: 1"));
+            Assert.False(PizzeriaBuilder.Current.MapRoot.Find("Props/wood_crate001a (stand-in)").gameObject.activeSelf);
+            Assert.True(TestHost.Logged("Fazbear: moved 1 props out of a doorway."));
+        }
+
         // A map that throws part-way (its static-prop lump, the last bytes of the file, cut short: the BSP meshes are
         // built, then reading the props fails) gives the same built-in pizzeria as no map at all, and nothing of the map.
         [Fact]
