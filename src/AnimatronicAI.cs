@@ -1196,7 +1196,7 @@ internal class AnimatronicAI : EnemyAI {
             if (potsLoop == null && FnafAudio.Get("clang") != null) {
                 if (Time.time > nextClang) {
                     nextClang = Time.time + Random.Range(0.25f, 0.9f);
-                    loopSource.PlayOneShot(FnafAudio.Get("clang"), Plugin.Volume.Value * Random.Range(0.6f, 1f));
+                    creatureSFX?.PlayOneShot(FnafAudio.Get("clang"), Plugin.Volume.Value * Random.Range(0.6f, 1f));
                 }
             } else { want = potsLoop ?? Sfx.PotsAndPans(); vol *= 0.9f; }
         }

@@ -818,6 +818,7 @@ internal static class DevMode
         yield return Shot(me, new Vector3(15, 0.1f, 6), 0, 0, "10_lobby");
         yield return Shot(me, new Vector3(5, 0.1f, 12), 180, 0, "11_dining_back");
 
+        ForceNight = true;
         foreach (AnimatronicAI a in AnimatronicAI.Active)
             a.DevActivate();
         for (int i = 0; i < 14; i++)

@@ -58,6 +58,6 @@ namespace LethalFazbear
         Lunge = 5,
         Offline = 6,
         Hide = 7,
-        LeanCorner = 8,
+        LeanCorner = Perform,   // the stage and kitchen pose: one pose under two names
     }
 }

@@ -90,6 +90,19 @@ namespace LethalFazbear.Tests
             });
         }
 
+        // Dormant on the stage, the band performs: Freddy holds the stage arm pose while he sings.
+        [Fact]
+        public void TheBandPerformsOnTheStage()
+        {
+            OnFazbear(1f, 0f, new[] { CharacterId.Freddy }, () =>
+            {
+                var rig = Ai(CharacterId.Freddy).rig;
+                Assert.True(rig.singing);
+                Assert.Equal(Pose.Perform, rig.pose);
+                Assert.True(Quaternion.Angle(rig.shoulderR.localRotation, Quaternion.Euler(-80f, 0f, -18f)) < 0.5f, "no stage arm pose");
+            });
+        }
+
         [Fact]
         public void FreddyOnlyMovesUnwatchedThenPlaysTheMusicBoxAndLunges()
         {

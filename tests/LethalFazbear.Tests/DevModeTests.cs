@@ -119,13 +119,15 @@ namespace LethalFazbear.Tests
             Assert.Contains("Dev: Animatronics activated", output);
 
             root = Root("tour");
-            output = Host(root, "--dev run 20", ("lethalfazbear.tour", Empty));
+            output = Host(root, "--dev run 36", ("lethalfazbear.tour", Empty));
             Assert.Contains("[dev] landing on 87-Fazbear", output);
             foreach (string shot in new[] { "01_lot", "02_ship", "03_dining_stage" })
             {
                 Assert.Contains("[dev] shot " + shot, output);
                 Assert.True(File.Exists(Path.Combine(root, "fazbear_shots", shot + ".png")), shot);
             }
+            // Before 12 AM the tour's "active" shots still show the band woken, as the tour forces the night.
+            Assert.Matches(@"\[dev\] shot 20_active_00[\s\S]*\[dev\] Bonnie: state [1-9]", output);
         }
 
         // Without the dev file nothing of that happens but Ctrl+F12 / Ctrl+F11; the clean file keeps the player's own

@@ -131,6 +131,34 @@ namespace LethalFazbear.Tests
             finally { Restore(); }
         }
 
+        // With a clang file and no pots loop, Chica stopped in the kitchen at night bangs single clangs, each heard out.
+        [Fact]
+        public void ChicasClangsInTheKitchenAreNotCutOff()
+        {
+            TestHost.Load();
+            float aggression = Plugin.Aggression.Value, delay = Plugin.ActivationDelay.Value;
+            try
+            {
+                Plugin.Aggression.Value = 8f;
+                Plugin.ActivationDelay.Value = 0f;
+                NewGameWithSounds(() => Wav(Path.Combine(CustomDir, "clang.wav"), 0.5f));
+                TestHost.LandOnFazbear();
+                var chica = Object.FindObjectsOfType<AnimatronicAI>().First(a => a.character == CharacterId.Chica);
+                foreach (var ai in Object.FindObjectsOfType<AnimatronicAI>()) if (ai != chica) Object.Destroy(ai.gameObject);
+                GameBoot.Clock.currentDayTime = GameBoot.Clock.totalTime * 0.3f;
+                Assert.True(StubEngine.RunUntil(() => chica.currentBehaviourStateIndex == AnimatronicAI.SSpecial1, 120f), "Chica never stopped in the kitchen");
+                Assert.True(StubEngine.RunUntil(() => AudioSource.StubPlayed.Any(p => p.clip == "Custom clang.wav"), 2f), "no clang");
+                string source = AudioSource.StubPlayed.Last(p => p.clip == "Custom clang.wav").source;
+                Assert.True(chica.GetComponentsInChildren<AudioSource>().First(a => a.gameObject.name == source).isPlaying, "the clang was cut off");
+            }
+            finally
+            {
+                Plugin.Aggression.Value = aggression;
+                Plugin.ActivationDelay.Value = delay;
+                Restore();
+            }
+        }
+
         // ------------------------------------------------------------------ rules
 
         [Fact]
