@@ -53,8 +53,9 @@ namespace LethalFazbear
                                 Plugin.Volume.Value * 0.8f);
             if (hum != null)
             {
-                AudioClip want = FnafAudio.Lethal("UVLightHum");
-                // Switches to the game's hum once it becomes available.
+                AudioClip want = FnafAudio.Get("buzz");
+                // Switches to the buzz slot's sound (the player's file, else the game's hum) once
+                // there is one.
                 if (want != null && hum.clip != want) hum.clip = want;
                 if (light) hum.Play(); else hum.Stop();
             }

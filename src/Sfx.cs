@@ -306,7 +306,7 @@ namespace LethalFazbear
             return 0;
         }, true, 0.95f);
 
-        public static AudioClip MusicBox() => Make("musicbox", 13f, d =>
+        public static AudioClip MusicBox() => Make("musicbox", 16.7f, d =>
         {
             // 112 bpm, one octave up.
             float[,] notes =
@@ -327,8 +327,8 @@ namespace LethalFazbear
                 // offset of 12 gives 1046.5 Hz.
                 float f = 523.25f * Mathf.Pow(2f, (notes[n, 0] - 12f) / 12f) * 2f;
                 int start = (int)(t0 * Rate);
-                // Clamps each note to what is left of the buffer; the cue is 13 s long so that the
-                // last note fits.
+                // Clamps each note to what is left of the buffer; the cue is 16.7 s long so that the
+                // last note (from 15.1 s, 28 beats after the lead-in) fits with its 1.6 s decay.
                 int len = Math.Min(d.Length - start, (int)(1.6f * Rate));
                 for (int i = 0; i < len; i++)
                 {

@@ -159,6 +159,21 @@ namespace LethalFazbear.Tests
             }
         }
 
+        // A buzz file of the player's is the office door's hall-light hum.
+        [Fact]
+        public void ABuzzFileIsTheHallLightsHum()
+        {
+            try
+            {
+                NewGameWithSounds(() => Wav(Path.Combine(CustomDir, "buzz.wav"), 0.5f));
+                var door = OfficeDoor.Build(new GameObject("Office").transform,
+                    new Doorways.Fit { pos = Vector3.zero, along = Vector3.right, width = 2f, height = 2.5f }, Vector3.forward * 3f, 8, 0);
+                OfficeDoor.Apply(0, 2);
+                Assert.Contains(door.GetComponentsInChildren<AudioSource>(), s => s.isPlaying && s.loop && s.clip.name == "Custom buzz.wav");
+            }
+            finally { Restore(); }
+        }
+
         // ------------------------------------------------------------------ rules
 
         [Fact]
@@ -245,13 +260,14 @@ namespace LethalFazbear.Tests
             finally { Restore(); }
         }
 
+        // Each at its full length; the music box's last note starts at 15.1 s and decays for 1.6 s.
         [Fact]
         public void EveryFallbackSoundIsAnAudibleMonoClipAt44kOfItsFullLength()
         {
             var gens = new (Func<AudioClip> make, float seconds)[]
             {
                 (() => Sfx.Scream(1, 330f), 1.6f), (() => Sfx.Step(0), 0.45f), (Sfx.Shutdown, 1.6f), (Sfx.Ding, 2.2f),
-                (Sfx.Boot, 1.4f), (Sfx.Chimes, 9f), (Sfx.Servo, 0.32f), (Sfx.Laugh, 2.2f), (Sfx.MusicBox, 13f),
+                (Sfx.Boot, 1.4f), (Sfx.Chimes, 9f), (Sfx.Servo, 0.32f), (Sfx.Laugh, 2.2f), (Sfx.MusicBox, 16.7f),
                 (Sfx.PotsAndPans, 4f), (Sfx.Static, 1.4f), (Sfx.Drone, 6f), (() => Sfx.Moan(1, 70f), 1.8f), (Sfx.Hum, 4f),
                 (Sfx.Curtain, 0.9f), (Sfx.DoorSlam, 1.1f), (Sfx.DoorOpen, 0.7f), (Sfx.Click, 0.12f), (Sfx.LightHum, 2f),
                 (Sfx.RunBang, 0.6f),
