@@ -88,12 +88,10 @@ static class Program
         StubEngine.Step();
     }
 
-    // The player walks there: in the ship room only while inside the ship's hull.
+    // The player walks there.
     static void Move(Vector3 to)
     {
         GameBoot.Player.transform.position = to;
-        var hull = GameObject.Find("ShipInside")?.GetComponent<Collider>();
-        GameBoot.Player.isInHangarShipRoom = hull != null && hull.bounds.Contains(to);
         StubEngine.Step();
     }
 

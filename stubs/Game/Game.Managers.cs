@@ -50,7 +50,12 @@ public class TimeOfDay : NetworkBehaviour
         float speed = globalTimeSpeedMultiplier * (currentLevel != null ? currentLevel.DaySpeedMultiplier : 1f);
         currentDayTime = Mathf.Clamp(currentDayTime + Time.deltaTime * speed, 0f, totalTime);
         normalizedTimeOfDay = currentDayTime / totalTime;
-        hour = (int)(normalizedTimeOfDay * numberOfHours);
+        int now = (int)(normalizedTimeOfDay * numberOfHours);
+        if (now != hour)
+        {
+            hour = now;
+            if (IsServer && RoundManager.Instance != null) RoundManager.Instance.AdvanceHourAndSpawnNewBatchOfEnemies();
+        }
         if (HUDManager.Instance != null) HUDManager.Instance.SetClock(normalizedTimeOfDay, numberOfHours);
         if (currentDayTime >= totalTime && StartOfRound.Instance != null && StartOfRound.Instance.shipHasLanded)
         {

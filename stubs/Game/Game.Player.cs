@@ -1,5 +1,6 @@
 // Stand-in for the game's player controller GameNetcodeStuff.PlayerControllerB (Assembly-CSharp) and CauseOfDeath:
-// the fields the plug-in reads, teleporting, crouching, fear, line of sight, damage and death with plain bodies.
+// the fields the plug-in reads (the ship-room flag kept current), teleporting, crouching, fear, line of sight, damage
+// and death with plain bodies.
 using System.Runtime.CompilerServices;
 using Unity.Netcode;
 using UnityEngine;
@@ -37,6 +38,13 @@ namespace GameNetcodeStuff
         public bool takingFallDamage;
         private float cameraUp;
         private int interactableObjectsMask = 832;
+
+        // The game keeps the ship-room flag current from where the player stands.
+        private void Update()
+        {
+            Collider room = StartOfRound.Instance != null ? StartOfRound.Instance.shipInnerRoomBounds : null;
+            isInHangarShipRoom = room != null && room.bounds.Contains(transform.position);
+        }
 
         public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f, bool allowInteractTrigger = false, bool enableController = true)
         {

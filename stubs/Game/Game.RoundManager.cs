@@ -1,5 +1,6 @@
 // Stand-in for the game's RoundManager (Assembly-CSharp): loads a level, generates the interior through DunGen,
-// spawns the synced props, scrap, hazards and enemies, and clears them at the round's end. Plain bodies, game order.
+// spawns the synced props, scrap, hazards and enemies (inside ones from the vents, as the hours go by), and clears
+// them at the round's end. Plain bodies, game order.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using DunGen;
@@ -18,6 +19,8 @@ public class RoundManager : NetworkBehaviour
     public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
     public GameObject[] insideAINodes = new GameObject[0];
     public GameObject[] outsideAINodes = new GameObject[0];
+    public EnemyVent[] allEnemyVents = new EnemyVent[0];
+    public float currentEnemyPower;
     public bool dungeonCompletedGenerating;
     public bool dungeonFinishedGeneratingForAllPlayers;
     public int numberOfEnemiesInScene;
@@ -41,6 +44,7 @@ public class RoundManager : NetworkBehaviour
         LevelRandom = new System.Random(randomSeed);
         AnomalyRandom = new System.Random(randomSeed + 5);
         EnemySpawnRandom = new System.Random(randomSeed + 40);
+        currentEnemyPower = 0f;
         mapPropsContainer = FindContainer();
         GenerateNewFloor();
     }
@@ -81,6 +85,7 @@ public class RoundManager : NetworkBehaviour
     {
         insideAINodes = FindTagged("AINode");
         GetOutsideAINodes();
+        allEnemyVents = Object.FindObjectsOfType<EnemyVent>();
         dungeonCompletedGenerating = true;
         FinishGeneratingNewLevelClientRpc();
     }
@@ -181,6 +186,51 @@ public class RoundManager : NetworkBehaviour
         }
     }
 
+    // The clock's hour went on (TimeOfDay): each free vent gets an inside enemy from currentLevel.Enemies, picked by
+    // rarity among the types that the level's power budget and their max count still allow, to come out within the hour.
+    public void AdvanceHourAndSpawnNewBatchOfEnemies()
+    {
+        if (!IsServer || currentLevel == null || !dungeonFinishedGeneratingForAllPlayers) return;
+        TimeOfDay tod = TimeOfDay.Instance;
+        foreach (EnemyVent vent in allEnemyVents)
+        {
+            if (vent == null || vent.occupied) continue;
+            var fit = new List<SpawnableEnemyWithRarity>();
+            int total = 0;
+            foreach (SpawnableEnemyWithRarity e in currentLevel.Enemies)
+            {
+                EnemyType t = e?.enemyType;
+                if (t == null || e.rarity <= 0 || currentEnemyPower + t.PowerLevel > currentLevel.maxEnemyPowerCount) continue;
+                int waiting = System.Array.FindAll(allEnemyVents, v => v != null && v.occupied && v.enemyType == t).Length;
+                if (t.numberSpawned + waiting >= t.MaxCount) continue;
+                fit.Add(e);
+                total += e.rarity;
+            }
+            if (total == 0) return;
+            int roll = EnemySpawnRandom.Next(total);
+            SpawnableEnemyWithRarity pick = fit.Find(e => (roll -= e.rarity) < 0);
+            vent.enemyType = pick.enemyType;
+            vent.spawnTime = tod.currentDayTime + (float)EnemySpawnRandom.NextDouble() * tod.lengthOfHours;
+            vent.occupied = true;
+            currentEnemyPower += pick.enemyType.PowerLevel;
+        }
+    }
+
+    // A vent's enemy comes out once the clock reaches its spawn time.
+    private void Update()
+    {
+        if (!IsServer || TimeOfDay.Instance == null) return;
+        foreach (EnemyVent vent in allEnemyVents)
+            if (vent != null && vent.occupied && TimeOfDay.Instance.currentDayTime >= vent.spawnTime) SpawnEnemyFromVent(vent);
+    }
+
+    public void SpawnEnemyFromVent(EnemyVent vent)
+    {
+        vent.occupied = false;
+        Vector3 at = vent.floorNode != null ? vent.floorNode.position : vent.transform.position;
+        SpawnEnemyGameObject(at, vent.transform.eulerAngles.y, -1, vent.enemyType);
+    }
+
     // enemyNumber: an index into currentLevel.Enemies (-1 a random one, -2 daytime, -3 outside) unless enemyType is given.
     public NetworkObjectReference SpawnEnemyGameObject(Vector3 spawnPosition, float yRot, int enemyNumber, EnemyType enemyType = null)
     {
@@ -227,6 +277,7 @@ public class RoundManager : NetworkBehaviour
         dungeonFinishedGeneratingForAllPlayers = false;
         insideAINodes = new GameObject[0];
         outsideAINodes = new GameObject[0];
+        allEnemyVents = new EnemyVent[0];
         numberOfEnemiesInScene = 0;
         dungeonGenerator = null;
         mapPropsContainer = null;

@@ -35,6 +35,7 @@ public class StartOfRound : NetworkBehaviour
     public bool hangarDoorsClosed;
     public Transform shipLandingPosition;
     public Transform elevatorTransform;
+    public Collider shipInnerRoomBounds;
     public AllItemsList allItemsList;
 
     public int collidersAndRoomMask = 2304;

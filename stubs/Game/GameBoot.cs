@@ -193,6 +193,7 @@ public static class GameBoot
         Round.levels = levels.ToArray();
         Round.shipLandingPosition = landing.transform;
         Round.elevatorTransform = ship.transform;
+        Round.shipInnerRoomBounds = hullBox;
         Round.allItemsList = MakeItems();
 
         var rmGo = new GameObject("RoundManager");
@@ -238,7 +239,6 @@ public static class GameBoot
         eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
         Player.gameplayCamera = eye.AddComponent<Camera>();
         Player.playerEye = eye.transform;
-        Player.isInHangarShipRoom = true;
         Round.allPlayerScripts = new[] { Player };
         Round.allPlayerObjects = new[] { playerGo };
         Round.localPlayerController = Player;

@@ -46,11 +46,7 @@ namespace LethalFazbear.Tests
         static void Night() => GameBoot.Clock.currentDayTime = GameBoot.Clock.totalTime * 0.3f;
 
         // The player steps off the ship and stands at pos facing yaw (degrees, 0 = +z).
-        static void Stand(Vector3 pos, float yaw)
-        {
-            Me.isInHangarShipRoom = false;
-            Me.TeleportPlayer(pos, true, yaw);
-        }
+        static void Stand(Vector3 pos, float yaw) => Me.TeleportPlayer(pos, true, yaw);
 
         static float YawTo(Vector3 from, Vector3 to) => Mathf.Atan2(to.x - from.x, to.z - from.z) * Mathf.Rad2Deg;
         static bool Until(Func<bool> cond, float seconds) => StubEngine.RunUntil(cond, seconds);

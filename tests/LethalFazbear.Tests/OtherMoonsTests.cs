@@ -32,17 +32,17 @@ namespace LethalFazbear.Tests
                 Assert.True(GameBoot.Land());
                 Assert.Same(vow, RoundManager.Instance.currentLevel);
                 Assert.Empty(Object.FindObjectsOfType<AnimatronicAI>());
-                // The game picks Bonnie's entry from the moon's list for the vent in the facility.
+                // As the hours pass, the game puts enemies from the moon's list on the facility's vent: one of ours comes out.
                 var vent = Object.FindObjectOfType<EnemyVent>();
-                GameBoot.Rounds.SpawnEnemyGameObject(vent.transform.position, 0f,
-                    vow.Enemies.FindIndex(e => e.enemyType == Registry.Type(CharacterId.Bonnie)));
-                var bonnie = Assert.Single(Object.FindObjectsOfType<AnimatronicAI>());
-                Assert.Equal(CharacterId.Bonnie, bonnie.character);
+                Assert.True(StubEngine.RunUntil(() => Object.FindObjectsOfType<AnimatronicAI>().Length > 0, 300f), "no animatronic came out of the vent");
+                var ai = Assert.Single(Object.FindObjectsOfType<AnimatronicAI>());
+                Assert.Contains(ours, e => e.enemyType == Registry.Type(ai.character));
+                Assert.True(Vector3.Distance(ai.transform.position, vent.transform.position) < 1f);
                 StubEngine.Run(2f);
-                Assert.Equal(0, bonnie.currentBehaviourStateIndex);          // still, in the daytime
+                Assert.Equal(0, ai.currentBehaviourStateIndex);          // still, in the daytime
                 GameBoot.Clock.currentDayTime = 0.3f * GameBoot.Clock.totalTime;
                 StubEngine.Run(3f);
-                Assert.NotEqual(0, bonnie.currentBehaviourStateIndex);       // moving once the night has come
+                Assert.NotEqual(0, ai.currentBehaviourStateIndex);       // moving once the night has come
                 Assert.Empty(StubEngine.LoggedExceptions);
             }
             finally { Plugin.ActivationDelay.Value = delay; }
