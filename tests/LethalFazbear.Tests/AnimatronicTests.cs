@@ -254,9 +254,13 @@ namespace LethalFazbear.Tests
                 Assert.True(Played("Fazbear runbang", t0));
                 StubEngine.Step();
                 Assert.All(st.rig.visuals, r => Assert.False(r.enabled));
+                // He comes out near someone, where they can't see: stand where he went in, facing away from his haunts.
                 var at = st.transform.position;
+                var mid = st.allAINodes.Aggregate(Vector3.zero, (sum, n) => sum + n.transform.position) / st.allAINodes.Length;
+                Stand(at, YawTo(mid, at));
                 Assert.True(Until(() => st.currentBehaviourStateIndex == Roam, 10f), "he stayed in the vents");
-                Assert.True((st.transform.position - at).magnitude > 0.5f, "he came out where he went in");
+                float d = (st.transform.position - at).magnitude;
+                Assert.True(d >= 8f && d <= 20f, $"he came out {d} m from the player");
                 Assert.False(st.isOutside);
             });
         }
