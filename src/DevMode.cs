@@ -1303,6 +1303,7 @@ internal static class DevMode
         float[] d = new float[c.samples * c.channels];
         if (!c.GetData(d, 0))
             throw new Exception("no data");
+        Directory.CreateDirectory(Path.GetDirectoryName(file));
         using BinaryWriter w = new(File.Create(file));
         // The data chunk holds 16-bit samples, two bytes each; for example 44100 mono floats give
         // 88200 bytes.

@@ -505,7 +505,7 @@ namespace LethalFazbear
                     yield return req.SendWebRequest();
                     if (req.result != UnityWebRequest.Result.Success) continue;
                     AudioClip clip = DownloadHandlerAudioClip.GetContent(req);
-                    if (clip == null || clip.length <= 0.01f) continue;
+                    if (clip == null || clip.length <= 0.01f || Silent(clip)) continue;
                     clip.name = "FNAF pack " + Path.GetFileNameWithoutExtension(bare);
                     list.Add(clip);
                     Loaded++;
@@ -542,7 +542,7 @@ namespace LethalFazbear
                         if (req.result == UnityWebRequest.Result.Success)
                         {
                             AudioClip clip = DownloadHandlerAudioClip.GetContent(req);
-                            if (clip != null && clip.length > 0.01f)
+                            if (clip != null && clip.length > 0.01f && !Silent(clip))
                             {
                                 clip.name = "FNAF " + Path.GetFileNameWithoutExtension(bare);
                                 list.Add(clip);

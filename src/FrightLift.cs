@@ -134,9 +134,8 @@ namespace LethalFazbear
             foreach (Collider c in cols)
                 if (c != null && c.bounds.size.y < 0.6f && c.bounds.center.y < colBounds.center.y)
                     floorTop = Mathf.Max(floorTop, c.bounds.max.y);
-            if (wallMesh != null)
-                // Re-measure the walls after the scaling.
-                visible = wallMesh.bounds;
+            // Re-measure the walls (or the colliders without them) after the scaling.
+            visible = wallMesh != null ? wallMesh.bounds : colBounds;
 
             float wideness = Mathf.Abs(Vector3.Dot(visible.size, new Vector3(Mathf.Abs(want.x), 0f, Mathf.Abs(want.z))));
             // The car sits back from the shaft centre by half its depth plus 0.06, so its open
@@ -479,10 +478,10 @@ namespace LethalFazbear
 
             // The local player, when standing in the car, comes along.
             Vector3 ride = car.position - before;
-            // The test uses the player's position from before this frame's car move. A rider
-            // standing near the floor is still counted even when the car has moved out from under
-            // them. The move goes through the character controller, so collisions still apply.
-            if (me != null && !me.isPlayerDead && ride.sqrMagnitude > 0f && InCar(me.transform.position - ride))
+            // The player's position is carried along by this frame's car move before the test, so a
+            // rider standing near the floor is still counted even when the car has moved out from
+            // under them. The move goes through the character controller, so collisions still apply.
+            if (me != null && !me.isPlayerDead && ride.sqrMagnitude > 0f && InCar(me.transform.position + ride))
                 me.thisController.Move(ride);
             // This is recomputed every frame for all controlled, living players, not only the
             // local one.

@@ -302,10 +302,10 @@ internal static class FrightLook
                 bool gap = along * s.nx - row < .04f;
                 if (gap) return b;
                 float tone = Mathf.Lerp(.82f, 1.12f, Hash(row, 3, seed));
-                // Grain is stretched 16× along the board. x / 4 and y / 4 are integer divisions,
-                // so the grain holds for 4-pixel runs across the board.
-                float grain = Mathf.Lerp(.9f, 1.05f, Fbm(s.p == P.Planks ? x * 4 : x / 4,
-                                                        s.p == P.Planks ? y / 4 : y * 4, 16, seed + row));
+                // Grain is stretched 16× along the board. The coordinate along it spans one noise
+                // period over the tile, so the grain wraps with the texture.
+                float grain = Mathf.Lerp(.9f, 1.05f, Fbm(s.p == P.Planks ? x * 16 : x,
+                                                        s.p == P.Planks ? y : y * 16, 4, seed + row));
                 return a * tone * grain;
             }
 

@@ -88,8 +88,14 @@ namespace LethalFazbear
         }
 
         /// <summary>
-        /// Removes this door from the list so lookups stop seeing it.
+        /// Removes this door from the list so lookups stop seeing it, and destroys the lamps'
+        /// material copies that Glow made.
         /// </summary>
-        private void OnDestroy() => all.Remove(this);
+        private void OnDestroy()
+        {
+            all.Remove(this);
+            if (doorLamp != null) Destroy(doorLamp.sharedMaterial);
+            if (lightLamp != null) Destroy(lightLamp.sharedMaterial);
+        }
     }
 }

@@ -136,9 +136,11 @@ namespace LethalFazbear
                     Plugin.Log.LogError("GMod map import failed, using the built-in pizzeria: " + e);
                     // An exception can leave a half-built map under root. Its children and any
                     // NavMesh surfaces are removed so the built-in pizzeria does not overlap them,
-                    // and the layout no longer counts as the map's.
+                    // and the layout, with the spots, nodes and scale it recorded, no longer counts
+                    // as the map's.
                     ClearRoot(root);
                     FromMap = false;
+                    Scale = 1f; DoorSpots.Clear(); Spawns.Clear(); stageSpots.Clear(); RoamPoints.Clear(); KitchenPoints.Clear(); scrap.Clear();
                 }
             }
 

@@ -395,19 +395,21 @@ namespace LethalFazbear
         {
             var r = new System.Random(9);
             var lp = new LowPass(400f);
-            for (int i = 0; i < d.Length; i++)
+            int fade = Rate / 2;
+            var next = new float[fade];
+            // Runs half a second past the end, into next: what would follow the last sample.
+            for (int i = 0; i < d.Length + fade; i++)
             {
                 float t = i / (float)Rate;
                 float v = Mathf.Sin(2 * Mathf.PI * 41f * t)
                           + Mathf.Sin(2 * Mathf.PI * 41.7f * t) // a detuned doubling -> slow beating
                           + 0.5f * Mathf.Sin(2 * Mathf.PI * 82.5f * t);
                 v += lp.Run(Noise(r)) * 2.5f;
-                d[i] = v;
+                if (i < d.Length) d[i] = v; else next[i - d.Length] = v;
             }
-            int fade = Rate / 2;
-            // Crossfades the last half second into the first, so the clip loops without a click;
-            // the final half second is still present too.
-            for (int i = 0; i < fade; i++) { float g = i / (float)fade; d[i] = d[i] * g + d[d.Length - fade + i] * (1f - g); }
+            // Crossfades the first half second from what follows the end, so the clip loops
+            // without a click.
+            for (int i = 0; i < fade; i++) { float g = i / (float)fade; d[i] = d[i] * g + next[i] * (1f - g); }
             return 0;
         }, true, 0.6f);
 

@@ -95,7 +95,7 @@ namespace LethalFazbear
                     corrections[i] = Quaternion.FromToRotation(dirLocal.normalized, pairs[i].Item4.normalized);
                 }
                 else if (pairs[i].Item4 == Vector3.zero && i > 0 && IsSame(pairs, i))
-                    corrections[i] = corrections[i - 1];  // hands and feet reuse the correction of the bone before them
+                    corrections[i] = corrections[i - 1];  // hands and feet reuse the correction of the limb bone that ends at them
             }
 
             pelvis = FindBone("bip01_pelvis");
@@ -118,7 +118,7 @@ namespace LethalFazbear
         }
 
         static bool IsSame(System.Collections.Generic.List<(Transform, Transform, Transform, Vector3)> pairs, int i)
-            => pairs[i].Item3 == null;
+            => pairs[i].Item3 == null && pairs[i - 1].Item3 == pairs[i].Item1;
 
         public void SetEyes(EyeMode mode)
         {

@@ -136,6 +136,11 @@ namespace LethalFazbear.Tests
             Assert.True(f.Lift.InCar(me.transform.position));
             Assert.Equal(f.W(new V(0, 0, -448)).y, me.transform.position.y, 1);
             Assert.Equal("Go up : [E]", f.Lift.GetComponentsInChildren<InteractTrigger>().Single(t => t.hoverTip.StartsWith("Go")).hoverTip);
+            // At a low frame rate the car moves a long way each frame and still takes the rider back up.
+            f.Lift.GetComponentsInChildren<InteractTrigger>().Single(t => t.hoverTip == "Go up : [E]").Interact(me.transform);
+            StubEngine.Run(10.5f, 1f / 3f);
+            Assert.True(f.Lift.InCar(me.transform.position));
+            Assert.Equal(f.W(new V(0, 0, -48)).y, me.transform.position.y, 1);
         }
 
         [Fact]

@@ -105,6 +105,32 @@ namespace LethalFazbear.Tests
             });
         }
 
+        // A hand or foot takes the correction of the limb bone before it; an ear, listed after the legs, keeps its own.
+        [Fact]
+        public void OnlyHandsAndFeetTakeTheCorrectionOfTheLimbBeforeThem()
+        {
+            var bones = new[]
+            {
+                ModelFiles.B("ValveBiped.Bip01_Pelvis", -1, 0, 0, 40), ModelFiles.B("ValveBiped.Bip01_R_Thigh", 0, 0, -4, 0),
+                ModelFiles.B("ValveBiped.Bip01_R_Calf", 1, 0, 0, -18), ModelFiles.B("ValveBiped.Bip01_R_Foot", 2, 8, 0, -18),
+                ModelFiles.B("ValveBiped.Bip01_Head1", 0, 0, 0, 30), ModelFiles.B("ValveBiped.controller_l_ear01", 4, 0, 2, 6),
+            };
+            using var files = new SourceFiles.Content().Put(ModelFiles.Model("models/t6/eared", bones));
+            WithSettings(() =>
+            {
+                Plugin.UseSourceModels.Value = true;
+                Plugin.AnimStyle.Value = "Procedural";
+                Plugin.ModelSpringtrap.Value = "models/t6/eared.mdl";
+                ModelFiles.Relaunch(false);
+                TestHost.NewGame();
+                var skin = Registry.Type(CharacterId.Springtrap).enemyPrefab.GetComponent<AnimatronicAI>().rig.skin;
+                Quaternion Of(string bone) => skin.corrections[Array.FindIndex(skin.targets, t => t.name.EndsWith(bone))];
+                Assert.True(Angle(Of("R_Calf"), Quaternion.identity) > 10f);
+                Assert.True(Angle(Of("R_Foot"), Of("R_Calf")) < 0.1f);
+                Assert.True(Angle(Of("controller_l_ear01"), Quaternion.identity) < 0.1f);
+            });
+        }
+
         // A Garry's Mod addon under the Steam library's GarrysMod/garrysmod/addons is indexed; a game's VPK (a
         // folder with gameinfo.txt under steamapps/common) only when ScanInstalledGames is on.
         [Fact]

@@ -249,10 +249,17 @@ namespace LethalFazbear.Tests
                     // a silent recording is passed over, so the next tier fills the slot
                     Wav(Path.Combine(CustomDir, "scream_golden.wav"), 0.5f, 0f);
                     Wav(Path.Combine(SourceDir, "sound", "lethalfazbear", "scream_golden.wav"));
+                    // so is a silent FNAF pack or Source file
+                    Wav(Path.Combine(Paths.PluginPath, "Author-FnafSoundsOverhaul", "CustomSounds", "Laugh1.wav"), 0.5f, 0f);
+                    Wav(Path.Combine(SourceDir, "sound", "lethalfazbear", "laugh.wav"));
+                    Wav(Path.Combine(SourceDir, "sound", "legitfreddy", "static.wav"), 0.5f, 0f);
+                    Wav(Path.Combine(SourceDir, "sound", "ffp", "tv_noise.wav"));
                 });
                 Assert.Equal(new[] { "Custom Scream1.WAV", "Custom scream 3.wav", "Custom scream.wav", "Custom scream_2.wav" }, Names("scream"));
                 Assert.Empty(Names("step"));
                 Assert.Equal(new[] { "CC0 scream_golden.wav" }, Names("scream_golden"));
+                Assert.Equal(new[] { "CC0 laugh.wav" }, Names("laugh"));
+                Assert.Equal(new[] { "FNAF tv_noise" }, Names("static"));
                 // the player's folder lists every slot for them
                 string readme = File.ReadAllText(Path.Combine(CustomDir, "README.txt"));
                 Assert.All(FnafAudio.Blueprint.Keys, k => Assert.Contains("\n" + k + " ", readme));
