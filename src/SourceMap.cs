@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -137,7 +138,7 @@ namespace LethalFazbear
             string[] p = s.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             // Missing or unparsable components become 0. Numbers parse in invariant culture so the
             // result doesn't depend on the user's locale.
-            float f(int i) { float v; return i < p.Length && float.TryParse(p[i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v) ? v : 0; }
+            float f(int i) { float v; return i < p.Length && float.TryParse(p[i], NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : 0; }
             return new Vector3(f(0), f(1), f(2));
         }
 
@@ -326,35 +327,35 @@ namespace LethalFazbear
             if (side != 0) n = -n;
             // Flip the normal if it points into solid.
             if (PointSolid(c + n * 2f) && !PointSolid(c - n * 2f)) n = -n;
-            // Up is map +X projected onto the wall. If the wall faces almost along X, map +Y is
-            // used instead. A squared length under 0.01 triggers the fallback.
+            // Up is map +Z projected onto the wall. If the wall faces almost straight up or down,
+            // map +X is used instead. A squared length under 0.01 triggers the fallback.
             Vector3 up = Vector3.ProjectOnPlane(Vector3.forward, n);
             if (up.sqrMagnitude < 0.01f) up = Vector3.ProjectOnPlane(Vector3.right, n);
             up.Normalize();
             Vector3 wall = Vector3.Cross(n, up).normalized;
-            float lo = float.MaxValue, hi = float.MinValue, vl2 = float.MaxValue, vh = float.MinValue;
+            float lo = float.MaxValue, hi = float.MinValue, vl = float.MaxValue, vh = float.MinValue;
             foreach (var v in verts)
             {
                 float vu = Vector3.Dot(v - c, up), vw = Vector3.Dot(v - c, wall);
                 lo = Mathf.Min(lo, vu); hi = Mathf.Max(hi, vu);
-                vl2 = Mathf.Min(vl2, vw); vh = Mathf.Max(vh, vw);
+                vl = Mathf.Min(vl, vw); vh = Mathf.Max(vh, vw);
             }
             // The centre is the middle of the face's extent along up and along the wall, not the
             // vertex average. An uneven vertex spread would pull the average off-centre.
-            Vector3 ctr = c + up * ((lo + hi) * 0.5f) + wall * ((vl2 + vh) * 0.5f);
+            Vector3 ctr = c + up * ((lo + hi) * 0.5f) + wall * ((vl + vh) * 0.5f);
             // Several faces of one poster: keep the first.
             foreach (var p in Posters)
                 if (p.key == key && (p.center - ctr).sqrMagnitude < 16f) return;
             Posters.Add(new PosterSpot { key = key, center = ctr, normal = n, up = up,
-                width = vh - vl2, height = hi - lo });
+                width = vh - vl, height = hi - lo });
         }
 
-        private System.Collections.Generic.HashSet<string> Trains
+        private HashSet<string> Trains
         {
             get
             {
                 if (trains != null) return trains;
-                trains = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                trains = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var e in Entities)
                 {
                     string c = Get(e, "classname") ?? "";
@@ -427,7 +428,7 @@ namespace LethalFazbear
                 if (solid != null && dispInfo < 0 && wall)
                 { AddCollisionOnly(firstEdge, numEdges, offset, solid); Tally("collide-only " + tex);
                   // Float a visible floor just under every collide-only top facing up.
-                  if (this.NodrawFloorMaterial != null)
+                  if (NodrawFloorMaterial != null)
                   {
                       Vector3 pwn = V(lumpOff[1] + plane * 20); if (side != 0) pwn = -pwn;
                       // Only faces whose map-space normal z is above 0.7 get a visible floor,
@@ -444,7 +445,7 @@ namespace LethalFazbear
             Vector4 t = new Vector4(F(tio + 16), F(tio + 20), F(tio + 24), F(tio + 28));
             int tw = Math.Max(1, I(lumpOff[2] + texdata * 32 + 16));
             int th = Math.Max(1, I(lumpOff[2] + texdata * 32 + 20));
-            Vector2 wl(Vector3 p) { return new Vector2((Vector3.Dot(p, (Vector3)s) + s.w) / tw, (Vector3.Dot(p, (Vector3)t) + t.w) / th); }
+            Vector2 texUV(Vector3 p) { return new Vector2((Vector3.Dot(p, (Vector3)s) + s.w) / tw, (Vector3.Dot(p, (Vector3)t) + t.w) / th); }
 
             Vector3 pn = V(lumpOff[1] + plane * 20);
             if (side != 0) pn = -pn;
@@ -485,27 +486,25 @@ namespace LethalFazbear
             // dispinfo fall through to the flat path.
             if (dispInfo >= 0 && verts.Count == 4)
             {
-                AddDisplacement(dispInfo, verts, bt, solid, wl);
+                AddDisplacement(dispInfo, verts, bt, solid, texUV);
                 return true;
             }
 
             Vector3 n2 = ConvDir(pn).normalized;
-            // Despite the name, this is true for every opaque face and for translucent faces named
-            // glass or window. Only those get collision; other translucent faces are drawn but not
-            // solid.
-            bool glassy = !translucent || tex.IndexOf("glass", StringComparison.OrdinalIgnoreCase) >= 0
+            // True for every opaque face and for translucent faces named glass or window. Only
+            // those get collision; other translucent faces are drawn but not solid.
+            bool collides = !translucent || tex.IndexOf("glass", StringComparison.OrdinalIgnoreCase) >= 0
                 || tex.IndexOf("window", StringComparison.OrdinalIgnoreCase) >= 0;
 
             int bv = bt.v.Count;
             foreach (var v in verts)
             {
-                Vector3 cv = Conv(v);
-                bt.v.Add(cv);
+                bt.v.Add(Conv(v));
                 bt.n.Add(n2);
-                bt.uv.Add(wl(v));
+                bt.uv.Add(texUV(v));
             }
             int sv = solid != null ? solid.v.Count : 0;
-            if (solid != null && glassy) foreach (var v in verts) solid.v.Add(Conv(v));
+            if (solid != null && collides) foreach (var v in verts) solid.v.Add(Conv(v));
 
             for (int i = 1; i + 1 < verts.Count; i++)
             {
@@ -515,7 +514,7 @@ namespace LethalFazbear
                 // Conv mirrors one axis, so map-space winding can't be reused as it is.
                 if (Vector3.Dot(Vector3.Cross(p1 - p0, p2 - p0), n2) < 0f) { int tmp = i1; i1 = i2; i2 = tmp; }
                 bt.t.Add(bv + i0); bt.t.Add(bv + i1); bt.t.Add(bv + i2);
-                if (solid != null && glassy)
+                if (solid != null && collides)
                 {
                     solid.t.Add(sv + i0); solid.t.Add(sv + i1); solid.t.Add(sv + i2);
                 }
@@ -532,7 +531,7 @@ namespace LethalFazbear
                 int se = surfEdges[firstEdge + i];
                 // The floor copy sits 0.4 map units below the collide-only top so the two don't
                 // z-fight.
-                vs.Add(this.verts[se >= 0 ? edges[se, 0] : edges[-se, 1]] + offset + new Vector3(0, 0, -0.4f));
+                vs.Add(verts[se >= 0 ? edges[se, 0] : edges[-se, 1]] + offset + new Vector3(0, 0, -0.4f));
             }
             Vector3 c = Vector3.zero; foreach (var v in vs) c += v;
             if (!InWorld(c / vs.Count)) return;
@@ -583,7 +582,7 @@ namespace LethalFazbear
             }
         }
 
-        private void AddDisplacement(int di, List<Vector3> corners, Batch bt, Batch solid, System.Func<Vector3, Vector2> uvf)
+        private void AddDisplacement(int di, List<Vector3> corners, Batch bt, Batch solid, Func<Vector3, Vector2> uvf)
         {
             int do_ = lumpOff[26] + di * 176;
             Vector3 start = V(do_);
@@ -689,7 +688,7 @@ namespace LethalFazbear
             for (int i = 0; i < n; i++)
             {
                 int id = I(gl + 4 + i * 16);
-                int off = BitConverter.ToUInt16(b, gl + 4 + i * 16 + 6);
+                int version = BitConverter.ToUInt16(b, gl + 4 + i * 16 + 6);
                 int fileofs = I(gl + 4 + i * 16 + 8);
                 int fileLen = I(gl + 4 + i * 16 + 12);
                 if (id != 0x73707270) continue;   // 'sprp'
@@ -721,12 +720,12 @@ namespace LethalFazbear
                     ushort model = BitConverter.ToUInt16(b, e + 24);
                     byte solid = b[e + 30];
                     // Skin is read only when the static prop lump version is 4 or higher.
-                    int skin = off >= 4 ? I(e + 32) : 0;
+                    int skin = version >= 4 ? I(e + 32) : 0;
                     float scale = 1f;
                     // Scale is read from the last float of the record only when the version is 11
                     // or higher and the record is at least 80 bytes. Zero or negative scale
                     // becomes 1.
-                    if (off >= 11 && stride >= 80) scale = F(e + stride - 4);
+                    if (version >= 11 && stride >= 80) scale = F(e + stride - 4);
                     // Out-of-range dictionary indices are dropped quietly.
                     if (model < mdls.Length) list.Add((mdls[model], org, ang, skin, solid != 0, scale <= 0 ? 1f : scale));
                 }
@@ -744,7 +743,7 @@ namespace LethalFazbear
                 int.TryParse(Get(e, "skin") ?? "0", out skinIdx);
                 float scl;
                 // If modelscale fails to parse, scl is 0, which then falls back to 1.
-                float.TryParse(Get(e, "modelscale") ?? "1", System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out scl);
+                float.TryParse(Get(e, "modelscale") ?? "1", NumberStyles.Float, CultureInfo.InvariantCulture, out scl);
                 // A missing solid key defaults to "6", so the prop collides. Only "0" turns
                 // collision off.
                 bool collides = (Get(e, "solid") ?? "6") != "0";
@@ -838,14 +837,14 @@ namespace LethalFazbear
                 {
                     // A separate pitch key overrides the pitch in angles, which light_environment
                     // uses.
-                    float pch; if (float.TryParse(e["pitch"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out pch)) ang.x = pch;
+                    float pch; if (float.TryParse(e["pitch"], NumberStyles.Float, CultureInfo.InvariantCulture, out pch)) ang.x = pch;
                 }
                 float y = ang.y * Mathf.Deg2Rad, x = ang.x * Mathf.Deg2Rad;
                 // Positive pitch gives positive z here, unlike ConvAngles, where positive pitch
                 // points down.
                 Vector3 dir = new Vector3(Mathf.Cos(y) * Mathf.Cos(x), Mathf.Sin(y) * Mathf.Cos(x), Mathf.Sin(x));
                 float cone = 0;
-                if (cls == "light_spot") float.TryParse(Get(e, "_cone") ?? "45", System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out cone);
+                if (cls == "light_spot") float.TryParse(Get(e, "_cone") ?? "45", NumberStyles.Float, CultureInfo.InvariantCulture, out cone);
                 Vector3 lp = ParseVec(Get(e, "origin"));
                 // Environment lights are kept wherever they sit, while other lights must be within
                 // 96 units of the world bounds.
@@ -860,7 +859,7 @@ namespace LethalFazbear
             // A missing _light means white at brightness 200. Any missing or bad value falls back
             // per component.
             string[] p = (s ?? "255 255 255 200").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            float f(int i, float d) { float v; return i < p.Length && float.TryParse(p[i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v) ? v : d; }
+            float f(int i, float d) { float v; return i < p.Length && float.TryParse(p[i], NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : d; }
             return (new Color(f(0, 255) / 255f, f(1, 255) / 255f, f(2, 255) / 255f), f(3, 200f));
         }
 

@@ -1,12 +1,18 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Reflection;
+using UnityEngine;
+
 namespace LethalFazbear
 {
     internal static partial class SourceMaterials
     {
-        private static System.Reflection.MethodInfo validate;
-        private static UnityEngine.Shader lit;
-        private static System.Collections.Generic.Dictionary<string, UnityEngine.Material> lcMats;
+        private static MethodInfo validate;
+        private static Shader lit;
+        private static Dictionary<string, Material> lcMats;
 
-        public static UnityEngine.Material ForModel(string name, System.Collections.Generic.List<string> cds)
+        public static Material ForModel(string name, List<string> cds)
         {
             SourceTextures.Vmt vmt = null;
             foreach (string dir in cds)
@@ -23,7 +29,7 @@ namespace LethalFazbear
         /// wins, so checker comes before floor, and treadplate and metalfloor come before metal and
         /// floor. It returns null when no candidate is loaded.
         /// </summary>
-        public static UnityEngine.Material LethalFallback(string tex)
+        public static Material LethalFallback(string tex)
         {
             bool Has(string[] keywords)
             {
@@ -39,8 +45,8 @@ namespace LethalFazbear
             // after that are never added.
             if (lcMats == null)
             {
-                lcMats = new System.Collections.Generic.Dictionary<string, UnityEngine.Material>();
-                foreach (UnityEngine.Material m in UnityEngine.Resources.FindObjectsOfTypeAll<UnityEngine.Material>())
+                lcMats = new Dictionary<string, Material>();
+                foreach (Material m in Resources.FindObjectsOfTypeAll<Material>())
                 {
                     // Materials named "Map ..." are left out, so this class never falls back to
                     // its own world materials. Only HDRP/Lit materials that have a base texture
@@ -80,7 +86,7 @@ namespace LethalFazbear
             else
                 candidates = new[] { "CementWall", "InsideMainFactoryWallB", "MainFactoryHangarWall" };
 
-            UnityEngine.Material source = null;
+            Material source = null;
             // Candidates are tried in order, and the first one present is used.
             foreach (string candidate in candidates)
             {
@@ -90,14 +96,14 @@ namespace LethalFazbear
             if (source == null)
                 return null;
 
-            UnityEngine.Material copy;
+            Material copy;
             // One shared copy is made for each native source. The shared source is never edited,
             // so tiling and culling changes stay on the copy.
             if (lcCopies.TryGetValue(source.name, out copy))
                 return copy;
 
-            copy = new UnityEngine.Material(source) { name = "Map LC " + source.name };
-            copy.mainTextureScale = new UnityEngine.Vector2(2f, 2f);
+            copy = new Material(source) { name = "Map LC " + source.name };
+            copy.mainTextureScale = new Vector2(2f, 2f);
             copy.SetFloat("_DoubleSidedEnable", 1f);
             copy.SetFloat("_DoubleSidedNormalMode", 0f);
             copy.SetFloat("_CullMode", 0f);
@@ -112,22 +118,22 @@ namespace LethalFazbear
         /// material. smooth is the base smoothness, and shiny materials are raised to at least
         /// 0.55.
         /// </summary>
-        private static UnityEngine.Material Build(string name, SourceTextures.Vmt vmt, string fallbackName, float smooth)
+        private static Material Build(string name, SourceTextures.Vmt vmt, string fallbackName, float smooth)
         {
             if (lit == null)
-                lit = UnityEngine.Shader.Find("HDRP/Lit");
+                lit = Shader.Find("HDRP/Lit");
 
-            UnityEngine.Material mat = new UnityEngine.Material(lit) { name = name };
+            Material mat = new Material(lit) { name = name };
             if (vmt == null)
             {
-                mat.SetColor("_BaseColor", new UnityEngine.Color(0.45f, 0.45f, 0.45f));
+                mat.SetColor("_BaseColor", new Color(0.45f, 0.45f, 0.45f));
                 return Validate(mat);
             }
 
             string baseName = vmt.Get("$basetexture") ?? vmt.Get("$iris");
             // The texture name is recorded even when loading fails, so BaseTexture keeps the name
             // the surface asked for.
-            UnityEngine.Texture2D baseTex = SourceTextures.LoadVtf(baseName, false, Plugin.ModelTextureSize.Value);
+            Texture2D baseTex = SourceTextures.LoadVtf(baseName, false, Plugin.ModelTextureSize.Value);
             if (baseName != null)
                 BaseTexture[mat] = baseName;
             if (baseTex != null)
@@ -136,14 +142,14 @@ namespace LethalFazbear
                 mat.mainTexture = baseTex;
             }
 
-            UnityEngine.Color color = ParseColor(vmt.Get("$color")) ?? ParseColor(vmt.Get("$color2")) ?? UnityEngine.Color.white;
+            Color color = ParseColor(vmt.Get("$color")) ?? ParseColor(vmt.Get("$color2")) ?? Color.white;
             mat.SetColor("_BaseColor", color);
 
             string bumpName = vmt.Get("$bumpmap") ?? vmt.Get("$normalmap");
             // Normal maps whose name contains "flat" are skipped, because they add nothing.
             if (!string.IsNullOrEmpty(bumpName) && Plugin.ModelNormalMaps.Value && !bumpName.ToLowerInvariant().Contains("flat"))
             {
-                UnityEngine.Texture2D normal = SourceTextures.LoadVtf(bumpName, true, 2048);
+                Texture2D normal = SourceTextures.LoadVtf(bumpName, true, 2048);
                 if (normal != null)
                 {
                     mat.SetTexture("_NormalMap", normal);
@@ -154,7 +160,7 @@ namespace LethalFazbear
             }
 
             bool shiny = vmt.Get("$envmap") != null || vmt.Get("$phong") == "1";
-            mat.SetFloat("_Smoothness", shiny ? UnityEngine.Mathf.Max(smooth, 0.55f) : smooth);
+            mat.SetFloat("_Smoothness", shiny ? Mathf.Max(smooth, 0.55f) : smooth);
             mat.SetFloat("_Metallic", 0f);
 
             string lowerName = fallbackName.ToLowerInvariant();
@@ -165,7 +171,7 @@ namespace LethalFazbear
                 mat.SetTexture("_EmissiveColorMap", baseTex);
                 mat.EnableKeyword("_EMISSIVE_COLOR_MAP");
                 mat.SetFloat("_UseEmissiveIntensity", 0f);
-                mat.SetColor("_EmissiveColor", UnityEngine.Color.white * (vmt.shader == "unlitgeneric" ? 5f : 10f));
+                mat.SetColor("_EmissiveColor", Color.white * (vmt.shader == "unlitgeneric" ? 5f : 10f));
             }
 
             bool transparent = vmt.Get("$translucent") == "1" || vmt.Get("$additive") == "1";
@@ -200,17 +206,17 @@ namespace LethalFazbear
         /// is empty, has fewer than three parts, or red fails to parse. A green or blue that fails
         /// to parse becomes 0.
         /// </summary>
-        private static System.Nullable<UnityEngine.Color> ParseColor(string s)
+        private static Color? ParseColor(string s)
         {
             if (string.IsNullOrEmpty(s))
                 return null;
             s = s.Trim('[', ']', '{', '}', ' ');
-            string[] parts = s.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = s.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length < 3)
                 return null;
 
-            var culture = System.Globalization.CultureInfo.InvariantCulture;
-            var style = System.Globalization.NumberStyles.Float;
+            var culture = CultureInfo.InvariantCulture;
+            var style = NumberStyles.Float;
             float r;
             if (!float.TryParse(parts[0], style, culture, out r))
                 return null;
@@ -224,7 +230,7 @@ namespace LethalFazbear
                 g /= 255f;
                 b /= 255f;
             }
-            return new UnityEngine.Color(r, g, b);
+            return new Color(r, g, b);
         }
 
         /// <summary>
@@ -232,10 +238,10 @@ namespace LethalFazbear
         /// properties change. If the type is not found, or the call throws, the material is
         /// returned as it was.
         /// </summary>
-        public static UnityEngine.Material Validate(UnityEngine.Material m)
+        public static Material Validate(Material m)
         {
             if (validate == null)
-                validate = System.Type.GetType("UnityEngine.Rendering.HighDefinition.HDMaterial, Unity.RenderPipelines.HighDefinition.Runtime")?.GetMethod("ValidateMaterial", new[] { typeof(UnityEngine.Material) });
+                validate = Type.GetType("UnityEngine.Rendering.HighDefinition.HDMaterial, Unity.RenderPipelines.HighDefinition.Runtime")?.GetMethod("ValidateMaterial", new[] { typeof(Material) });
             try
             {
                 validate?.Invoke(null, new object[] { m });
@@ -246,8 +252,8 @@ namespace LethalFazbear
             return m;
         }
 
-        private static readonly System.Collections.Generic.Dictionary<string, UnityEngine.Material> world = new System.Collections.Generic.Dictionary<string, UnityEngine.Material>(System.StringComparer.OrdinalIgnoreCase);
-        private static readonly System.Collections.Generic.Dictionary<string, UnityEngine.Material> lcCopies = new System.Collections.Generic.Dictionary<string, UnityEngine.Material>();
-        public static readonly System.Collections.Generic.Dictionary<UnityEngine.Material, string> BaseTexture = new System.Collections.Generic.Dictionary<UnityEngine.Material, string>();
+        private static readonly Dictionary<string, Material> world = new Dictionary<string, Material>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, Material> lcCopies = new Dictionary<string, Material>();
+        public static readonly Dictionary<Material, string> BaseTexture = new Dictionary<Material, string>();
     }
 }

@@ -16,10 +16,10 @@ internal static partial class SourceMaterials
     public static Material ForWorld(string path, out bool skip, out bool translucent)
     {
         skip = false; translucent = false;
-        string k0 = path.ToLowerInvariant();
+        string key = path.ToLowerInvariant();
         // Tool materials are skipped before the cache lookup and are never cached.
-        if (k0.StartsWith("tools/") || k0.Contains("toolsnodraw") || k0.Contains("toolsskybox") ||
-            k0.Contains("toolsclip") || k0.Contains("toolstrigger"))
+        if (key.StartsWith("tools/") || key.Contains("toolsnodraw") || key.Contains("toolsskybox") ||
+            key.Contains("toolsclip") || key.Contains("toolstrigger"))
         { skip = true; return null; }
 
         // A null entry in the cache marks a material as non-visual, so a cached null means skip.
@@ -43,19 +43,18 @@ internal static partial class SourceMaterials
         }
 
         var m = Build("Map " + path, vmt, path, 0.2f);
-        string key0 = path.ToLowerInvariant();
-        if (DumpDir != null && dumped.Add(key0)) Dump(key0, vmt, m);
+        if (DumpDir != null && dumped.Add(key)) Dump(key, vmt, m);
         // textureless sides → Lethal Company material
-        if (m.GetTexture("_BaseColorMap") == null && !key0.Contains("glass") && !key0.Contains("window"))
+        if (m.GetTexture("_BaseColorMap") == null && !key.Contains("glass") && !key.Contains("window"))
         {
             // When a match is found it is cached in place of the built material and returned
             // before the double-sided setup. If there is no match, the untextured material `m`
             // continues below.
-            var lc = FrightLook.For(key0, vmt) ?? LethalFallback(key0);
-            if (lc != null) { world[key0] = lc; return lc; }
+            var lc = FrightLook.For(key, vmt) ?? LethalFallback(key);
+            if (lc != null) { world[key] = lc; return lc; }
         }
         {
-            bool glass = key0.Contains("glass") || key0.Contains("window");
+            bool glass = key.Contains("glass") || key.Contains("window");
             // Translucent materials that are not glass become alpha-tested opaque with a low
             // cutoff (0.08). They then write depth and sort in queue 2450 instead of blending.
             if (m.GetFloat("_SurfaceType") > 0.5f && !glass)
