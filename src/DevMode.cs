@@ -149,7 +149,7 @@ internal static class DevMode
     /// One walk-up shot in the Fright. Pitch applies after the placement frames.
     static IEnumerator FShot(PlayerControllerB me, Vector3 pos, float yaw, float pitch, string name)
     {
-        p_Tp(me, pos, yaw);
+        TpInside(me, pos, yaw);
         // Pitch is set both before and after the wait because placing the player over the next
         // frames can reset the camera.
         camUp?.SetValue(me, pitch);
@@ -476,7 +476,7 @@ internal static class DevMode
         HDAdditionalLightData l = lamp.AddHDLight(HDLightTypeAndShape.Point);
         l.SetIntensity(18, LightUnit.Candela);
         l.SetRange(20);
-        foreach ((int li, Transform t, string card) in PizzeriaBuilder.HungPosters)
+        foreach ((int id, Transform t, string card) in PizzeriaBuilder.HungPosters)
         {
             if (t == null)
                 continue;
@@ -490,7 +490,7 @@ internal static class DevMode
                 at = fg.point;
             Tp(me, at, Quaternion.LookRotation(-back).eulerAngles.y);
             camUp?.SetValue(me, 0f);
-            yield return CaptureLater(0.7f, $"poster_{li:00}_{card}");
+            yield return CaptureLater(0.7f, $"poster_{id:00}_{card}");
         }
 
         UnityEngine.Object.Destroy(lamp);
@@ -501,7 +501,7 @@ internal static class DevMode
     /// The inside counterpart of Tp: Fright shots need the player flagged inside the building, or
     /// the game treats them as outdoors.
     /// </summary>
-    static void p_Tp(PlayerControllerB p, Vector3 pos, float yaw)
+    static void TpInside(PlayerControllerB p, Vector3 pos, float yaw)
     {
         p.TeleportPlayer(pos, true, yaw);
         p.isInsideFactory = true;
@@ -558,8 +558,7 @@ internal static class DevMode
         // Crawl a little way into the vent.
         {
             Vector3 ventFrom = fr.W(new Vector3(150, -128f, -40));
-            // The yaw terms cancel, so this is just the map root's yaw.
-            p_Tp(me, ventFrom, fr.MapRoot.eulerAngles.y + 0 - 90 + 90);
+            TpInside(me, ventFrom, fr.MapRoot.eulerAngles.y);
             yield return new WaitForSeconds(.5f);
             me.Crouch(true);
             Vector3 east = fr.W(new Vector3(400, -128f, -40)) - ventFrom;
@@ -605,7 +604,7 @@ internal static class DevMode
         Vector3 car = fr.CarTop.center;
         // Places the player 0.3 m above the car's floor so the lift carries them down.
         car.y = fr.CarTop.min.y + 0.3f;
-        p_Tp(me, car, 0);
+        TpInside(me, car, 0);
         yield return new WaitForSeconds(3.5f);
         Plugin.Log.LogInfo(
             $"[dev] lift: from y {car.y:F1} now at {me.transform.position.y:F1}");
@@ -846,7 +845,7 @@ internal static class DevMode
             float t = 0;
             // Keeps waking the bear every 0.2 s for up to 15 s until it reaches state 7 or time
             // runs out.
-            while (yb.currentBehaviourStateIndex != 7 && t < 15f)
+            while (yb.currentBehaviourStateIndex != AnimatronicAI.SAppear && t < 15f)
             {
                 t += 0.2f;
                 yb.DevActivate();
@@ -904,7 +903,7 @@ internal static class DevMode
         // 12 m; the closest to the centre wins.
         float best = 0.9f;
         (int, Transform, string) hit = (0, null, null);
-        foreach ((int li, Transform t, string card) in PizzeriaBuilder.HungPosters)
+        foreach ((int id, Transform t, string card) in PizzeriaBuilder.HungPosters)
         {
             if (t == null)
                 continue;
@@ -915,7 +914,7 @@ internal static class DevMode
             if (dot > best)
             {
                 best = dot;
-                hit = (li, t, card);
+                hit = (id, t, card);
             }
         }
 
@@ -941,26 +940,26 @@ internal static class DevMode
         Transform cam = me.gameplayCamera.transform;
         // Layer mask 1 << 8 is the same layer 256 used by the floor raycasts in Rooms and
         // PosterTour.
-        string fm = Physics.Raycast(cam.position, cam.forward, out RaycastHit fmh, 30f, 1 << 8, QueryTriggerInteraction.Ignore)
-            ? fmh.point.ToString()
+        string lookAt = Physics.Raycast(cam.position, cam.forward, out RaycastHit lookHit, 30f, 1 << 8, QueryTriggerInteraction.Ignore)
+            ? lookHit.point.ToString()
             : "-";
         // Ctrl+F12 logs where a place maps to on the original map.
-        string om = "";
+        string mapInfo = "";
         PizzeriaBuilder pz = PizzeriaBuilder.Current;
         Vector3 Src(Vector3 w)
         {
             // Undoes the map import: map units are inches (0.0254 m each), and the axes are
             // swapped back so the logged numbers match the coordinates used by MapSpot and
             // Approach.
-            Vector3 v = pz.MapRoot.InverseTransformPoint(w) / 0.0254f;
+            Vector3 v = pz.MapRoot.InverseTransformPoint(w) / SourceMap.Inch;
             // World z, -x and y become map x, y and z; this must stay the inverse of
             // SourceMap.Conv or marked spots will not line up with tour spots.
             return new Vector3(v.z, -v.x, v.y);
         }
 
         if (pz != null && pz.MapRoot != null)
-            om = $" | map: me {Src(me.transform.position):F0}" + (fm != "-" ? $" looking at {Src(fmh.point):F0}" : "");
-        Plugin.Log.LogInfo($"MARKER: me {me.transform.position} looking at {fm}{om}");
+            mapInfo = $" | map: me {Src(me.transform.position):F0}" + (lookAt != "-" ? $" looking at {Src(lookHit.point):F0}" : "");
+        Plugin.Log.LogInfo($"MARKER: me {me.transform.position} looking at {lookAt}{mapInfo}");
         HUDManager.Instance?.DisplayTip("LethalFazbear", "Spot marked", false, false, "LC_Tip1");
     }
 

@@ -138,17 +138,17 @@ namespace LethalFazbear
             {
                 Type extended = lll.GetType("LethalLevelLoader.ExtendedLevel");
                 Type mod = lll.GetType("LethalLevelLoader.ExtendedMod");
-                Type parts = lll.GetType("LethalLevelLoader.PatchedContent");
-                if (extended == null || mod == null || parts == null)
+                Type patchedContent = lll.GetType("LethalLevelLoader.PatchedContent");
+                if (extended == null || mod == null || patchedContent == null)
                 {
                     Plugin.Log.LogWarning("LethalLevelLoader found, but not the types we expected: 87-Fazbear may not land.");
                     return;
                 }
 
-                IDictionary by = Get(parts, "ExtendedLevelDictionary") as IDictionary;
+                IDictionary levelDictionary = Get(patchedContent, "ExtendedLevelDictionary") as IDictionary;
 
                 // An entry LLL already has takes priority and is not rebuilt.
-                if (by != null && by.Contains(level)) extendedLevel = by[level];
+                if (levelDictionary != null && levelDictionary.Contains(level)) extendedLevel = levelDictionary[level];
                 else
                 {
                     // An entry built by an earlier call is reused when LLL's dictionary no longer
@@ -176,13 +176,13 @@ namespace LethalFazbear
 
                     /* A level with no scene selections gets its own scene. */
                     var scenes = Get(ext, "SceneSelections") as IList;
-                    Type rar = lll.GetType("LethalLevelLoader.StringWithRarity");
-                    if (scenes != null && scenes.Count == 0 && rar != null)
+                    Type stringWithRarity = lll.GetType("LethalLevelLoader.StringWithRarity");
+                    if (scenes != null && scenes.Count == 0 && stringWithRarity != null)
                     {
                         object entry = null;
                         // The weight 300 is given to the level's own scene. A constructor that
                         // doesn't fit is ignored.
-                        try { entry = Activator.CreateInstance(rar, level.sceneName, 300); } catch { }
+                        try { entry = Activator.CreateInstance(stringWithRarity, level.sceneName, 300); } catch { }
                         if (entry != null) scenes.Add(entry);
                     }
 
@@ -195,12 +195,12 @@ namespace LethalFazbear
                         (Get(em, "ExtendedLevels") as IList)?.Add(ext);
                         // Each content list is checked before adding, so a second call adds no
                         // duplicates.
-                        if (Get(parts, "ExtendedMods") is IList mods && !mods.Contains(em)) mods.Add(em);
+                        if (Get(patchedContent, "ExtendedMods") is IList mods && !mods.Contains(em)) mods.Add(em);
                     }
 
-                    if (Get(parts, "ExtendedLevels") is IList all && !all.Contains(ext)) all.Add(ext);
-                    if (by != null) by[level] = ext;
-                    if (Get(parts, "SelectableLevels") is IList levels && !levels.Contains(level))
+                    if (Get(patchedContent, "ExtendedLevels") is IList all && !all.Contains(ext)) all.Add(ext);
+                    if (levelDictionary != null) levelDictionary[level] = ext;
+                    if (Get(patchedContent, "SelectableLevels") is IList levels && !levels.Contains(level))
                     { try { levels.Add(level); } catch { } }
 
                     extendedLevel = ext;
@@ -209,7 +209,7 @@ namespace LethalFazbear
 
                 // This runs on both paths, so an entry found in LLL also gets ship clips and
                 // terminal nodes.
-                CopyShipClips(extendedLevel, by);
+                CopyShipClips(extendedLevel, levelDictionary);
                 if (route != null) Set(extendedLevel, "RouteNode", route);
                 if (confirm != null) Set(extendedLevel, "RouteConfirmNode", confirm);
                 if (info != null) Set(extendedLevel, "InfoNode", info);

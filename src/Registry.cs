@@ -148,7 +148,7 @@ namespace LethalFazbear
             for (int i = 0; i < stateNames.Length; i++)
                 ai.enemyBehaviourStates[i] = new EnemyBehaviourState { name = stateNames[i], parameterString = "" };
             // Starts in Dormant (index 0).
-            ai.currentBehaviourState = ai.enemyBehaviourStates[0];
+            ai.currentBehaviourState = ai.enemyBehaviourStates[AnimatronicAI.SDormant];
 
             ai.rig = ModelBuilder.Build(def.id, root.transform, 19);
 
