@@ -409,8 +409,7 @@ internal class AnimatronicAI : EnemyAI {
         // instead of queuing it.
         nextGlitch = Time.time + Random.Range(5f, 12f) / Agg;
         if (ObservedByAnyone(40f)) return;
-        var dir = agent.steeringTarget;
-        var bigStep = Vector3.MoveTowards(transform.position, dir, Random.Range(2f, 3.5f));
+        var bigStep = Vector3.MoveTowards(transform.position, agent.steeringTarget, Random.Range(2f, 3.5f));
         // The step is cancelled when no navmesh lies within 1.5 m of it.
         if (NavMesh.SamplePosition(bigStep, out var hit, 1.5f, agent.areaMask)) {
             agent.Warp(hit.position);
@@ -533,15 +532,15 @@ internal class AnimatronicAI : EnemyAI {
         }
 
         if (s == SChase) {
-            var other = OfficeDoor.ClosedNear(transform.position, 3.2f);
-            if (other != null) {
+            var door = OfficeDoor.ClosedNear(transform.position, 3.2f);
+            if (door != null) {
                 StopMoving();
                 if (Time.time > nextBang) {
                     nextBang = Time.time + 0.8f;
                     SendSound(SndRunBang);
                     // One bang every 0.8 s. The fifth bang, about 3.2 s in, forces the door open
                     // and resets the count, with a slightly longer pause before banging again.
-                    if (++bangs >= 5) { other.ForceOpen(); bangs = 0; nextBang = Time.time + 1.2f; }
+                    if (++bangs >= 5) { door.ForceOpen(); bangs = 0; nextBang = Time.time + 1.2f; }
                 }
                 return;
             }
@@ -921,8 +920,8 @@ internal class AnimatronicAI : EnemyAI {
                 break;
             case SndBoot:
                 c = FnafAudio.Get("boot") ?? Sfx.Boot();
-                var scream = FnafAudio.Get("garble");
-                if (scream != null) creatureSFX?.PlayOneShot(scream, Plugin.Volume.Value * 0.6f);
+                var garble = FnafAudio.Get("garble");
+                if (garble != null) creatureSFX?.PlayOneShot(garble, Plugin.Volume.Value * 0.6f);
                 break;
         }
         // When the bank has no poweroff clip, no sound plays.
@@ -931,14 +930,14 @@ internal class AnimatronicAI : EnemyAI {
         // creature voice instead of sharing it. FnafAudio names a loaded clip after its file with
         // its source in front ("FNAF pack VentCrawl1"), so the file name is matched at the end.
         if (c.name.EndsWith("VentOpen1") || c.name.EndsWith("VentCrawl1")) {
-            ventVoice(c.name).PlayOneShot(c, Mathf.Clamp01(vol));
+            VentVoice(c.name).PlayOneShot(c, Mathf.Clamp01(vol));
             return;
         }
         creatureVoice.PlayOneShot(c, Mathf.Clamp01(vol));
         WalkieTalkie.TransmitOneShotAudio(creatureVoice, c, vol);
     }
 
-    AudioSource ventVoice(string objName) {
+    AudioSource VentVoice(string objName) {
         // The cached source is reused unless it was destroyed; in that case a new child is built
         // with the voice's 3D settings.
         if (ventVoices.TryGetValue(objName, out var src) && src != null) return src;
@@ -1159,11 +1158,11 @@ internal class AnimatronicAI : EnemyAI {
     }
 
     bool FreddyLooksStopped() {
-        float spd = (transform.position - lastFreddyPos).magnitude;
+        float moved = (transform.position - lastFreddyPos).magnitude;
         lastFreddyPos = transform.position;
         // Per-frame movement below 4 mm counts as still. He must stay still for over 0.08 s before
         // he reads as frozen.
-        freddyStillTime = spd < 0.004f ? freddyStillTime + Time.deltaTime : 0f;
+        freddyStillTime = moved < 0.004f ? freddyStillTime + Time.deltaTime : 0f;
         return freddyStillTime > 0.08f;   // a walking step is way above this
     }
 

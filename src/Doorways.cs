@@ -31,12 +31,12 @@ internal static class Doorways {
                 // failed its raycast.
                 if (width < 0.9f || width > 2.8f) continue;
 
-                var hinge = Vector3.Cross(Vector3.up, along);
+                var through = Vector3.Cross(Vector3.up, along);
                 var mid = s + along * ((p1.distance - p2.distance) * 0.5f);
                 // Any wall within 0.8m through the opening means this is a corridor or niche
                 // rather than a doorway.
-                if (Physics.Raycast(mid, hinge, 0.8f, mask, QueryTriggerInteraction.Ignore) ||
-                    Physics.Raycast(mid, -hinge, 0.8f, mask, QueryTriggerInteraction.Ignore))
+                if (Physics.Raycast(mid, through, 0.8f, mask, QueryTriggerInteraction.Ignore) ||
+                    Physics.Raycast(mid, -through, 0.8f, mask, QueryTriggerInteraction.Ignore))
                     continue;
                 float height = Physics.Raycast(new Vector3(mid.x, floor.y + 0.2f, mid.z), Vector3.up, out var top,
                                                6f, mask, QueryTriggerInteraction.Ignore)

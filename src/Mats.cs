@@ -20,10 +20,10 @@ namespace LethalFazbear
 
         // The callers' values read as HDRP smoothness (grass 0.05, tiles 0.7), so that is what the
         // last two numbers set, as in Color.
-        public static Material Tex(string key, Texture2D tex, Color? tint = null, float roughness = 0.3f, float metallic = 0f)
+        public static Material Tex(string key, Texture2D tex, Color? tint = null, float smoothness = 0.3f, float metallic = 0f)
         {
             if (cache.TryGetValue(key, out var m) && m != null) return m;
-            return cache[key] = Lit(key, tint ?? UnityEngine.Color.white, tex, roughness, metallic);
+            return cache[key] = Lit(key, tint ?? UnityEngine.Color.white, tex, smoothness, metallic);
         }
 
         // Emissive: the colour times the intensity, through the texture when one is given.

@@ -35,10 +35,10 @@ namespace LethalFazbear
         {
             // Maps texel rows to metres for a 3.6m wall: 768 rows gives about 4.7mm per row, so
             // the 0.14m baseboard is about 30 rows.
-            float mPerTile = 3.6f / h;          // wall is 3.6m tall
+            float mPerRow = 3.6f / h;          // wall is 3.6m tall
             for (int y = 0; y < h; y++)
             {
-                float yy = y * mPerTile;
+                float yy = y * mPerRow;
                 for (int x = 0; x < w; x++)
                 {
                     Color32 col;
@@ -153,17 +153,17 @@ namespace LethalFazbear
 
         public static Material Brick { get { return Mats.Tex("brick", Tex.Get("brick", 256, 256, (px, w, h) =>
         {
-            int rows = 16, cols = 48;
+            int brickH = 16, brickW = 48;
             for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++)
                 {
-                    int row = y / rows;
+                    int row = y / brickH;
                     // Odd rows shift by half a brick (24 pixels) to stagger the bond.
-                    int off = row % 2 == 0 ? 0 : cols / 2;
-                    bool mortar = (y % rows < 2) || ((x + off) % cols < 2);
+                    int off = row % 2 == 0 ? 0 : brickW / 2;
+                    bool mortar = (y % brickH < 2) || ((x + off) % brickW < 2);
                     // Seeding by row and brick column keeps one shade across each whole brick; 256
                     // is not a multiple of 48, so the last brick per row is cut short.
-                    float shade = 0.85f + (float)new System.Random(row * 31 + (x + off) / cols).NextDouble() * 0.25f;
+                    float shade = 0.85f + (float)new System.Random(row * 31 + (x + off) / brickW).NextDouble() * 0.25f;
                     px[y * w + x] = mortar ? C(150, 145, 135) : C((int)(150f * shade), (int)(98f * shade), (int)(70f * shade));
                 }
             Tex.Noise(px, w, h, 16, 0.12f);

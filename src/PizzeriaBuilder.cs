@@ -327,6 +327,12 @@ namespace LethalFazbear
                 foreach (var p in pts)
                     if (cuts.Count == 0 || p - cuts[cuts.Count - 1] > 0.005f) cuts.Add(p);
 
+                // The cut list is sorted and deduplicated within 0.005, so each
+                // interval between two cuts is either fully inside or fully outside
+                // every edge and opening on the line. That makes the midpoint test
+                // below enough. Example: a dining wall at z = -2 from -10 to 10 with
+                // doors at -6..-3 and 3..6 gives cuts -10, -6, -3, 3, 6, 10, which is
+                // five segments.
                 // With N distinct cuts there are N - 1 segments. Each segment records which room
                 // edges fully cover it: none means a gap between rooms, one means an outer wall,
                 // two means a shared wall.
@@ -359,10 +365,10 @@ namespace LethalFazbear
                     // the first or last segment. Only free ends are pushed out by half the 0.25
                     // wall thickness, so that perpendicular walls meet without a gap at the
                     // corner. Inner joints are left exact so cores do not overlap.
-                    bool famBefore = seg == 0 || edgesAt[seg - 1].Count == 0;
-                    bool famAfter = seg == count - 1 || edgesAt[seg + 1].Count == 0;
-                    float cs0 = s0 - (famBefore ? 0.125f : 0f);  // extend free ends to
-                    float cs1 = s1 + (famAfter ? 0.125f : 0f);   // close the corners
+                    bool freeBefore = seg == 0 || edgesAt[seg - 1].Count == 0;
+                    bool freeAfter = seg == count - 1 || edgesAt[seg + 1].Count == 0;
+                    float cs0 = s0 - (freeBefore ? 0.125f : 0f);  // extend free ends to
+                    float cs1 = s1 + (freeAfter ? 0.125f : 0f);   // close the corners
                     // A segment covered by exactly one room edge faces outside and gets brick. A
                     // shared segment takes the first covering room's wall material for its core.
                     var mat = edgesAt[seg].Count == 1 ? PZ.Brick : edgesAt[seg][0].room.wall;
@@ -603,7 +609,7 @@ namespace LethalFazbear
             }
             // The fancy model is used only when DoorModel returns an object. Otherwise this falls
             // through to the plain steel door.
-            if (fancy && MoonRuntime.DoorModel("FancyDoorMapModel", Root, W(pos) + Root.TransformDirection(normal) * 0.05f, Root.TransformDirection(normal), 8) != null)
+            if (fancy && MoonRuntime.DoorModel("FancyDoorMapModel", Root, W(pos) + Root.TransformDirection(normal) * 0.05f, Root.TransformDirection(normal), RoomLayer) != null)
             {
                 if (l1 != null)
                 {
@@ -1049,9 +1055,8 @@ namespace LethalFazbear
                     var png = SourceFS.Read("materials/lethalfazbear/posters/" + kv.Value + ".png");
                     t = null;
                     if (png != null) {
-                        var tt = new Texture2D(2, 2, TextureFormat.RGBA32, true) { name = "poster " + kv.Value, wrapMode = TextureWrapMode.Clamp, anisoLevel = 4 };
-                        t = tt;
-                        if (!tt.LoadImage(png)) t = null;
+                        t = new Texture2D(2, 2, TextureFormat.RGBA32, true) { name = "poster " + kv.Value, wrapMode = TextureWrapMode.Clamp, anisoLevel = 4 };
+                        if (!t.LoadImage(png)) t = null;
                     }
                     posterTex[kv.Value] = t;
                 }
@@ -1065,7 +1070,7 @@ namespace LethalFazbear
             if (posterTex.TryGetValue(key, out var cached)) return cached;
             var png = SourceFS.Read("materials/lethalfazbear/posters/" + key + ".png");
             Texture2D t = null;
-            if (png != null) { var tt = new Texture2D(2, 2, TextureFormat.RGBA32, true) { name = "poster " + key, wrapMode = TextureWrapMode.Clamp, anisoLevel = 4 }; t = tt; if (!tt.LoadImage(png)) t = null; }
+            if (png != null) { t = new Texture2D(2, 2, TextureFormat.RGBA32, true) { name = "poster " + key, wrapMode = TextureWrapMode.Clamp, anisoLevel = 4 }; if (!t.LoadImage(png)) t = null; }
             posterTex[key] = t;
             return t;
         }
@@ -1107,8 +1112,8 @@ namespace LethalFazbear
                 if (t == null) continue;  // no image for this poster
                 float aspect = (float)t.width / t.height;
                 // Fit the image's aspect into the map's poster area.
-                float w = Mathf.Min(1f, ps.width / Mathf.Max(1, ps.height * aspect));
-                float h = ps.height * w;
+                float fit = Mathf.Min(1f, ps.width / Mathf.Max(1, ps.height * aspect));
+                float h = ps.height * fit;
                 float width = h * aspect;
                 var q = GameObject.CreatePrimitive(PrimitiveType.Quad);
                 UnityEngine.Object.Destroy(q.GetComponent<Collider>());
@@ -1123,9 +1128,9 @@ namespace LethalFazbear
                 q.transform.localRotation = Quaternion.LookRotation(-nr, SourceMap.ConvDir(ps.up).normalized);
                 // Map sizes are converted to local metres at 0.0254 per unit. MapRoot's scale then
                 // applies Scale on top.
-                q.transform.localScale = new Vector3(width * 0.0254f, h * 0.0254f, 1f);
+                q.transform.localScale = new Vector3(width * SourceMap.Inch, h * SourceMap.Inch, 1f);
                 var r = q.GetComponent<MeshRenderer>();
-                r.sharedMaterial = Mats.Tex("poster " + ps.key, t, Color.white, roughness: 0.25f);
+                r.sharedMaterial = Mats.Tex("poster " + ps.key, t, Color.white, smoothness: 0.25f);
                 r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             }
             Plugin.Log.LogInfo($"Fazbear: hung {map.Posters.Count} posters");
@@ -1194,7 +1199,7 @@ namespace LethalFazbear
             if (DevMode.On)
             {
                 // Log the BSP material counts and the bounds of door prefabs.
-                var sb = new System.Text.StringBuilder("[dev] BSP face stats:");
+                var sb = new StringBuilder("[dev] BSP face stats:");
                 foreach (var kv in map.Stats) sb.Append($"\n   {kv.Value} x {kv.Key}");
                 Plugin.Log.LogInfo(sb.ToString());
                 try
@@ -1206,15 +1211,9 @@ namespace LethalFazbear
                         Bounds b = default; bool any = false;
                         foreach (var r in go.GetComponentsInChildren<Renderer>(true))
                         {
-                            var c2 = go.transform.InverseTransformPoint(r.bounds.center);
-                            // The cut list is sorted and deduplicated within 0.005, so each
-                            // interval between two cuts is either fully inside or fully outside
-                            // every edge and opening on the line. That makes the midpoint test
-                            // below enough. Example: a dining wall at z = -2 from -10 to 10 with
-                            // doors at -6..-3 and 3..6 gives cuts -10, -6, -3, 3, 6, 10, which is
-                            // five segments.
-                            if (!any) { b = new Bounds(c2, r.bounds.size); any = true; }
-                            else b.Encapsulate(new Bounds(c2, r.bounds.size));
+                            var localCenter = go.transform.InverseTransformPoint(r.bounds.center);
+                            if (!any) { b = new Bounds(localCenter, r.bounds.size); any = true; }
+                            else b.Encapsulate(new Bounds(localCenter, r.bounds.size));
                         }
                         Plugin.Log.LogInfo($"[dev] door prefab: {go.name} bounds {b.center} size {b.size} children {go.transform.childCount}");
                     }
@@ -1249,9 +1248,9 @@ namespace LethalFazbear
                 {
                     // Unwired handle spot: no door placed.
                 }
-                else if (door.glass) { var gp = pos; if (Physics.Raycast(pos + Vector3.up * 1.5f, Vector3.down, out var gh, 5f, 1 << RoomLayer, QueryTriggerInteraction.Ignore)) gp.y = gh.point.y; DoorSpots.Add(new LcDoor { pos = gp, yaw = Quaternion.LookRotation(Vector3.Cross(MapRoot.TransformDirection(door.alongX ? Vector3.forward : Vector3.left), Vector3.up)).eulerAngles.y, width = door.width * 0.0254f * Scale, height = door.height * 0.0254f * Scale, glass = true }); }
+                else if (door.glass) { var gp = pos; if (Physics.Raycast(pos + Vector3.up * 1.5f, Vector3.down, out var gh, 5f, 1 << RoomLayer, QueryTriggerInteraction.Ignore)) gp.y = gh.point.y; DoorSpots.Add(new LcDoor { pos = gp, yaw = Quaternion.LookRotation(Vector3.Cross(MapRoot.TransformDirection(door.alongX ? Vector3.forward : Vector3.left), Vector3.up)).eulerAngles.y, width = door.width * SourceMap.Inch * Scale, height = door.height * SourceMap.Inch * Scale, glass = true }); }
                 else if (fit != null) { var f = fit.Value; if (!DoorSpots.Exists(o => (o.pos - f.pos).sqrMagnitude < 1.44f)) DoorSpots.Add(new LcDoor { pos = f.pos, yaw = Quaternion.LookRotation(Vector3.Cross(f.along, Vector3.up)).eulerAngles.y, width = f.width, height = f.height, glass = door.glass }); }
-                else DoorSpots.Add(new LcDoor { pos = pos, yaw = Quaternion.LookRotation(Vector3.Cross(MapRoot.TransformDirection(door.alongX ? Vector3.forward : Vector3.left), Vector3.up)).eulerAngles.y, width = door.width * 0.0254f * Scale, height = door.height * 0.0254f * Scale, glass = door.glass });
+                else DoorSpots.Add(new LcDoor { pos = pos, yaw = Quaternion.LookRotation(Vector3.Cross(MapRoot.TransformDirection(door.alongX ? Vector3.forward : Vector3.left), Vector3.up)).eulerAngles.y, width = door.width * SourceMap.Inch * Scale, height = door.height * SourceMap.Inch * Scale, glass = door.glass });
             }
             Plugin.Log.LogInfo($"Office security doors: {oi}");
             Plugin.Log.LogInfo($"Map doors: {DoorSpots.Count}");
@@ -1305,18 +1304,18 @@ namespace LethalFazbear
             // AI navigation points from the map's info_node entities: inside the
             // building they become roam (and kitchen) points, every third one and all
             // outside ones become AI nodes, and every ninth inside one a scrap spot.
-            var sprites = map.Nodes("info_node");
+            var nodes = map.Nodes("info_node");
             var ai = new GameObject("AINodes").transform;
             ai.SetParent(root, false);
             int nn = 0;
-            foreach (var sp in sprites)
+            foreach (var node in nodes)
             {
                 // "Inside the building" is this fixed rectangle in map x/y units. The kitchen test
                 // is a smaller rectangle within it.
-                bool inBuilt = sp.x > -1520f && sp.x < 700f && sp.y > 0f && sp.y < 2560f;
-                var w = MapW(sp + new Vector3(0, 0, 8));
+                bool inBuilt = node.x > -1520f && node.x < 700f && node.y > 0f && node.y < 2560f;
+                var w = MapW(node + new Vector3(0, 0, 8));
                 if (inBuilt) RoamPoints.Add(w);
-                if (inBuilt && sp.x > -1515 && sp.x < -830 && sp.y > 1175 && sp.y < 1550) KitchenPoints.Add(w);
+                if (inBuilt && node.x > -1515 && node.x < -830 && node.y > 1175 && node.y < 1550) KitchenPoints.Add(w);
                 // nn is incremented in this test, so the ninth check further down sees the new
                 // count. Nodes 1, 4, 7, … and every outside node become AI nodes. Inside nodes 9,
                 // 18, … also become scrap spots.

@@ -49,10 +49,10 @@ namespace LethalFazbear
                 part.layer = layer;
                 part.transform.SetParent(root, false);
                 // The centre passes through Conv and the size through ConvDir with 0.0254 scaling
-                // (inch to metre), so Conv presumably scales positions too. For example, a 40-unit
+                // (inch to metre), as Conv does for positions. For example, a 40-unit
                 // extent becomes 1.016 m.
                 part.transform.localPosition = SourceMap.Conv((from + to) * 0.5f);
-                Vector3 size = SourceMap.ConvDir(to - from) * 0.0254f;
+                Vector3 size = SourceMap.ConvDir(to - from) * SourceMap.Inch;
                 // Each dimension has a 5 mm minimum so flat bounds such as the grill (z extent
                 // 0.6) or a zero-width edge never produce a zero scale.
                 part.transform.localScale = new Vector3(Mathf.Max(0.005f, Mathf.Abs(size.x)),
@@ -69,7 +69,7 @@ namespace LethalFazbear
                 part.layer = layer;
                 part.transform.SetParent(root, false);
                 part.transform.localPosition = SourceMap.Conv((from + to) * 0.5f);
-                Vector3 size = SourceMap.ConvDir(to - from) * 0.0254f;
+                Vector3 size = SourceMap.ConvDir(to - from) * SourceMap.Inch;
                 // The Unity cylinder primitive is 2 units tall, so the height is halved; the axis
                 // conversion decides which axis is height.
                 part.transform.localScale = new Vector3(Mathf.Abs(size.x), Mathf.Abs(size.y) * 0.5f, Mathf.Abs(size.z));
@@ -203,7 +203,7 @@ namespace LethalFazbear
                 BoxCollider col = go.AddComponent<BoxCollider>();
                 // The collider covers the full bounds, not the individual parts.
                 col.center = SourceMap.Conv(center);
-                Vector3 size = SourceMap.ConvDir(extent) * 0.0254f;
+                Vector3 size = SourceMap.ConvDir(extent) * SourceMap.Inch;
                 col.size = new Vector3(Mathf.Abs(size.x), Mathf.Abs(size.y), Mathf.Abs(size.z));
             }
             return true;
