@@ -34,7 +34,7 @@ namespace LethalFazbear
         static bool Low(Vector3 feet)
         {
             int mask = 256;
-            if (!UnityEngine.Physics.Raycast(feet + Vector3.up * 0.15f, Vector3.up, out RaycastHit h, LowCeiling, mask, QueryTriggerInteraction.Ignore)) return false;
+            if (!Physics.Raycast(feet + Vector3.up * 0.15f, Vector3.up, out RaycastHit h, LowCeiling, mask, QueryTriggerInteraction.Ignore)) return false;
             // Hits lower than 0.8 units above the feet are ignored, so steps and low clutter do
             // not count as a ceiling.
             return h.point.y - feet.y > 0.8f;

@@ -53,10 +53,10 @@ namespace LethalFazbear
         public bool IsReachable(Vector3 p)
         {
             // The path begins 1.2 m into the building along the front door's normal, so the start
-            // samples inside the doorway rather than on the wall. rescuePath is reused between
+            // samples inside the doorway rather than on the wall. reachPath is reused between
             // calls, which rules out concurrent use.
-            return NavMesh.CalculatePath(Main.pos + Main.normal * 1.2f, p, -1, rescuePath) &&
-                   rescuePath.status == NavMeshPathStatus.PathComplete;
+            return NavMesh.CalculatePath(Main.pos + Main.normal * 1.2f, p, NavMesh.AllAreas, reachPath) &&
+                   reachPath.status == NavMeshPathStatus.PathComplete;
         }
 
         // A point of the map, from source units to world space.
@@ -70,7 +70,7 @@ namespace LethalFazbear
             return MapRoot.TransformDirection(SourceMap.ConvDir(src)).normalized;
         }
 
-        private readonly NavMeshPath rescuePath = new NavMeshPath();
+        private readonly NavMeshPath reachPath = new NavMeshPath();
 
         public struct Spot { public Vector3 pos; public Vector3 normal; public float width, height; }
 
@@ -118,12 +118,12 @@ namespace LethalFazbear
             if (DevMode.On)
             {
                 var sb = new StringBuilder();
-                foreach (var kv in Resources.FindObjectsOfTypeAll<Material>())
-                    if (kv != null && kv.shader != null && kv.HasProperty("_BaseColorMap"))
+                foreach (var mat in Resources.FindObjectsOfTypeAll<Material>())
+                    if (mat != null && mat.shader != null && mat.HasProperty("_BaseColorMap"))
                     {
-                        var tex = kv.GetTexture("_BaseColorMap");
+                        var tex = mat.GetTexture("_BaseColorMap");
                         if (tex != null)
-                            sb.Append(kv.name).Append(" | ").Append(kv.shader.name).Append(" | ")
+                            sb.Append(mat.name).Append(" | ").Append(mat.shader.name).Append(" | ")
                               .Append(tex.name).Append(' ').Append(tex.width).Append('x').Append(tex.height).AppendLine();
                     }
                 File.WriteAllText(Path.Combine(BepInEx.Paths.BepInExRootPath, "lc_materials.txt"), sb.ToString());
@@ -222,9 +222,9 @@ namespace LethalFazbear
                     go.transform.SetParent(root, false);
                     go.transform.localPosition = p;
                     go.transform.localRotation = Quaternion.LookRotation(SourceMap.ConvDir(ml.dir));
-                    var data = go.AddHDLight(UnityEngine.Rendering.HighDefinition.HDLightTypeAndShape.ConeSpot);
+                    var data = go.AddHDLight(HDLightTypeAndShape.ConeSpot);
                     data.SetColor(ml.color, -1f);
-                    data.SetIntensity(intensity * 1.6f, UnityEngine.Rendering.HighDefinition.LightUnit.Candela);
+                    data.SetIntensity(intensity * 1.6f, LightUnit.Candela);
                     data.SetRange(range * 1.3f);
                     data.SetSpotAngle(Mathf.Clamp(ml.cone * 2f, 10f, 170f), 50f);
                     // Only the first six spots, which are the brightest because of the sort, cast
@@ -258,7 +258,7 @@ namespace LethalFazbear
                 o.transform.SetParent(MapRoot, false);
                 o.transform.localPosition = SourceMap.Conv(srcCenter);
                 // Converted from source units: the three axes swap, so the size must as well.
-                var size = SourceMap.ConvDir(srcSize) * 0.0254f;
+                var size = SourceMap.ConvDir(srcSize) * SourceMap.Inch;
                 var box = o.AddComponent<BoxCollider>();
                 box.size = new Vector3(Mathf.Abs(size.x), Mathf.Abs(size.y), Mathf.Abs(size.z));
             }
@@ -313,7 +313,7 @@ namespace LethalFazbear
             Vector3 bmin = new Vector3(-48, -48, -64);
             Vector3 bmax = new Vector3(48, 48, 64);
 
-            var read = map.Entities.Find(x => SourceMap.Get(x, "targetname") == "elev_brushes");
+            var brushes = map.Entities.Find(x => SourceMap.Get(x, "targetname") == "elev_brushes");
 
             float FloorY(Vector3 src, float fallback)
             {
@@ -324,10 +324,10 @@ namespace LethalFazbear
                 return hit.point.y;
             }
 
-            if (read != null)
+            if (brushes != null)
             {
-                car = SourceMap.ParseVec(SourceMap.Get(read, "origin"));
-                string model = SourceMap.Get(read, "model");
+                car = SourceMap.ParseVec(SourceMap.Get(brushes, "origin"));
+                string model = SourceMap.Get(brushes, "model");
                 // A brush entity model is written "*N", where N is the index of the brush model;
                 // its bounds replace the fallback box.
                 if (model != null && model.StartsWith("*") && int.TryParse(model.Substring(1), out int n) &&
@@ -338,17 +338,17 @@ namespace LethalFazbear
                 }
             }
 
-            const float Theta = -48;     // top floor height, Source units
+            const float TopFloorZ = -48;     // top floor height, Source units
             // The car volume is inset 6 units on each side, and vertically runs from 8 units below
             // to 80 above the top floor.
-            Vector3 a = W(new Vector3(car.x + bmin.x + 6, car.y + bmin.y + 6, Theta - 8));
-            Vector3 b = W(new Vector3(car.x + bmax.x - 6, car.y + bmax.y - 6, Theta + 80));
+            Vector3 a = W(new Vector3(car.x + bmin.x + 6, car.y + bmin.y + 6, TopFloorZ - 8));
+            Vector3 b = W(new Vector3(car.x + bmax.x - 6, car.y + bmax.y - 6, TopFloorZ + 80));
             CarTop = new Bounds((a + b) * 0.5f, new Vector3(Mathf.Abs(a.x - b.x), Mathf.Abs(a.y - b.y), Mathf.Abs(a.z - b.z)));
 
             Vector3 ba = W(new Vector3(-256, -176, -456)), bb = W(new Vector3(-196, -80, -360));
             CarBottom = new Bounds((ba + bb) * 0.5f, new Vector3(Mathf.Abs(ba.x - bb.x), Mathf.Abs(ba.y - bb.y), Mathf.Abs(ba.z - bb.z)));
 
-            TopArrive = W(new Vector3(car.x, car.y, Theta + 4));
+            TopArrive = W(new Vector3(car.x, car.y, TopFloorZ + 4));
             BottomArrive = W(new Vector3(-226, -128, -444));
             // Drop is the vector from the top stop to the bottom one; its y is negative.
             Drop = BottomArrive - TopArrive;
@@ -358,29 +358,29 @@ namespace LethalFazbear
             shaftFloor.layer = Layer;
             shaftFloor.transform.SetParent(MapRoot, false);
             shaftFloor.transform.localPosition = SourceMap.Conv(new Vector3(car.x, car.y, -456));
-            var sz = SourceMap.ConvDir(new Vector3(bmax.x - bmin.x + 32, bmax.y - bmin.y + 32, 16)) * 0.0254f;
+            var sz = SourceMap.ConvDir(new Vector3(bmax.x - bmin.x + 32, bmax.y - bmin.y + 32, 16)) * SourceMap.Inch;
             var sc = shaftFloor.AddComponent<BoxCollider>();
             sc.size = new Vector3(Mathf.Abs(sz.x), Mathf.Abs(sz.y), Mathf.Abs(sz.z));
 
             // The lift platform, run by script between the two stops
             Vector3 run = MapRoot.TransformDirection(SourceMap.ConvDir(new Vector3(1, 0, 0))).normalized;
-            float topY = FloorY(new Vector3(-240, -128, Theta + 8), TopArrive.y);
+            float topY = FloorY(new Vector3(-240, -128, TopFloorZ + 8), TopArrive.y);
             float bottomY = FloorY(new Vector3(-240, -128, -440), BottomArrive.y);
 
-            float lenTrack = Vector3.Distance(W(new Vector3(-262, -176, 0)), W(new Vector3(-262, -80, 0)));
-            float widTrack = Vector3.Distance(W(new Vector3(-262, 0, -48)), W(new Vector3(-262, 0, 64)));
+            float openingWidth = Vector3.Distance(W(new Vector3(-262, -176, 0)), W(new Vector3(-262, -80, 0)));
+            float openingHeight = Vector3.Distance(W(new Vector3(-262, 0, -48)), W(new Vector3(-262, 0, 64)));
 
-            Vector3 topStop = W(new Vector3(-264, -128, Theta)); topStop.y = topY;
+            Vector3 topStop = W(new Vector3(-264, -128, TopFloorZ)); topStop.y = topY;
             Vector3 botStop = W(new Vector3(-264, -128, -440)); botStop.y = bottomY;
             Lift = FrightLift.Build(this, run, topStop, botStop, topY, bottomY,
-                lenTrack, widTrack,
+                openingWidth, openingHeight,
                 W(new Vector3(-252, -192, 6)), W(new Vector3(-200, -174, -400)));
 
             if (Lift != null)
             {
                 // With a working lift the shaft floor would block the platform, so it is removed.
                 Object.Destroy(shaftFloor);
-                Plugin.Log.LogInfo($"Fright elevator: floors {topY:F1} / {bottomY:F1}, opening {lenTrack:F1} x {widTrack:F1} m");
+                Plugin.Log.LogInfo($"Fright elevator: floors {topY:F1} / {bottomY:F1}, opening {openingWidth:F1} x {openingHeight:F1} m");
                 return;
             }
 
@@ -388,8 +388,8 @@ namespace LethalFazbear
             Vector3 a0 = TopArrive, b0 = BottomArrive;
             // The stops are snapped onto the navmesh when one lies within 2 m; otherwise the raw
             // point is used as the link end.
-            if (NavMesh.SamplePosition(a0, out var ha, 2f, -1)) a0 = ha.position;
-            if (NavMesh.SamplePosition(b0, out var hb, 2f, -1)) b0 = hb.position;
+            if (NavMesh.SamplePosition(a0, out var ha, 2f, NavMesh.AllAreas)) a0 = ha.position;
+            if (NavMesh.SamplePosition(b0, out var hb, 2f, NavMesh.AllAreas)) b0 = hb.position;
             // One link is made per agent type, matching the one surface per type baked earlier.
             for (int i = 0; i < NavMesh.GetSettingsCount(); i++)
             {
@@ -406,10 +406,10 @@ namespace LethalFazbear
             if (DevMode.On)
             {
                 var chk = new NavMeshPath();
-                bool topOk = NavMesh.SamplePosition(TopArrive, out var ha2, 2f, NavMesh.AllAreas);
-                bool bottomOk = NavMesh.SamplePosition(BottomArrive, out var hb2, 2f, NavMesh.AllAreas);
-                NavMesh.CalculatePath(ha2.position, hb2.position, NavMesh.AllAreas, chk);
-                Plugin.Log.LogInfo($"[dev] lift link: top {TopArrive} sampled={topOk} {ha2.position}, bottom {BottomArrive} sampled={bottomOk} {hb2.position}, top->bottom {chk.status} ({chk.corners.Length} corners)");
+                bool topOk = NavMesh.SamplePosition(TopArrive, out var topHit, 2f, NavMesh.AllAreas);
+                bool bottomOk = NavMesh.SamplePosition(BottomArrive, out var bottomHit, 2f, NavMesh.AllAreas);
+                NavMesh.CalculatePath(topHit.position, bottomHit.position, NavMesh.AllAreas, chk);
+                Plugin.Log.LogInfo($"[dev] lift link: top {TopArrive} sampled={topOk} {topHit.position}, bottom {BottomArrive} sampled={bottomOk} {bottomHit.position}, top->bottom {chk.status} ({chk.corners.Length} corners)");
             }
             Plugin.Log.LogInfo($"Fright elevator: car {CarTop.center} size {CarTop.size}, drop {Drop.y:F1} m");
         }
@@ -419,9 +419,9 @@ namespace LethalFazbear
         private void FindFloor()
         {
             Vector3 lo = map.WorldMins, hi = map.WorldMaxs;
-            int room = 1 << Layer;
+            int mask = 1 << Layer;
             // World height of source z = -250; floor spots below it go into Basement.
-            float srcTop = W(new Vector3(0, 0, -250)).y;
+            float basementTop = W(new Vector3(0, 0, -250)).y;
 
             // Where someone legitimately stands: the map's spawns and nodes, snapped onto the navmesh.
             var seeds = new List<Vector3>();
@@ -463,8 +463,8 @@ namespace LethalFazbear
                     {
                         bool sok = NavMesh.SamplePosition(W(probe), out var sd, 2f, NavMesh.AllAreas);
                         NavMesh.CalculatePath(bs.position, sd.position, NavMesh.AllAreas, path);
-                        var last2 = path.corners.Length > 0 ? path.corners[path.corners.Length - 1] : bs.position;
-                        Plugin.Log.LogInfo($"[dev] basement path {ToSrc(bs.position):F0} -> {probe:F0} (sampled {sok} {ToSrc(sd.position):F0}): {path.status}, stops at {ToSrc(last2):F0}");
+                        var last = path.corners.Length > 0 ? path.corners[path.corners.Length - 1] : bs.position;
+                        Plugin.Log.LogInfo($"[dev] basement path {ToSrc(bs.position):F0} -> {probe:F0} (sampled {sok} {ToSrc(sd.position):F0}): {path.status}, stops at {ToSrc(last):F0}");
                     }
 
                 int anchor = seeds.Count > 2 ? 2 : 0;
@@ -499,7 +499,7 @@ namespace LethalFazbear
                 catch (Exception e) { Plugin.Log.LogInfo("[dev] nav dump failed " + e.Message); }
             }
 
-            int together = 0;
+            int unreachable = 0;
             cands = new List<Vector3>();
             for (float x = Mathf.Ceil(lo.x / 88) * 88; x <= hi.x; x += 88)
                 for (float y = Mathf.Ceil(lo.y / 88) * 88; y <= hi.y; y += 88)
@@ -510,9 +510,9 @@ namespace LethalFazbear
                     // The map's height plus 64 source units, converted to metres (0.0254 per unit)
                     // and scaled. For example, a height of 1000 units at Scale 1 gives (1000 + 64)
                     // × 0.0254 ≈ 27 m.
-                    Vector3 from = top; float left = (hi.z - lo.z + 64) * 0.0254f * Scale;
+                    Vector3 from = top; float left = (hi.z - lo.z + 64) * SourceMap.Inch * Scale;
                     // Down through every stacked storey.
-                    while (left > 0 && hits.Count < 24 && Physics.Raycast(from, Vector3.down, out var h, left, room, QueryTriggerInteraction.Ignore))
+                    while (left > 0 && hits.Count < 24 && Physics.Raycast(from, Vector3.down, out var h, left, mask, QueryTriggerInteraction.Ignore))
                     {
                         hits.Add(h);
                         left -= (from.y - h.point.y) + 0.02f;
@@ -526,7 +526,7 @@ namespace LethalFazbear
                         if (!NavMesh.SamplePosition(h.point, out var hit, 0.6f, NavMesh.AllAreas)) continue;
                         // Spots with less than 1.9 m of headroom above 0.2 m are skipped, so each
                         // kept spot has room for a standing player.
-                        if (Physics.Raycast(hit.position + Vector3.up * 0.2f, Vector3.up, 1.9f, room, QueryTriggerInteraction.Ignore)) continue;
+                        if (Physics.Raycast(hit.position + Vector3.up * 0.2f, Vector3.up, 1.9f, mask, QueryTriggerInteraction.Ignore)) continue;
                         // The lift cars are left out here; the flood below links the two stops as
                         // a single edge instead.
                         if (CarTop.Contains(hit.position + Vector3.up * 0.5f) || CarBottom.Contains(hit.position + Vector3.up * 0.5f)) continue;
@@ -539,25 +539,25 @@ namespace LethalFazbear
 
             // Keep the candidates walking actually reaches, flooding out from the seeds. The lift
             // is walked as an edge between its two stops.
-            float Car = 2.2352f * Scale * 1.6f;
+            float reach = 2.2352f * Scale * 1.6f;
             var reached = new bool[cands.Count];
             var queue = new Queue<int>();
             void Visit(int i) { if (i >= 0 && !reached[i]) { reached[i] = true; queue.Enqueue(i); } }
 
             // Nearest returns -1 when nothing lies within range, and Visit ignores -1, so a seed
             // with no candidate nearby adds nothing.
-            foreach (var s in seeds) Visit(Nearest(s, Car));
+            foreach (var s in seeds) Visit(Nearest(s, reach));
 
-            // The lift stops get a wider search radius (1.5 × Car), because the stop points sit in
+            // The lift stops get a wider search radius (1.5 × reach), because the stop points sit in
             // the car where no candidates were kept.
-            int up = Nearest(TopArrive, Car * 1.5f), lo2 = Nearest(BottomArrive, Car * 1.5f);
+            int up = Nearest(TopArrive, reach * 1.5f), down = Nearest(BottomArrive, reach * 1.5f);
             while (queue.Count > 0)
             {
                 int i = queue.Dequeue();
                 // Reaching either lift stop also reaches the other, which lets the flood cross
                 // between floors without a navmesh path there.
-                if (i == up) Visit(lo2);
-                if (i == lo2) Visit(up);
+                if (i == up) Visit(down);
+                if (i == down) Visit(up);
                 for (int j = 0; j < cands.Count; j++)
                 {
                     if (reached[j]) continue;
@@ -565,7 +565,7 @@ namespace LethalFazbear
                     // Neighbours more than 1.5 m apart in height are skipped, which keeps the
                     // flood from jumping between storeys.
                     if (Mathf.Abs(h.y) > 1.5f) continue;
-                    if (new Vector2(h.x, h.z).magnitude > Car) continue;
+                    if (new Vector2(h.x, h.z).magnitude > reach) continue;
                     if (!NavMesh.CalculatePath(cands[i], cands[j], NavMesh.AllAreas, path)) continue;
                     if (path.status != NavMeshPathStatus.PathComplete) continue;
                     // A real route stays close to a straight line.
@@ -583,10 +583,10 @@ namespace LethalFazbear
             {
                 // Spots the flood never reached are counted as skipped and left out of Floor and
                 // Basement.
-                if (!reached[i]) { together++; continue; }
+                if (!reached[i]) { unreachable++; continue; }
                 Floor.Add(cands[i]);
                 // Anything below the world height of source z = -250 counts as basement.
-                if (cands[i].y < srcTop) Basement.Add(cands[i]);
+                if (cands[i].y < basementTop) Basement.Add(cands[i]);
             }
             // A fixed order, so seeded picks from these lists are repeatable
             Floor.Sort((p, q) => p.x != q.x ? p.x.CompareTo(q.x) : (p.z != q.z ? p.z.CompareTo(q.z) : p.y.CompareTo(q.y)));
@@ -597,7 +597,7 @@ namespace LethalFazbear
             {
                 // This undoes SourceMap.Conv for the log: metres back to source units and the axes
                 // back to source order.
-                var s = MapRoot.InverseTransformPoint(wp) / 0.0254f;
+                var s = MapRoot.InverseTransformPoint(wp) / SourceMap.Inch;
                 return new Vector3(s.z, -s.x, s.y);
             }
 
@@ -607,7 +607,7 @@ namespace LethalFazbear
                 // when Floor is empty.
                 LowestFloor = Mathf.Min(LowestFloor, p.y); HighestFloor = Mathf.Max(HighestFloor, p.y);
             }
-            Plugin.Log.LogInfo($"Fright: {Floor.Count} reachable floor spots from {seeds.Count} seeds ({together} unreachable spots skipped)");
+            Plugin.Log.LogInfo($"Fright: {Floor.Count} reachable floor spots from {seeds.Count} seeds ({unreachable} unreachable spots skipped)");
         }
 
         // Fill lights down the halls, wherever the entity lights leave a stretch of floor dark.
@@ -622,11 +622,11 @@ namespace LethalFazbear
             foreach (var f in Floor)
             {
                 var p = f + Vector3.up * 2.3f;
-                bool dark = false;
+                bool lit = false;
                 // A spot within 7 m of any light counts as lit and is skipped; fill lights added
                 // later also count, which spaces them at least 7 m apart.
-                foreach (var t in taken) if ((t - p).sqrMagnitude < 7 * 7) { dark = true; break; }
-                if (dark) continue;
+                foreach (var t in taken) if ((t - p).sqrMagnitude < 7 * 7) { lit = true; break; }
+                if (lit) continue;
                 // never light the hall into the ceiling above
                 if (Physics.Raycast(f + Vector3.up * 0.3f, Vector3.up, out var hit, 4, 1 << Layer, QueryTriggerInteraction.Ignore))
                     p.y = Mathf.Min(p.y, hit.point.y - 0.25f);
@@ -672,7 +672,7 @@ namespace LethalFazbear
                 // falling back to 0.93 m each when nothing is hit within 3 m.
                 var b = Vector3.Cross(Vector3.up, Main.normal).normalized;
                 Vector3 o = c + Vector3.up * 1.2f;
-                float width = Physics.Raycast(o, b, out var l, 3, 1 << Layer, QueryTriggerInteraction.Ignore) ? l.distance : 0.93f;
+                float left = Physics.Raycast(o, b, out var l, 3, 1 << Layer, QueryTriggerInteraction.Ignore) ? l.distance : 0.93f;
                 float right = Physics.Raycast(o, -b, out var ri, 3, 1 << Layer, QueryTriggerInteraction.Ignore) ? ri.distance : 0.93f;
                 // Height is measured from 0.2 m above the floor, so the 0.2 m is added back. It
                 // falls back to 3.4 m when no ceiling is found within 6 m.
@@ -681,11 +681,11 @@ namespace LethalFazbear
                     // Moving by half the difference of the two sides centres the spot. For
                     // example, 1.2 m on one side and 0.6 m on the other moves it 0.3 m towards the
                     // 1.2 m side.
-                    Main.pos = c + b * ((width - right) * 0.5f);
-                    Main.width = width + right;
+                    Main.pos = c + b * ((left - right) * 0.5f);
+                    Main.width = left + right;
                     Main.height = height;
                 }
-                Plugin.Log.LogInfo($"Fright: front doorway {width + right:F2} x {height:F2} m");
+                Plugin.Log.LogInfo($"Fright: front doorway {left + right:F2} x {height:F2} m");
                 MainInDoorway = true;
             }
 
@@ -811,11 +811,11 @@ namespace LethalFazbear
                 var mr = mf.GetComponent<MeshRenderer>();
                 if (mr == null || mf.sharedMesh == null || !mr.enabled) continue;
                 // Skip parts that are inactive anywhere up the chain, and those on non-visual layers.
-                bool interactive = true;
+                bool active = true;
                 // A part counts only when every object from it up to the prefab root is active.
                 for (var x = mf.transform; x != null && x != proto.transform; x = x.parent)
-                    if (!x.gameObject.activeSelf) interactive = false;
-                if (!interactive || mf.gameObject.layer == 2 || mf.gameObject.layer == 13 ||
+                    if (!x.gameObject.activeSelf) active = false;
+                if (!active || mf.gameObject.layer == 2 || mf.gameObject.layer == 13 ||
                     mf.gameObject.layer == 14 || mf.gameObject.layer == 22) continue;
                 // The part's transform relative to the prefab root, split into position, rotation
                 // and scale for the copy.
@@ -865,7 +865,7 @@ namespace LethalFazbear
             // same things.
             var rng = new System.Random(StartOfRound.Instance.randomMapSeed + 87);
             int outside = 0;
-            foreach (var entrance in UnityEngine.Object.FindObjectsOfType<EntranceTeleport>())
+            foreach (var entrance in Object.FindObjectsOfType<EntranceTeleport>())
                 if (entrance.isEntranceToBuilding && entrance.entranceId > 0) outside++;
             int prop = 0, fire = 0, dropped = 0;
             bool mainDone = false, breakerDone = false, springDone = false;
@@ -896,9 +896,9 @@ namespace LethalFazbear
                 else if (tele == null && !breakerDone && prefab.GetComponentInChildren<BreakerBox>(true) != null)
                 {   // the breaker on a wall at chest height, or on a floor spot when no wall is found
                     breakerDone = true;
-                    var wt = WallSpot(new Vector3(60, -100, -20), new Vector3(1, 0, 0));
+                    var wall = WallSpot(new Vector3(60, -100, -20), new Vector3(1, 0, 0));
                     // When no wall is found, the breaker takes a floor spot facing world forward.
-                    var spot = wt ?? new Spot { pos = floor[fi++ % floor.Count], normal = Vector3.forward };
+                    var spot = wall ?? new Spot { pos = floor[fi++ % floor.Count], normal = Vector3.forward };
                     at = spot.pos + Vector3.up * 1.2f;
                     rot = Quaternion.LookRotation(spot.normal);
                 }
@@ -1009,14 +1009,14 @@ namespace LethalFazbear
                 try
                 {
                     var parent = rm.mapPropsContainer != null ? rm.mapPropsContainer.transform : null;
-                    var o = UnityEngine.Object.Instantiate(proto, d.pos, Quaternion.Euler(0, d.yaw, 0), parent);
+                    var o = Object.Instantiate(proto, d.pos, Quaternion.Euler(0, d.yaw, 0), parent);
                     o.transform.localScale = MoonRuntime.DoorScale(d);
                     // Spawn(true) makes the door despawn with the scene.
                     o.GetComponent<Unity.Netcode.NetworkObject>().Spawn(true);
                     rm.spawnedSyncedObjects.Add(o);
                     ++n;
                 }
-                catch (System.Exception e) { Plugin.Log.LogWarning("Fright door spawn failed: " + e.Message); }
+                catch (Exception e) { Plugin.Log.LogWarning("Fright door spawn failed: " + e.Message); }
             }
             Plugin.Log.LogInfo($"Fright: placed {n} doors.");
         }

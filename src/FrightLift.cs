@@ -13,8 +13,8 @@ namespace LethalFazbear
     // button on the elevator's own panel.
     class FrightLift : MonoBehaviour
     {
-        static public FrightLift Current;
-        static public bool AnyoneInside => Current != null && Current.anyoneInside;
+        public static FrightLift Current;
+        public static bool AnyoneInside => Current != null && Current.anyoneInside;
 
         Transform car;
         readonly List<Transform> gates = new List<Transform>();
@@ -35,7 +35,7 @@ namespace LethalFazbear
 
         // ----- build ------------------------------------------------------------
 
-        static public FrightLift Build(FrightInterior f, Vector3 doorDir, Vector3 shaftCenterTop, Vector3 shaftCenterBottom,
+        public static FrightLift Build(FrightInterior f, Vector3 doorDir, Vector3 shaftCenterTop, Vector3 shaftCenterBottom,
             float topFloorY, float bottomFloorY, float openingWidth, float openingHeight, Vector3 topCall, Vector3 bottomCall)
         {
             MineshaftElevatorController source = null;
@@ -121,8 +121,8 @@ namespace LethalFazbear
             Bounds visible = wallMesh != null ? wallMesh.bounds : colBounds;
             float across = Mathf.Abs(Vector3.Dot(visible.size, new Vector3(Mathf.Abs(side.x), 0f, Mathf.Abs(side.z))));
             // Scale the car so it spans the opening
-            float shrink = across > 0.1f ? Mathf.Clamp(openingWidth * 1.02f / across, 0.8f, 3f) : 1f;
-            carT.localScale *= shrink;
+            float scale = across > 0.1f ? Mathf.Clamp(openingWidth * 1.02f / across, 0.8f, 3f) : 1f;
+            carT.localScale *= scale;
             Physics.SyncTransforms();
             colBounds = cols[0].bounds;
             foreach (Collider c in cols)
@@ -137,11 +137,11 @@ namespace LethalFazbear
             // Re-measure the walls (or the colliders without them) after the scaling.
             visible = wallMesh != null ? wallMesh.bounds : colBounds;
 
-            float wideness = Mathf.Abs(Vector3.Dot(visible.size, new Vector3(Mathf.Abs(want.x), 0f, Mathf.Abs(want.z))));
+            float depth = Mathf.Abs(Vector3.Dot(visible.size, new Vector3(Mathf.Abs(want.x), 0f, Mathf.Abs(want.z))));
             // The car sits back from the shaft centre by half its depth plus 0.06, so its open
             // side lines up with the opening and doesn't poke through it.
-            Vector3 topPlace = shaftCenterTop - want * (wideness * 0.5f + 0.06f);
-            Vector3 bottomPlace = shaftCenterBottom - want * (wideness * 0.5f + 0.06f);
+            Vector3 topPlace = shaftCenterTop - want * (depth * 0.5f + 0.06f);
+            Vector3 bottomPlace = shaftCenterBottom - want * (depth * 0.5f + 0.06f);
             // Both stops are worked out from the car's current pose, so they have to be computed
             // before the car is moved to the top.
             lift.topPos = Place(topPlace, topFloorY);
@@ -246,7 +246,7 @@ namespace LethalFazbear
             // The gates start in their final positions rather than sliding into place on the first
             // frame.
             lift.SnapGates();
-            Plugin.Log.LogInfo($"Fright elevator: Lethal Company car at {lift.topPos} / {lift.bottomPos}, scale {shrink:F2}");
+            Plugin.Log.LogInfo($"Fright elevator: Lethal Company car at {lift.topPos} / {lift.bottomPos}, scale {scale:F2}");
             return lift;
 
             // Where the car stands so its walls are centred on the shaft and its floor top is at the floor.
@@ -384,7 +384,7 @@ namespace LethalFazbear
         {
             FazNet.Send(new NetEvent { kind = NetKind.Lift, sound = (byte)to });
         }
-        static public void Apply(byte to)
+        public static void Apply(byte to)
         {
             FrightLift instance = Current;
             // A request is ignored while a trip is running or when the car is already at that
@@ -443,9 +443,9 @@ namespace LethalFazbear
                     }
                     if (jingle != null && !jingle.isPlaying)
                     {
-                        AudioClip k = FnafAudio.Get("elevator_music");
-                        if (k != null)
-                            jingle.clip = k;
+                        AudioClip music = FnafAudio.Get("elevator_music");
+                        if (music != null)
+                            jingle.clip = music;
                         if (jingle.clip != null)
                         {
                             jingle.volume = 0.6f * Plugin.Volume.Value;

@@ -262,11 +262,11 @@ internal static class FrightLook
             {
                 // a straight split across the wall with a thin dark seam and
                 // only a faint meander within each half
-                float hw = 1f - s.f;                    // split height (fraction from the bottom)
+                float split = 1f - s.f;                 // split height (fraction from the bottom)
                 // A seam half-width of 0.008 is about 2 pixels either side at N = 256.
-                if (Mathf.Abs(v - hw) < .008f) return Color.Lerp(a, b, .5f) * .55f;
+                if (Mathf.Abs(v - split) < .008f) return Color.Lerp(a, b, .5f) * .55f;
                 // a lies above the split and b below it. With f = 0.30 the split sits at v = 0.70.
-                Color t = v > hw ? a : b;
+                Color t = v > split ? a : b;
                 return Color.Lerp(t, t * .8f,
                        Smooth(.60f, .68f, Fbm(x, y, 8, seed))); // very soft meander: the straight cut wins
             }
@@ -420,7 +420,7 @@ internal static class FrightLook
         h = (h ^ (int)((uint)h >> 13)) * 1274126177;
         h ^= (int)((uint)h >> 16);
         // 16777215 is 2^24 - 1, so both 0 and 1 are reachable.
-        return (uint)(h & 0xFFFFFF) / 16777215f;
+        return (h & 0xFFFFFF) / 16777215f;
     }
 
     // Value noise that wraps every N pixels, with `period` cells across.

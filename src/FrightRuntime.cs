@@ -16,7 +16,7 @@ namespace LethalFazbear
         /// powerKnown stays false until the first Power() check so the first one always applies.
         /// </summary>
         FrightInterior f; float until, nextFix, nextPower, nextEcho, nextFavor; bool powerKnown;
-        float inCar; bool needExit;
+        float inCarFor; bool needExit;
         AudioSource ambUp, ambDown, fan, alarm, oneShot, ding;
         float outsideFor;
 
@@ -172,15 +172,15 @@ namespace LethalFazbear
             // The lift only works when f.Lift is null.
             if (f.Lift != null) return;
             bool inTop = f.CarTop.Contains(p), inBottom = f.CarBottom.Contains(p);
-            if (!inTop && !inBottom) { inCar = 0f; needExit = false; return; }
+            if (!inTop && !inBottom) { inCarFor = 0f; needExit = false; return; }
             // After a trip the player must step out of both cars before the lift can run again, so
             // it does not bounce back and forth.
             if (needExit) return;
-            inCar += Time.deltaTime;
+            inCarFor += Time.deltaTime;
             // The player has to stand in a car for 1.6 seconds before it moves.
-            if (inCar < 1.6f) return;
+            if (inCarFor < 1.6f) return;
 
-            inCar = 0f; needExit = true;
+            inCarFor = 0f; needExit = true;
             Vector3 arrive = inTop ? f.BottomArrive : f.TopArrive;
             // Snaps to ground found within 4 units below a point 1.5 units up; if none is found
             // the arrival point is used as it is.
