@@ -9,7 +9,7 @@ namespace LethalFazbear.Tests
     // TestHost.NewGame as it is, except that the plug-in is loaded only once: TestHost.Load checks its plug-in with
     // Unity's null (a destroyed object is null), so after StubEngine.Reset it loads the plug-in again and every
     // Harmony patch runs once more per game (two bands on stage in the second game).
-    // Job 10: the animatronics' AI on 87-Fazbear (states, each character's behaviour, jumpscare and kill, "IT'S ME").
+    // The animatronics' AI on 87-Fazbear (states, each character's behaviour, jumpscare and kill, "IT'S ME").
     public class AnimatronicTests
     {
         const int Dormant = 0, Roam = 1, Chase = 2, Peek = 3, Lean = 4, Offline = 5, Hidden = 6, Appear = 7, Return = 8;

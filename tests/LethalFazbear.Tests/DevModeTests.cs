@@ -10,7 +10,7 @@ using Xunit;
 
 namespace LethalFazbear.Tests
 {
-    // Job 16: developer mode (BepInEx/config/lethalfazbear.dev) and clean mode (lethalfazbear.clean). Both are read
+    // Developer mode (BepInEx/config/lethalfazbear.dev) and clean mode (lethalfazbear.clean). Both are read
     // once, when the plug-in's DevMode type starts, so within this process they are fixed (off): each case runs the
     // example host in a child process on its own BepInEx folder.
     public class DevModeTests

@@ -8,7 +8,7 @@ using V = UnityEngine.Vector3;
 
 namespace LethalFazbear.Tests
 {
-    // Job 8: the facility replaced by the Fazbear's Fright map (FrightInterior, FrightLift, FrightRuntime,
+    // The facility replaced by the Fazbear's Fright map (FrightInterior, FrightLift, FrightRuntime,
     // FrightCrawl, FrightLook through SourceMaterials).
     public class FrightTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace LethalFazbear.Tests
 {
-    // Job 4: registration with LethalLevelLoader when that mod is installed (LllCompat, reached from AddToTerminal).
+    // Registration with LethalLevelLoader when that mod is installed (LllCompat, reached from AddToTerminal).
     public class LllCompatTests
     {
         // The mod's assembly is loaded into the process (as when it is installed) and LllCompat's one-time search

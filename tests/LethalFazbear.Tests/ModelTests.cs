@@ -9,7 +9,7 @@ using NV = System.Numerics.Vector3;
 
 namespace LethalFazbear.Tests
 {
-    // Job 15: Source models from the search folders, .gma and .vpk, skinned and animated, else the built-in models.
+    // Source models from the search folders, .gma and .vpk, skinned and animated, else the built-in models.
     public class ModelTests
     {
         static readonly string[] Settings = { "ModelSearchPaths", "ScanInstalledGames", "UseSourceModels", "AnimStyle", "ModelFreddy", "AnimFreddy", "ModelSpringtrap", "AnimExtra" };

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace LethalFazbear.Tests
 {
-    // Job 5: the animatronics on the other moons (Registry.OnStartOfRound at StartOfRound.Awake), and the hidden extra one.
+    // The animatronics on the other moons (Registry.OnStartOfRound at StartOfRound.Awake), and the hidden extra one.
     public class OtherMoonsTests
     {
         static SpawnableEnemyWithRarity[] Ours(SelectableLevel level) =>

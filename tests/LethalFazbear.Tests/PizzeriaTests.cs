@@ -8,7 +8,7 @@ using Xunit;
 
 namespace LethalFazbear.Tests
 {
-    // Job 7 (built-in pizzeria): MeshKit, PZ, Mats, Tex through PizzeriaBuilder and MoonRuntime.
+    // Built-in pizzeria: MeshKit, PZ, Mats, Tex through PizzeriaBuilder and MoonRuntime.
     public class PizzeriaTests
     {
         static EntranceTeleport Outside(int id) =>

@@ -7,7 +7,7 @@ using V = UnityEngine.Vector3;
 
 namespace LethalFazbear.Tests
 {
-    // Job 14: the map's poster faces replaced by the poster images, the PosterOverrides setting, Ctrl+F11 (the
+    // The map's poster faces replaced by the poster images, the PosterOverrides setting, Ctrl+F11 (the
     // poster in view) and Ctrl+F12 (the spot, in map coordinates).
     public class PosterTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace LethalFazbear.Tests
 {
-    // Job 2: one EnemyType and one inactive networked prefab per character at GameNetworkManager.Start, with the
+    // One EnemyType and one inactive networked prefab per character at GameNetworkManager.Start, with the
     // built-in model and rig.
     public class RegistryTests
     {

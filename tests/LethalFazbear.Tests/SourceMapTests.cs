@@ -5,7 +5,7 @@ using V = UnityEngine.Vector3;
 
 namespace LethalFazbear.Tests
 {
-    // Job 7 (the Garry's Mod pizzeria map): SourceFS, SourceMap, SourceMaterials, SourceTextures, PropStandIns and
+    // The Garry's Mod pizzeria map: SourceFS, SourceMap, SourceMaterials, SourceTextures, PropStandIns and
     // Doorways through PizzeriaBuilder.TryBuildMap and MoonRuntime.
     public class SourceMapTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace LethalFazbear.Tests
 {
-    // Job 9: spawning on 87-Fazbear: the band on stage, Yellow Bear's roll, the extra one underground, no hazards.
+    // Spawning on 87-Fazbear: the band on stage, Yellow Bear's roll, the extra one underground, no hazards.
     public class SpawnTests
     {
         static AnimatronicAI[] All => UnityEngine.Object.FindObjectsOfType<AnimatronicAI>();

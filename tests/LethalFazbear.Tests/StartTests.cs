@@ -11,7 +11,7 @@ using Xunit;
 
 namespace LethalFazbear.Tests
 {
-    // Job 1: the plug-in's start. The plug-in loads once per process, so the start with a user's old .cfg is seen
+    // The plug-in's start. The plug-in loads once per process, so the start with a user's old .cfg is seen
     // in a child process of the example host (the host's own start).
     public class StartTests
     {

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace LethalFazbear.Tests
 {
-    // Job 3: 87-Fazbear's level and its terminal entries (FazbearMoon.Register / AddToTerminal).
+    // 87-Fazbear's level and its terminal entries (FazbearMoon.Register / AddToTerminal).
     public class TerminalTests
     {
         [Fact]
