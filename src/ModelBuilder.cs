@@ -170,10 +170,9 @@ namespace LethalFazbear
                     Tex.Noise(px, w, h, 31, 0.08f);
                 });
                 var bibM = Mats.Tex("bib", bibTex);
-                var bib = Part(PrimitiveType.Quad, rig.torso,
+                Part(PrimitiveType.Quad, rig.torso,
                     new Vector3(0, 0.6f, 0.345f), new Vector3(0.46f, 0.42f, 1f), bibM,
                     new Vector3(-12, 180, 0), layer);
-                bib.transform.localEulerAngles = new Vector3(-12, 180, 0);
 
                 // Bib tie at the nape.
                 Part(PrimitiveType.Cube, rig.torso, new Vector3(0, 0.84f, 0.22f),
@@ -399,7 +398,7 @@ namespace LethalFazbear
             // Init runs only after every joint, eye list and prop field above has been assigned.
             rig.Init();
 
-            // ---- Swap in Blender-modelled skins when available ----
+            // ---- Swap in Source model skins when available ----
             if (SourceModels.TryGet(id, out var src))
             {
                 // The primitive renderers are disabled, not destroyed, so the joints and the rig

@@ -288,12 +288,11 @@ class Rig : MonoBehaviour
         {
             // aim the head at the target in torso space
             Vector3 local = torso.InverseTransformPoint(lookAt.Value) - neck.localPosition;
-            local = Quaternion.Inverse(Quaternion.identity) * local;
-            float qd = new Vector2(local.x, local.z).magnitude;
+            float flatDist = new Vector2(local.x, local.z).magnitude;
             // Yaw is limited to ±75°. Pitch is -35° up to +40° down, and it is negated because
             // positive X rotation tilts the head down.
             yawT = Mathf.Clamp(Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg, -75f, 75f);
-            pitchT = Mathf.Clamp(-Mathf.Atan2(local.y, qd) * Mathf.Rad2Deg, -35f, 40f);
+            pitchT = Mathf.Clamp(-Mathf.Atan2(local.y, flatDist) * Mathf.Rad2Deg, -35f, 40f);
         }
 
         // idle twitch

@@ -35,9 +35,8 @@ internal static class SourceAnim
         float sx = Mathf.Sin(x * 0.5f), cx = Mathf.Cos(x * 0.5f);
         float sy = Mathf.Sin(y * 0.5f), cy = Mathf.Cos(y * 0.5f);
         float sz = Mathf.Sin(z * 0.5f), cz = Mathf.Cos(z * 0.5f);
-        float qxq = sx * cy, qxw = cx * cy, qyq = sy * cx, qyw = sy * sx;
-        float px = qxq * cz - qyq * sz, py = qyq * cz + qxq * sz, pz = qxw * sz - qyw * cz, pw = qxw * cz + qyw * sz;
-        qx = px; qy = py; qz = pz; qw = pw;
+        float sxcy = sx * cy, cxcy = cx * cy, cxsy = sy * cx, sxsy = sy * sx;
+        qx = sxcy * cz - cxsy * sz; qy = cxsy * cz + sxcy * sz; qz = cxcy * sz - sxsy * cz; qw = cxcy * cz + sxsy * sz;
     }
 
     /// <summary>Value of one channel at a frame: walk of a run-length encoded value array.</summary>
@@ -108,26 +107,26 @@ internal static class SourceAnim
                     // their defaults.
                     var P = (Vector3[])defP.Clone(); var Q = (Vector4[])defQ.Clone();
                     // section holding this frame: its own block offset and local frame
-                    var stride = directOff; var sf = f;
+                    var blockOff = directOff; var sf = f;
                     if (sectFrames > 0)
                     {
                         // Frames past the last section map onto the last one. Each section entry
                         // is 8 bytes, and the block offset is its second int.
                         int s = f / sectFrames, last = (frames - 1) / sectFrames;
                         if (s > last) s = last;
-                        stride = I(b, d + sectIndex + s * 8 + 4);
+                        blockOff = I(b, d + sectIndex + s * 8 + 4);
                         sf = f - s * sectFrames;
                     }
-                    int bbase = d + stride;
+                    int bbase = d + blockOff;
                     // This walks the chained per-bone records. The guard stops a chain from
                     // cycling, and the bounds check stops a read past the buffer.
                     for (var guard = 0; guard < nb + 4 && bbase > 0 && bbase + 4 <= b.Length; guard++)
                     {
-                        var bone = b[bbase]; var ofl = b[bbase + 1]; var next = S(b, bbase + 2);
+                        var bone = b[bbase]; var boneFlags = b[bbase + 1]; var next = S(b, bbase + 2);
                         if (bone >= nb) break;
                         var p = bbase + 4;
-                        var euler = (ofl & STUDIO_ANIM_DELTA) != 0;
-                        if ((ofl & STUDIO_ANIM_RAWROT2) != 0)
+                        var delta = (boneFlags & STUDIO_ANIM_DELTA) != 0;
+                        if ((boneFlags & STUDIO_ANIM_RAWROT2) != 0)
                         {
                             // 64-bit packed quaternion
                             var q = BitConverter.ToUInt64(b, p); p += 8;
@@ -140,7 +139,7 @@ internal static class SourceAnim
                             if (((q >> 63) & 1UL) != 0) rw = -rw;
                             Q[bone] = new Vector4(rx, ry, rz, rw);
                         }
-                        else if ((ofl & STUDIO_ANIM_RAWROT) != 0)
+                        else if ((boneFlags & STUDIO_ANIM_RAWROT) != 0)
                         {
                             // 48-bit packed quaternion
                             var ux = BitConverter.ToUInt16(b, p); var uy = BitConverter.ToUInt16(b, p + 2); var uz = BitConverter.ToUInt16(b, p + 4); p += 6;
@@ -153,7 +152,7 @@ internal static class SourceAnim
                             if ((uz & 0x8000) != 0) rw = -rw;
                             Q[bone] = new Vector4(rx, ry, rz, rw);
                         }
-                        else if ((ofl & STUDIO_ANIM_ANIMROT) != 0)
+                        else if ((boneFlags & STUDIO_ANIM_ANIMROT) != 0)
                         {
                             // per-axis offsets to run-length encoded Euler angle values
                             int ro = p; p += 6;
@@ -164,17 +163,17 @@ internal static class SourceAnim
                             if (s2 != 0) e.z = Value(b, ro + s2, sf, rotScale[bone].z);
                             // Delta animations store offsets from identity. Absolute ones add the
                             // stored values to the bone's default angles.
-                            if (!euler) e = e + defE[bone]; // not a delta: relative to the bone's default angles
+                            if (!delta) e = e + defE[bone]; // not a delta: relative to the bone's default angles
                             EulerQ(e.x, e.y, e.z, out var qx, out var qy, out var qz, out var qw);
                             Q[bone] = new Vector4(qx, qy, qz, qw);
                         }
-                        else if (euler)
+                        else if (delta)
                         {
                             // A delta bone with no rotation data contributes no rotation.
                             Q[bone] = new Vector4(0, 0, 0, 1);
                         }
-                        if ((ofl & STUDIO_ANIM_RAWPOS) != 0) { P[bone] = new Vector3(Mathf.HalfToFloat(BitConverter.ToUInt16(b, p)), Mathf.HalfToFloat(BitConverter.ToUInt16(b, p + 2)), Mathf.HalfToFloat(BitConverter.ToUInt16(b, p + 4))); p += 6; }
-                        else if ((ofl & STUDIO_ANIM_ANIMPOS) != 0)
+                        if ((boneFlags & STUDIO_ANIM_RAWPOS) != 0) { P[bone] = new Vector3(Mathf.HalfToFloat(BitConverter.ToUInt16(b, p)), Mathf.HalfToFloat(BitConverter.ToUInt16(b, p + 2)), Mathf.HalfToFloat(BitConverter.ToUInt16(b, p + 4))); p += 6; }
+                        else if ((boneFlags & STUDIO_ANIM_ANIMPOS) != 0)
                         {
                             int ro = p; p += 6;
                             Vector3 pv = Vector3.zero;
@@ -183,9 +182,9 @@ internal static class SourceAnim
                                 var o = S(b, ro + k * 2);
                                 if (o != 0) pv[k] = Value(b, ro + o, sf, posScale[bone][k]);
                             }
-                            P[bone] = euler ? pv : pv + defP[bone];
+                            P[bone] = delta ? pv : pv + defP[bone];
                         }
-                        else if (euler) P[bone] = Vector3.zero;
+                        else if (delta) P[bone] = Vector3.zero;
                         if (next == 0) break;
                         bbase += next;
                     }
@@ -394,10 +393,10 @@ internal class SourceAnimator : MonoBehaviour
 
         // fit the overlay to the rig's bind height (both skeletons' feet at the rig origin)
         var self = rig.transform;
-        var hMine = self.InverseTransformPoint(sPelvis.position).y;
+        var hOverlay = self.InverseTransformPoint(sPelvis.position).y;
         var hSkin = self.InverseTransformPoint(tPelvis.position).y;
         // Heights under 5 cm are treated as unusable and skip the scaling.
-        if (hMine > 0.05f && hSkin > 0.05f) overlayRoot.localScale *= hSkin / hMine;
+        if (hOverlay > 0.05f && hSkin > 0.05f) overlayRoot.localScale *= hSkin / hOverlay;
 
         var inv = Quaternion.Inverse(self.rotation);
         var list = new List<Pair>();
@@ -535,18 +534,18 @@ internal class SourceAnimator : MonoBehaviour
             var p = pairs[i];
             // The overlay's change from its bind rotation is applied on top of the target's bind
             // rotation.
-            var worldRot = inv * p.s.rotation * Quaternion.Inverse(p.sBind) * p.tBind;
+            var rigRot = inv * p.s.rotation * Quaternion.Inverse(p.sBind) * p.tBind;
             if (p.sChild != null)
             {
                 // roll around the bind axis (joint -> child) the way the animation rotated it
                 var dirS = inv * (p.sChild.position - p.s.position);
-                var dirT = worldRot * p.tChildDir;
+                var dirT = rigRot * p.tChildDir;
                 // A near-zero direction would make FromToRotation undefined, so the roll
                 // correction is skipped.
                 if (dirS.sqrMagnitude > 1e-8f && dirT.sqrMagnitude > 1e-8f)
-                    worldRot = Quaternion.FromToRotation(dirT, dirS) * worldRot;
+                    rigRot = Quaternion.FromToRotation(dirT, dirS) * rigRot;
             }
-            p.t.rotation = self.rotation * worldRot;
+            p.t.rotation = self.rotation * rigRot;
         }
     }
 

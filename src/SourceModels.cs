@@ -539,36 +539,36 @@ namespace LethalFazbear
         /// topology fields); a wrong guess shows up as strips that don't add up to their group's
         /// indices, or as an index out of range, and throws.
         /// </summary>
-        private static List<int>[] Triangles(byte[] x, int bp, int model, int[] meshOff, int[] meshVerts, int gs, int ss)
+        private static List<int>[] Triangles(byte[] vtx, int bp, int model, int[] meshOff, int[] meshVerts, int gs, int ss)
         {
             var res = new List<int>[meshOff.Length];
             for (int j = 0; j < res.Length; j++) res[j] = new List<int>();
-            int bo = I(x, 32) + bp * 8;
-            int mo = bo + I(x, bo + 4) + model * 8;
-            int lod = mo + I(x, mo + 4);
-            int nm = Math.Min(I(x, lod), res.Length), mh = lod + I(x, lod + 4);
+            int bo = I(vtx, 32) + bp * 8;
+            int mo = bo + I(vtx, bo + 4) + model * 8;
+            int lod = mo + I(vtx, mo + 4);
+            int nm = Math.Min(I(vtx, lod), res.Length), mh = lod + I(vtx, lod + 4);
             for (int j = 0; j < nm; j++)
             {
-                int me = mh + j * 9, ng = I(x, me), g0 = me + I(x, me + 4);
+                int me = mh + j * 9, ng = I(vtx, me), g0 = me + I(vtx, me + 4);
                 for (int g = 0; g < ng; g++)
                 {
-                    int sg = g0 + g * gs, nv = I(x, sg), vo = sg + I(x, sg + 4), ni = I(x, sg + 8), io = sg + I(x, sg + 12);
-                    int ns = I(x, sg + 16), so = sg + I(x, sg + 20);
+                    int sg = g0 + g * gs, nv = I(vtx, sg), vo = sg + I(vtx, sg + 4), ni = I(vtx, sg + 8), io = sg + I(vtx, sg + 12);
+                    int ns = I(vtx, sg + 16), so = sg + I(vtx, sg + 20);
                     int V(int k)
                     {
-                        int iv = k >= 0 && k < ni ? U16(x, io + k * 2) : -1;
-                        int orig = iv >= 0 && iv < nv ? U16(x, vo + iv * 9 + 4) : -1;
+                        int iv = k >= 0 && k < ni ? U16(vtx, io + k * 2) : -1;
+                        int orig = iv >= 0 && iv < nv ? U16(vtx, vo + iv * 9 + 4) : -1;
                         if (orig < 0 || orig >= meshVerts[j]) throw new InvalidDataException("strip index out of range");
                         return meshOff[j] + orig;
                     }
                     void Tri(int a, int b, int c) { if (a != b && b != c && a != c) { res[j].Add(a); res[j].Add(b); res[j].Add(c); } }
                     if (ns <= 0)
                         for (int k = 0; k + 2 < ni; k += 3) Tri(V(k), V(k + 1), V(k + 2));
-                    if (ns > 0 && Enumerable.Range(0, ns).Sum(s => I(x, so + s * ss)) != ni) throw new InvalidDataException("strips do not cover their strip group");
+                    if (ns > 0 && Enumerable.Range(0, ns).Sum(s => I(vtx, so + s * ss)) != ni) throw new InvalidDataException("strips do not cover their strip group");
                     for (int s = 0; s < ns; s++)
                     {
-                        int st = so + s * ss, n = I(x, st), f = I(x, st + 4);
-                        if ((x[st + 18] & 2) != 0)   // triangle strip: every other triangle is flipped
+                        int st = so + s * ss, n = I(vtx, st), f = I(vtx, st + 4);
+                        if ((vtx[st + 18] & 2) != 0)   // triangle strip: every other triangle is flipped
                             for (int k = 0; k + 2 < n; k++)
                             {
                                 if ((k & 1) == 0) Tri(V(f + k), V(f + k + 1), V(f + k + 2));

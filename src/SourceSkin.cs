@@ -104,10 +104,10 @@ namespace LethalFazbear
                 pelvisBind = pelvis.localPosition;
                 // A rest hip height of 0.01 or less is treated as unset and 0.98 is used, which
                 // keeps the ratio from dividing by zero.
-                float bs = r.hipRestY > 0.01f ? r.hipRestY : 0.98f;
+                float restY = r.hipRestY > 0.01f ? r.hipRestY : 0.98f;
                 // The ratio scales rig hip motion to model units; a pelvis bind height of 0.49
                 // with a hip rest height of 0.98 gives a ratio of 0.5.
-                pelvisRatio = pelvisBind.y / bs;
+                pelvisRatio = pelvisBind.y / restY;
             }
             // The face anchors to the model's head bone.
             if (r.head != null)
