@@ -63,7 +63,7 @@ internal static class FazNet
             // The host excludes itself; a client sends only to client 0, the host, which relays it
             // on.
             if (Net.IsServer) SendToClients(w, Net.LocalClientId);
-            else registeredOn.SendNamedMessage(Channel, 0ul, w, NetworkDelivery.ReliableSequenced);
+            else registeredOn.SendNamedMessage(Channel, NetworkManager.ServerClientId, w, NetworkDelivery.ReliableSequenced);
         }
         // The sender applies its own event locally, because the relay never sends it back to the
         // origin.
@@ -75,10 +75,8 @@ internal static class FazNet
     /// </summary>
     private static void Write(FastBufferWriter w, NetEvent e)
     {
-        byte b = Protocol;
-        w.WriteValueSafe(b);
-        b = (byte)e.kind;
-        w.WriteValueSafe(b);
+        w.WriteValueSafe(Protocol);
+        w.WriteValueSafe((byte)e.kind);
         w.WriteValueSafe(e.enemy);
         w.WriteValueSafe(e.player);
         w.WriteValueSafe(e.pos);

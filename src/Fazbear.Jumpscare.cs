@@ -169,7 +169,7 @@ namespace LethalFazbear
                 if (!preview)
                 {
                     if (!p.isPlayerDead)
-                        p.KillPlayer(Vector3.zero, true, CauseOfDeath.Mauling, 0, default(Vector3), false);
+                        p.KillPlayer(Vector3.zero, true, CauseOfDeath.Mauling);
                     ItsMe.StaticBurst(1.3f);
                 }
             }

@@ -54,7 +54,7 @@ internal static class FazbearMoon
                 Level.indoorMapHazards = new IndoorMapHazard[0];             // no indoor hazards
             }
             Level.overrideWeather = false;
-            Level.currentWeather = (LevelWeatherType)(-1);
+            Level.currentWeather = LevelWeatherType.None;
             Level.spawnableOutsideObjects = new SpawnableOutsideObjectWithRarity[0];
             Level.canSpawnMold = false;
             Level.minScrap = Plugin.MoonMinScrap.Value;                     // configurable scrap budget
@@ -114,17 +114,17 @@ internal static class FazbearMoon
             }
 
             // Our route result is copied from 41-Experimentation's.
-            CompatibleNoun yesNoun = routeVerb.compatibleNouns.FirstOrDefault(n => n.noun != null && n.noun.word == "experimentation");
+            CompatibleNoun experimentationNoun = routeVerb.compatibleNouns.FirstOrDefault(n => n.noun != null && n.noun.word == "experimentation");
             CompatibleNoun known = routeVerb.compatibleNouns.FirstOrDefault(n => n.noun == kw);
 
             int price = Mathf.Max(0, Plugin.MoonPrice.Value);
 
             // A route entry is created only when none exists for our keyword and Experimentation's
             // route is there to copy; otherwise nothing is added.
-            if (known == null && yesNoun != null)
+            if (known == null && experimentationNoun != null)
             {
                 // Deep-copy the route result and its confirm results: ours must not touch the vanilla ones.
-                TerminalNode result = Object.Instantiate(yesNoun.result);
+                TerminalNode result = Object.Instantiate(experimentationNoun.result);
                 result.name = "FazbearRoute";
                 result.displayText = Rename(result.displayText);
                 result.itemCost = price;
@@ -171,19 +171,19 @@ internal static class FazbearMoon
             // Checking for "Fazbear" in the text keeps the moons line from being inserted twice.
             if (moonsVerb != null && moonsVerb.specialKeywordResult != null && !moonsVerb.specialKeywordResult.displayText.Contains("Fazbear"))
             {
-                string list = moonsVerb.specialKeywordResult.displayText;
+                string moonsText = moonsVerb.specialKeywordResult.displayText;
                 // Inserts after the end of the line holding the last "[planetTime]", so our entry
                 // lands below the last moon; without that marker it goes at the end with no time.
-                int last = list.LastIndexOf("[planetTime]");
+                int last = moonsText.LastIndexOf("[planetTime]");
                 if (last >= 0)
                 {
-                    int lineEnd = list.IndexOf('\n', last);
-                    if (lineEnd < 0) lineEnd = list.Length;
-                    list = list.Insert(lineEnd, "\n* Fazbear [planetTime]");
+                    int lineEnd = moonsText.IndexOf('\n', last);
+                    if (lineEnd < 0) lineEnd = moonsText.Length;
+                    moonsText = moonsText.Insert(lineEnd, "\n* Fazbear [planetTime]");
                 }
                 else
-                    list = list + "\n* Fazbear\n";
-                moonsVerb.specialKeywordResult.displayText = list;
+                    moonsText = moonsText + "\n* Fazbear\n";
+                moonsVerb.specialKeywordResult.displayText = moonsText;
             }
 
             TerminalNode routeResult = routeVerb.compatibleNouns.FirstOrDefault(n => n.noun == kw)?.result;

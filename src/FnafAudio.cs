@@ -218,7 +218,7 @@ namespace LethalFazbear
             var found = new List<AudioClip>();
             foreach (string n in names)
                 if (lcClips.TryGetValue(n, out AudioClip c) && c != null) found.Add(c);
-            // Same exclusive upper bound; null when none of the names is indexed.
+            // Random.Range with ints excludes the upper bound; null when none of the names is indexed.
             return found.Count > 0 ? found[Random.Range(0, found.Count)] : null;
         }
 
@@ -246,10 +246,10 @@ namespace LethalFazbear
         // (fnafreddy1, pirate song2, Footstep1), which may be separated by spaces. Both
         // .wav.old and .old names count - mods ship their unused originals like that, and
         // Unity can decode the real format from such a file regardless of its name.
-        static System.Collections.Generic.IEnumerable<string> SafeFiles(string dir, string name)
+        static IEnumerable<string> SafeFiles(string dir, string name)
         {
             // A missing or unreadable folder yields an empty list rather than an error.
-            var result = new System.Collections.Generic.List<string>();
+            var result = new List<string>();
             try
             {
                 foreach (string path in Directory.GetFiles(dir))
@@ -261,8 +261,8 @@ namespace LethalFazbear
                     // gives "footstep" and "step_12.ogg" gives "step". "step_music" stays
                     // "step_music" and never matches "step".
                     string onlyName = Path.GetFileNameWithoutExtension(bare).ToLowerInvariant().TrimEnd('0', '1', '2', '3', '4', '5', '6', '7', '8', '9', '_', ' ');
-                    string actualType = Path.GetExtension(bare).ToLowerInvariant();
-                    if (onlyName == name && (actualType == ".wav" || actualType == ".mp3" || actualType == ".ogg")) result.Add(path);
+                    string ext = Path.GetExtension(bare).ToLowerInvariant();
+                    if (onlyName == name && (ext == ".wav" || ext == ".mp3" || ext == ".ogg")) result.Add(path);
                 }
             }
             catch { }
@@ -271,7 +271,7 @@ namespace LethalFazbear
 
         // Bundled sounds named the way the host's slot expects (step1, musicbox, ...) or as
         // a single file named by the slot (step.ogg, musicbox.wav). Any format Unity reads.
-        static System.Collections.Generic.IEnumerable<string> BundledFiles(string name)
+        static IEnumerable<string> BundledFiles(string name)
         {
             // For each extension the single file comes before the numbered variants, and all .ogg
             // files come before any .wav.
@@ -602,7 +602,7 @@ namespace LethalFazbear
             {
                 // All of the plugin folder is searched, and the first folder in GetDirectories
                 // order that matches the pattern is taken.
-                foreach (string dir in Directory.GetDirectories(Paths.PluginPath, p.folderPattern, System.IO.SearchOption.AllDirectories))
+                foreach (string dir in Directory.GetDirectories(Paths.PluginPath, p.folderPattern, SearchOption.AllDirectories))
                 {
                     p.dir = dir;
                     break;
@@ -625,21 +625,21 @@ namespace LethalFazbear
         // BASENAME because pack folders hide files in subfolders (e.g. FNAF_Sounds_and_Music
         // keeps its files in "Main_options/"). The first pack that has any file for the slot
         // wins.
-        static System.Collections.Generic.IEnumerable<string> PackFiles(string slot)
+        static IEnumerable<string> PackFiles(string slot)
         {
             foreach (Pack p in packs)
             {
                 if (!p.files.TryGetValue(slot, out string[] wantedNames)) continue;
                 string dir = FindPackDir(p);
                 if (dir == null) continue;
-                var found = new System.Collections.Generic.List<string>();
+                var found = new List<string>();
                 foreach (string name in wantedNames)
                 {
                     try
                     {
                         // Only the first file whose name ends with the wanted name (or that
                         // name plus ".old") counts
-                        foreach (string candidate in Directory.GetFiles(dir, name + "*", System.IO.SearchOption.AllDirectories))
+                        foreach (string candidate in Directory.GetFiles(dir, name + "*", SearchOption.AllDirectories))
                             if (candidate.EndsWith(name, System.StringComparison.OrdinalIgnoreCase)
                                 || candidate.EndsWith(name + ".old", System.StringComparison.OrdinalIgnoreCase))
                             { found.Add(candidate); break; }

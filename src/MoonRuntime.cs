@@ -95,8 +95,8 @@ internal static class MoonRuntime {
             // active itself.
             for (var t = mf.transform; t != null && t != template.transform; t = t.parent)
                 if (!t.gameObject.activeSelf) { visible = false; break; }
-            int lr = mf.gameObject.layer;
-            if (!visible || lr == 2 || lr == 13 || lr == 14 || lr == 22) continue;
+            int partLayer = mf.gameObject.layer;
+            if (!visible || partLayer == 2 || partLayer == 13 || partLayer == 14 || partLayer == 22) continue;
 
             var m = worldToRoot * mf.transform.localToWorldMatrix;
             var go = new GameObject(mf.name) { layer = layer };
@@ -158,7 +158,7 @@ internal static class MoonRuntime {
                 var pos = s.pos;
                 // Snaps the spot to the nav mesh within 2.5m so the agent starts on it. If nothing
                 // is found, the raw spot is used.
-                if (NavMesh.SamplePosition(pos, out var near, 2.5f, -1)) pos = near.position;
+                if (NavMesh.SamplePosition(pos, out var near, 2.5f, NavMesh.AllAreas)) pos = near.position;
                 var spawned = rm.SpawnEnemyGameObject(pos, s.yaw, -1, type);
                 if (spawned.TryGet(out var no)) {
                     var ai = no.GetComponent<AnimatronicAI>();
@@ -176,17 +176,17 @@ internal static class MoonRuntime {
         var type = Registry.Type(CharacterId.Springtrap);
         if (type == null) return;
         Vector3 spawnAt; float yaw = 0f;
-        var vol = FrightInterior.Current;
-        if (vol != null) {
+        var fright = FrightInterior.Current;
+        if (fright != null) {
             // The interior places its own doors before Springtrap is spawned inside it.
-            vol.SpawnDoors(rm);
-            spawnAt = vol.SpringtrapSpawn; yaw = vol.SpringtrapYaw;
+            fright.SpawnDoors(rm);
+            spawnAt = fright.SpringtrapSpawn; yaw = fright.SpringtrapYaw;
         } else if (rm.insideAINodes != null && rm.insideAINodes.Length > 0) {
             spawnAt = rm.insideAINodes[UnityEngine.Random.Range(0, rm.insideAINodes.Length)]
                         .transform.position;
         } else return;
         try {
-            if (NavMesh.SamplePosition(spawnAt, out var near, 3f, -1)) spawnAt = near.position;
+            if (NavMesh.SamplePosition(spawnAt, out var near, 3f, NavMesh.AllAreas)) spawnAt = near.position;
             var spawned = rm.SpawnEnemyGameObject(spawnAt, yaw, -1, type);
             if (spawned.TryGet(out var no))
                 no.GetComponent<AnimatronicAI>()?.ServerInit(false);
@@ -292,10 +292,10 @@ internal static class MoonRuntime {
     /// that lies within 3m of the landing spot, else the first hit below the spot (ship and
     /// players skipped) clamped to within 3m, else the landing spot's own height.</summary>
     private static float ProbeGround(Vector3 land) {
-        var ship_t = StartOfRound.Instance.elevatorTransform;
-        if (ship_t != null) {
+        var shipTransform = StartOfRound.Instance.elevatorTransform;
+        if (shipTransform != null) {
             float bottom = float.MaxValue;
-            foreach (var c in ship_t.GetComponentsInChildren<Collider>()) {
+            foreach (var c in shipTransform.GetComponentsInChildren<Collider>()) {
                 // Only enabled, solid colliders wider than 2m on both x and z count as hull. Small
                 // parts and trigger volumes are skipped.
                 if (!c.enabled || c.isTrigger || c.bounds.size.x <= 2f || c.bounds.size.z <= 2f) continue;
@@ -309,11 +309,11 @@ internal static class MoonRuntime {
         // The ray starts 14m off in -x and 30m above, and reaches 50m below the landing height.
         // Hits are sorted because RaycastAll returns them in no set order.
         var hits = Physics.RaycastAll(land + new Vector3(-14f, 30f, 0f), Vector3.down, 80f,
-                                      ~0, QueryTriggerInteraction.Ignore);
+                                      Physics.AllLayers, QueryTriggerInteraction.Ignore);
         Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
         foreach (var h in hits) {
             var col = h.collider;
-            if (ship_t != null && col.transform.IsChildOf(ship_t)) continue;
+            if (shipTransform != null && col.transform.IsChildOf(shipTransform)) continue;
             if (col.GetComponentInParent<PlayerControllerB>() != null) continue;
             // Example: landing y 10 with a hit at 4.2 gives 7, since the result is kept within 3m.
             return Mathf.Clamp(h.point.y, land.y - 3f, land.y + 3f);

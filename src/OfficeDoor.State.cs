@@ -61,7 +61,7 @@ namespace LethalFazbear
             }
             closed = close;
             lightOn = light;
-            hall.enabled = light;
+            hallLight.enabled = light;
             obstacle.enabled = closed;
             // The prompt follows the state, so the red button reads as open or close.
             doorButton.hoverTip = closed ? "Open door : [E]" : "Close door : [E]";

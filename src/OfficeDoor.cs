@@ -8,7 +8,6 @@ using Unity.Netcode;
 
 namespace LethalFazbear
 {
-    // ---- OFFICE SIDE ---------------------------------------------------------
     // Generated hall doorways dressed as emergency shutters, with a button
     // panel beside each one.
     internal partial class OfficeDoor : MonoBehaviour
@@ -23,7 +22,7 @@ namespace LethalFazbear
         {
             // Unity's overloaded == treats destroyed objects as null, so this drops only dead
             // doors and keeps live ones registered.
-            all.RemoveAll(delegate (OfficeDoor d) { return d == null; });
+            all.RemoveAll(d => d == null);
         }
         public int index;
 
@@ -33,7 +32,7 @@ namespace LethalFazbear
         Vector3 openPos, closedPos;
         Vector3 outside;   // where an enemy stands when approaching (hall side)
         Vector3 middle;
-        Light hall;
+        Light hallLight;
         AudioSource sfx, hum;
         InteractTrigger doorButton, lightButton;
         Renderer doorLamp, lightLamp;
@@ -60,7 +59,7 @@ namespace LethalFazbear
             var rot = Quaternion.LookRotation(n);
 
             var mat = Mats.Tex("officeDoor",
-                Tex.Get("officeDoor", 256, 512, delegate (Color32[] px, int w, int h)
+                Tex.Get("officeDoor", 256, 512, (px, w, h) =>
                 {
                     Tex.Fill(px, new Color32(70, 72, 76, 255));
                     // crossbars
@@ -111,9 +110,9 @@ namespace LethalFazbear
             var lo = new GameObject("Hall Light");
             lo.transform.SetParent(root.transform, false);
             lo.transform.position = fit.pos - n * 1.6f + Vector3.up * (fit.height - 0.2f);
-            d.hall = LightKit.Point(lo.transform, Vector3.zero, new Color(1f, 0.95f, 0.85f),
+            d.hallLight = LightKit.Point(lo.transform, Vector3.zero, new Color(1f, 0.95f, 0.85f),
                 160f, 8f, false);
-            d.hall.enabled = false;
+            d.hallLight.enabled = false;
 
             // interface beside the doorway
             var across = Vector3.Cross(Vector3.up, n).normalized;
@@ -147,9 +146,9 @@ namespace LethalFazbear
             // The pressing player is ignored. A press only sends a network request and changes
             // nothing locally.
             d.doorButton = Trigger(root.transform, d.doorLamp.transform.position, rot,
-                "Close door : [E]", delegate (PlayerControllerB p) { d.Press(false); });
+                "Close door : [E]", p => d.Press(false));
             d.lightButton = Trigger(root.transform, d.lightLamp.transform.position, rot,
-                "Light : [E]", delegate (PlayerControllerB p) { d.Press(true); });
+                "Light : [E]", p => d.Press(true));
 
             d.hum = lo.AddComponent<AudioSource>();
             d.hum.clip = Sfx.LightHum();

@@ -29,19 +29,16 @@ namespace LethalFazbear
             foreach (AnimatronicAI ai in AnimatronicAI.Active)
             {
                 if (ai == null || ai.character != CharacterId.Foxy) continue;
-                // A Foxy more than 25m from the cove in state 0 leaves target unchanged, as does a
-                // missing builder; the empty branch is the skip.
-                if (p == null || (Vector3.Distance(ai.transform.position, p.CoveCenter) > 25f && ai.currentBehaviourStateIndex == 0)) { }
-                else
-                {
-                    int st = ai.currentBehaviourStateIndex;
-                    // State 3 peeks the curtain 30% open, state 0 closes it, every other state
-                    // opens it fully.
-                    target = st == 3 ? 0.3f : st == 0 ? 0f : 1f;
-                    // State 8 within 1.5m of the cove closes it again even though that state would
-                    // otherwise open it.
-                    if (st == 8 && Vector3.Distance(ai.transform.position, p.CoveCenter) < 1.5f) target = 0f;
-                }
+                // A dormant Foxy more than 25m from the cove leaves target unchanged, as does a
+                // missing builder.
+                if (p == null || (Vector3.Distance(ai.transform.position, p.CoveCenter) > 25f && ai.currentBehaviourStateIndex == AnimatronicAI.SDormant)) continue;
+                int st = ai.currentBehaviourStateIndex;
+                // Peeking (SSpecial1) opens the curtain 30%, dormant closes it, every other state
+                // opens it fully.
+                target = st == AnimatronicAI.SSpecial1 ? 0.3f : st == AnimatronicAI.SDormant ? 0f : 1f;
+                // Returning (SReturn) within 1.5m of the cove closes it again even though that
+                // state would otherwise open it.
+                if (st == AnimatronicAI.SReturn && Vector3.Distance(ai.transform.position, p.CoveCenter) < 1.5f) target = 0f;
             }
             // Rate of 1.5 per second, so a full open or close takes about 0.67s regardless of
             // frame rate.
@@ -142,8 +139,8 @@ namespace LethalFazbear
             }
             if (fan == null)
             {
-                AudioClip fn = FnafAudio.Get("fan");
-                if (fn != null)
+                AudioClip fanClip = FnafAudio.Get("fan");
+                if (fanClip != null)
                 {
                     Vector3 fpos = office;
                     Transform props = transform.Find("GMod Map/Props");
@@ -161,19 +158,19 @@ namespace LethalFazbear
                         }
                     }
                     fan = Src(fpos, 1f, 9f);
-                    fan.clip = fn; fan.loop = true; fan.volume = 0.55f * Plugin.Volume.Value; fan.Play();
+                    fan.clip = fanClip; fan.loop = true; fan.volume = 0.55f * Plugin.Volume.Value; fan.Play();
                 }
             }
             // Waits 5s after level load, then the call rings 25s later, about 30s in; set only
             // once the clip exists so a missing clip is retried.
             if (!phoneStarted && Time.timeSinceLevelLoad > 5f)
             {
-                AudioClip ph = FnafAudio.Get("phone");
-                if (ph != null)
+                AudioClip phoneClip = FnafAudio.Get("phone");
+                if (phoneClip != null)
                 {
                     phoneStarted = true;
                     AudioSource src = Src(office, 2f, 16f);
-                    src.clip = ph; src.volume = 0.9f * Plugin.Volume.Value;
+                    src.clip = phoneClip; src.volume = 0.9f * Plugin.Volume.Value;
                     src.PlayDelayed(25f);
                 }
             }
