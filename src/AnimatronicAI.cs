@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Unity.AI.Navigation;
-using Unity.Netcode;
 using GameNetcodeStuff;
 using UnityEngine;
 using UnityEngine.AI;

@@ -4,17 +4,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using HarmonyLib;
-using Unity.AI.Navigation;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
-using Unity.Netcode;
-using UnityEngine.Rendering;
 
 namespace LethalFazbear;
 

@@ -1,8 +1,6 @@
-using BepInEx.Logging;
 using System.Collections.Generic;
 using Unity.Collections;
 using Unity.Netcode;
-using UnityEngine;
 
 namespace LethalFazbear;
 

@@ -1,7 +1,5 @@
-using BepInEx.Logging;
 using System.Collections.Generic;
 using System.Linq;
-using TMPro;
 using UnityEngine;
 
 namespace LethalFazbear;

@@ -4,7 +4,6 @@ using System.IO;
 using BepInEx;
 using UnityEngine;
 using UnityEngine.Networking;
-using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 
 namespace LethalFazbear

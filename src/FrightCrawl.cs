@@ -1,14 +1,4 @@
-using System;
-using System.Reflection.Emit;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using DunGen;
-using DunGen.Adapters;
-using HarmonyLib;
-using Unity.Netcode;
 using UnityEngine;
-using Random = UnityEngine.Random;
 
 namespace LethalFazbear
 {

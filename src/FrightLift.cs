@@ -3,7 +3,6 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.Events;
 namespace LethalFazbear
 {
     // Elevator between two floors. The car is a clone of Lethal Company's own

@@ -1,9 +1,4 @@
-using System;
-using System.Collections.Generic;
-using GameNetcodeStuff;
 using UnityEngine;
-using UnityEngine.AI;
-using UnityEngine.Events;
 
 namespace LethalFazbear
 {

@@ -1,10 +1,8 @@
-using System;
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.AI;
-using Unity.Netcode;
 
 namespace LethalFazbear
 {

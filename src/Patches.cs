@@ -1,15 +1,4 @@
 using HarmonyLib;
-using Unity.Netcode;
-using Unity.Netcode.Components;
-using UnityEngine;
-using System;
-using System.IO.Compression;
-using System.Xml.Serialization;
-using GameNetcodeStuff;
-using UnityEngine.AI;
-using UnityEngine.InputSystem;
-using UnityEngine.Networking;
-using UnityEngine.UI;
 
 namespace LethalFazbear
 {

@@ -1,13 +1,6 @@
-using System;
 using System.Collections.Generic;
-using System.Linq;
-using BepInEx;
 using UnityEngine;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using UnityEngine.UI;
 using Unity.Netcode;
-using TMPro;
 
 namespace LethalFazbear
 {
