@@ -584,10 +584,10 @@ namespace LethalFazbear
 
         private void AddDisplacement(int di, List<Vector3> corners, Batch bt, Batch solid, Func<Vector3, Vector2> uvf)
         {
-            int do_ = lumpOff[26] + di * 176;
-            Vector3 start = V(do_);
-            int dispVertStart = I(do_ + 12);
-            int power = I(do_ + 20);
+            int dispOff = lumpOff[26] + di * 176;
+            Vector3 start = V(dispOff);
+            int dispVertStart = I(dispOff + 12);
+            int power = I(dispOff + 20);
             // The grid has 2^power+1 vertices per side, for example 9x9 at power 3.
             int n = (1 << power) + 1;
 
@@ -663,11 +663,11 @@ namespace LethalFazbear
 
         private static void Tri(Batch bt, int bi, int a, int b1, int c, Batch normSrc = null, int normBase = 0)
         {
-            var ref_ = normSrc ?? bt;
+            var reference = normSrc ?? bt;
             int refi = normSrc != null ? normBase : bi;
-            var p0 = ref_.v[refi + a]; var p1 = ref_.v[refi + b1]; var p2 = ref_.v[refi + c];
+            var p0 = reference.v[refi + a]; var p1 = reference.v[refi + b1]; var p2 = reference.v[refi + c];
             // When a vertex has no normal yet, Unity up is used as the winding reference.
-            var sn = ref_.n.Count > refi + a ? ref_.n[refi + a] : Vector3.up;
+            var sn = reference.n.Count > refi + a ? reference.n[refi + a] : Vector3.up;
             if (Vector3.Dot(Vector3.Cross(p1 - p0, p2 - p0), sn) < 0f) { int tmp = b1; b1 = c; c = tmp; }
             bt.t.Add(bi + a); bt.t.Add(bi + b1); bt.t.Add(bi + c);
         }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace LethalFazbear
@@ -45,7 +46,7 @@ namespace LethalFazbear
                 return null;
             }
             // Model bone, rig joint, the model bone's child and the rest direction toward that child.
-            var pairs = new System.Collections.Generic.List<(Transform, Transform, Transform, Vector3)>();
+            var pairs = new List<(Transform, Transform, Transform, Vector3)>();
             void M(string key, Transform joint, string childKey = null, Vector3 rest = default)
             {
                 var t = FindBone(key);
@@ -117,7 +118,7 @@ namespace LethalFazbear
             }
         }
 
-        static bool IsSame(System.Collections.Generic.List<(Transform, Transform, Transform, Vector3)> pairs, int i)
+        static bool IsSame(List<(Transform, Transform, Transform, Vector3)> pairs, int i)
             => pairs[i].Item3 == null && pairs[i - 1].Item3 == pairs[i].Item1;
 
         public void SetEyes(EyeMode mode)
