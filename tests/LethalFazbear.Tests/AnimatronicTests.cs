@@ -104,6 +104,7 @@ namespace LethalFazbear.Tests
         {
             OnFazbear(8f, 0f, new[] { CharacterId.Freddy }, () =>
             {
+                UnityEngine.Random.InitState(1);   // where he roams decides whether he spots the player in time
                 var freddy = Ai(CharacterId.Freddy);
                 Assert.True(freddy.rig.singing);
                 Night();
