@@ -366,8 +366,8 @@ namespace LethalFazbear
                 /* The animal's own frame is measured off the rig: right
                  * across the shoulders, forward toward the eyes, with y
                  * kept as world up. */
-                int head = B("bip_head"), eyeL = B("bip_eye_L"), eyeR = B("bip_eye_R"),
-                    armL = B("bip_upperarm_L"), armR = B("bip_upperarm_R");
+                int head = BoneIndex("bip_head"), eyeL = BoneIndex("bip_eye_L"), eyeR = BoneIndex("bip_eye_R"),
+                    armL = BoneIndex("bip_upperarm_L"), armR = BoneIndex("bip_upperarm_R");
                 if (armL >= 0 && armR >= 0)
                 {
                     Vector3 a = wp[armR] - wp[armL];
@@ -391,7 +391,7 @@ namespace LethalFazbear
                 if (armL >= 0 && armR >= 0 && Vector3.Dot(wp[armR] - wp[armL], right) < 0f) right = -right;
             }
 
-            public int B(string n) { int i; return idx.TryGetValue(n, out i) ? i : -1; }
+            public int BoneIndex(string n) { int i; return idx.TryGetValue(n, out i) ? i : -1; }
 
             private void FK()
             {
@@ -416,24 +416,24 @@ namespace LethalFazbear
             }
 
             /* A direction in the animal's own frame, in world space. */
-            private Vector3 F(Vector3 v) { return right * v.x + up * v.y + fwd * v.z; }
+            private Vector3 ToWorld(Vector3 v) { return right * v.x + up * v.y + fwd * v.z; }
 
             /* Points a bone so that its child lies along `dir`. */
             public void Aim(string bone, string child, Vector3 dir)
             {
-                int i = B(bone), c = B(child);
+                int i = BoneIndex(bone), c = BoneIndex(child);
                 if (i < 0 || c < 0) return;
                 Vector3 axis = wp[c] - wp[i];
                 // A child sitting on its bone gives no direction, so the bone is left as it is.
                 if (axis.sqrMagnitude < 1e-8f) return;
-                SetWorld(i, Quaternion.FromToRotation(axis, F(dir).normalized) * wr[i]);
+                SetWorld(i, Quaternion.FromToRotation(axis, ToWorld(dir).normalized) * wr[i]);
             }
 
             /* Each turn's sign is chosen so that a positive angle tips its
              * probe toward the given side of the animal. */
             public void Turn(string bone, float pitch, float yaw = 0f, float roll = 0f)
             {
-                int i = B(bone);
+                int i = BoneIndex(bone);
                 if (i < 0) return;
                 Quaternion d = Quaternion.identity;
                 // Positive pitch tips forward toward down, positive yaw turns forward toward
@@ -456,7 +456,7 @@ namespace LethalFazbear
             public void Move(Vector3 offset)
             {
                 // Only the first bone moves, which assumes that bone is the root.
-                lp[0] += F(offset);
+                lp[0] += ToWorld(offset);
                 FK();
             }
 
